@@ -1,0 +1,743 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+using System.Security.Cryptography;
+using System.IO;
+using System.Text;
+
+namespace RandomNamePicker
+{
+    public partial class MainForm : Form
+    {
+        private List<string> names = new List<string>();
+        private List<string> tempList = new List<string>();
+        /// <summary>
+        /// One crypto generator serves both the index picks and the random colours, so the pick
+        /// order cannot be predicted from a seed.
+        /// </summary>
+        private RandomNumberGenerator rng = RandomNumberGenerator.Create();
+        private bool isPicking = false;
+        private int totalRounds = 0;
+        private FormWindowState previousWindowState;
+        private Size previousSize;
+        private bool isCompactMode = false;
+        /// <summary>
+        /// Keyed by the displayed text, so duplicate names in the file share one count; it is
+        /// cleared only by reset.
+        /// </summary>
+        private Dictionary<string, int> namePickCount = new Dictionary<string, int>();
+        /// <summary>
+        /// Sits beside the executable, so writing fails where that folder is read-only; the save
+        /// and load catch blocks absorb that.
+        /// </summary>
+        private string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.ini");
+
+        public MainForm()
+        {
+            InitializeComponent();
+            
+            // 初始化所有 CheckBox 状态为未选中
+            cbAllowDuplicate.Checked = false;
+            cbTopMost.Checked = false;
+            cbColorful.Checked = false;
+            cbCompactMode.Checked = false;
+            cbRecordLog.Checked = false;  // 添加记录日志的初始化
+
+            // 加载用户配置
+            LoadUserConfig();
+
+            // 为每个复选框添加事件处理，以便在状态改变时保存配置
+            cbAllowDuplicate.CheckedChanged += SaveUserConfig;
+            // Hooked after LoadUserConfig so that applying the stored values does not write the
+            // file back during construction.
+            cbTopMost.CheckedChanged += SaveUserConfig;
+            cbColorful.CheckedChanged += SaveUserConfig;
+            cbRecordLog.CheckedChanged += SaveUserConfig;  // 添加记录日志的事件处理
+
+            // Names load after the options so the label colour and status below reflect both the
+            // saved settings and the list size.
+            LoadNamesFromFile();
+            UpdateStatus();
+
+            // 初始化结果标签的字体大小
+            lblResult.Font = new Font("微软雅黑", 72, FontStyle.Bold);
+
+            // 确保窗体可以接收键盘事件
+            this.KeyPreview = true;
+            // The designer also wires KeyDown to this handler, so one key press calls it twice;
+            // the e.Handled check makes the second call do nothing.
+            this.KeyDown += MainForm_KeyDown;
+
+            // 防止空格键触发按钮点击
+            btnStart.TabStop = false;
+            btnReset.TabStop = false;
+            btnExit.TabStop = false;
+
+            // 确保 Label 显示黑色文字或随机颜色
+            lblResult.ForeColor = cbColorful.Checked ? GenerateRandomColor() : Color.Black;
+
+            // 保存窗体的初始状态
+            previousWindowState = this.WindowState;
+            // Baseline for leaving compact mode if it is switched off before ever being switched
+            // on.
+            previousSize = this.Size;
+
+            // 为 lblResult 添加右键菜单
+            lblResult.ContextMenuStrip = new ContextMenuStrip();
+            ToolStripMenuItem startItem = new ToolStripMenuItem("开始/停止点名");
+            startItem.Click += (s, e) => TogglePicking();
+            
+            ToolStripMenuItem compactItem = new ToolStripMenuItem("切换简洁模式");
+            compactItem.Click += (s, e) => cbCompactMode.Checked = !cbCompactMode.Checked;
+            
+            ToolStripMenuItem resetItem = new ToolStripMenuItem("重置");
+            resetItem.Click += (s, e) => btnReset_Click(s, e);
+            
+            ToolStripMenuItem exitItem = new ToolStripMenuItem("退出");
+            exitItem.Click += (s, e) => btnExit_Click(s, e);
+            
+            lblResult.ContextMenuStrip.Items.AddRange(new ToolStripItem[] { 
+                startItem, 
+                compactItem, 
+                resetItem, 
+                exitItem 
+            });
+        }
+
+        /// <summary>
+        /// 彩色显示复选框状态改变时的事件处理
+        /// </summary>
+        /// <param name="sender">事件发送者</param>
+        /// <param name="e">事件参数</param>
+        private void CbColorful_CheckedChanged(object sender, EventArgs e)
+        {
+            if (!cbColorful.Checked)
+            {
+                lblResult.ForeColor = Color.Black; // 取消彩色显示后设置为黑色
+            }
+            else if (isPicking)
+            {
+                lblResult.ForeColor = GenerateRandomColor(); // 勾选后若正在点名则直接生成随机颜色
+            }
+        }
+
+        /// <summary>
+        /// 窗口置顶复选框状态改变时的事件处理
+        /// </summary>
+        /// <param name="sender">事件发送者</param>
+        /// <param name="e">事件参数</param>
+        private void cbTopMost_CheckedChanged(object sender, EventArgs e)
+        {
+            this.TopMost = cbTopMost.Checked;
+        }
+
+        /// <summary>
+        /// 展示名字的Label点击事件（实现点击暂停功能）
+        /// </summary>
+        /// <param name="sender">事件发送者</param>
+        /// <param name="e">鼠标事件参数</param>
+        private void lblResult_MouseClick(object sender, MouseEventArgs e)
+        {
+            // A double click also raises two single clicks, so it toggles picking twice before it
+            // leaves compact mode.
+            if (e.Button == MouseButtons.Left)
+                TogglePicking();
+            
+            // 添加双击退出简洁模式的功能
+            if (e.Button == MouseButtons.Left && e.Clicks == 2 && isCompactMode)
+            {
+                cbCompactMode.Checked = false;
+            }
+        }
+
+        /// <summary>
+        /// 窗体按键事件处理
+        /// </summary>
+        /// <param name="sender">事件发送者</param>
+        /// <param name="e">键盘事件参数</param>
+        private void MainForm_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Space && !e.Handled)
+            {
+                e.Handled = true;
+                TogglePicking();
+            }
+            // 添加简洁模式的快捷键（使用Ctrl + M）
+            else if (e.Control && e.KeyCode == Keys.M && !e.Handled)
+            {
+                e.Handled = true;
+                cbCompactMode.Checked = !cbCompactMode.Checked;
+            }
+            // 在简洁模式下按ESC退出简洁模式
+            else if (e.KeyCode == Keys.Escape && isCompactMode && !e.Handled)
+            {
+                e.Handled = true;
+                cbCompactMode.Checked = false;
+            }
+        }
+
+        /// <summary>
+        /// 开始/停止按钮点击事件（切换点名状态）
+        /// </summary>
+        /// <param name="sender">事件发送者</param>
+        /// <param name="e">事件参数</param>
+        private void btnStart_Click(object sender, EventArgs e)
+        {
+            TogglePicking();
+        }
+
+        /// <summary>
+        /// 切换点名状态（开始/暂停点名）
+        /// </summary>
+        private void TogglePicking()
+        {
+            // Covers an empty or missing names file; with a list that refills itself this is the
+            // only way the message shows.
+            if (tempList == null || tempList.Count == 0)
+            {
+                MessageBox.Show("所有姓名已抽完！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+
+            if (!isPicking)
+            {
+                // 开始点名：启动定时器
+                isPicking = true;
+                btnStart.Text = "停止 (Space)";
+                timer1.Interval = 100; // 100毫秒滚动
+                timer1.Start();
+            }
+            else
+            {
+                // 停止点名：暂停定时器并移除当前姓名（如需要）
+                isPicking = false;
+                btnStart.Text = "开始点名 (Space)";
+                timer1.Stop();
+
+                // currentIndex is the last index the timer showed, so the removed entry is the one
+                // on screen; a stop with no tick in between reuses the previous index.
+                if (!cbAllowDuplicate.Checked && !string.IsNullOrEmpty(lblResult.Text))
+                {
+                    tempList.RemoveAt(currentIndex);  // 使用当前索引而不是 IndexOf
+                    if (tempList.Count == 0)
+                    {
+                        // Once every name has been drawn, the pool refills from the full list so
+                        // the next round starts complete.
+                        tempList = new List<string>(names); // 重置列表
+                        ShuffleList(tempList); // 重新打乱
+                    }
+                    else
+                    {
+                        ShuffleList(tempList);
+                    }
+                }
+                else if (cbAllowDuplicate.Checked)
+                {
+                    // 允许重复时，每次都打乱整个列表
+                    ShuffleList(tempList);
+                }
+
+                // 记录点名结果
+                RecordPickingResult();
+                // Counted after the log entry is written, so the log uses totalRounds + 1 for the
+                // round that just ended.
+                totalRounds++;
+                UpdateStatus();
+            }
+        }
+
+        /// <summary>
+        /// 定时器 Tick 事件 - 显示随机姓名
+        /// </summary>
+        private int currentIndex = 0;
+        /// <summary>
+        /// Each tick shows a random member of the remaining pool, not the next item in a sequence.
+        /// </summary>
+        private void timer1_Tick(object sender, EventArgs e)
+        {
+            if (tempList.Count > 0)
+            {
+                // 保存当前文本用于比较
+                string oldText = lblResult.Text;
+                
+                // Kept in a field so TogglePicking can remove exactly the name that is displayed
+                // when picking stops.
+                currentIndex = GetRandomIndex(tempList.Count);
+                lblResult.Text = tempList[currentIndex];
+                
+                if (cbColorful.Checked)
+                {
+                    lblResult.ForeColor = GenerateRandomColor();
+                }
+                
+                // 如果是简洁模式且新文本与旧文本不同，调整字体大小
+                if (isCompactMode && oldText != lblResult.Text)
+                {
+                    // 使用BeginInvoke确保UI界面先更新完成
+                    this.BeginInvoke(new Action(() => AdjustFontSize()));
+                }
+            }
+            else
+            {
+                timer1.Stop();
+            }
+        }
+
+        /// <summary>
+        /// 随机打乱集合（Fisher-Yates 算法）
+        /// </summary>
+        /// <param name="list">需要打乱的集合</param>
+        private void ShuffleList(List<string> list)
+        {
+            for (int i = list.Count - 1; i > 0; i--)
+            {
+                // j ranges over 0..i inclusive; for a list of 5, i goes 4 down to 1 and j is drawn
+                // from 5, 4, 3 and 2 values.
+                int j = GetRandomIndex(i + 1);
+                string temp = list[i];
+                list[i] = list[j];
+                list[j] = temp;
+            }
+        }
+
+        /// <summary>
+        /// 生成随机数（基于 RandomNumberGenerator）
+        /// </summary>
+        /// <param name="max">最大值</param>
+        /// <returns>随机数（0 到 max-1）</returns>
+        private int GetRandomIndex(int max)
+        {
+            int number;
+            do
+            {
+                byte[] bytes = new byte[4];
+                rng.GetBytes(bytes);
+                uint value = BitConverter.ToUInt32(bytes, 0);
+                // The modulo maps 0..2^32-1 onto 0..max-1; max must be positive or this divides by
+                // zero.
+                number = (int)(value % (uint)max);
+            } while (number >= max - (max % max));
+            return number;
+        }
+
+        /// <summary>
+        /// 生成真随机颜色（RGB 均由安全随机数决定）
+        /// </summary>
+        /// <returns>随机颜色</returns>
+        private Color GenerateRandomColor()
+        {
+            byte[] bytes = new byte[3];
+            rng.GetBytes(bytes);
+            // Alpha is left at full, so only the RGB values vary.
+            return Color.FromArgb(bytes[0], bytes[1], bytes[2]);
+        }
+
+        /// <summary>
+        /// 从文件加载姓名列表（UTF-8 编码）
+        /// </summary>
+        private void LoadNamesFromFile()
+        {
+            try
+            {
+                string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "学生姓名.txt");
+                if (File.Exists(filePath))
+                {
+                    // Every line becomes a name as written, including blank lines, which then show
+                    // as an empty pick.
+                    names = new List<string>(File.ReadAllLines(filePath, Encoding.UTF8));
+                    // The pool is a copy, so removing picks never touches the master list used for
+                    // refills and reset.
+                    tempList = new List<string>(names);
+                    lblTotal.Text = $"总人数：{names.Count}";
+                }
+                else
+                {
+                    MessageBox.Show("姓名文件未找到！", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"读取文件失败：{ex.Message}", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// 更新剩余人数和轮次显示
+        /// </summary>
+        private void UpdateStatus()
+        {
+            lblRemaining.Text = $"剩余人数：{tempList.Count}";
+            lblRound.Text = $"已进行轮次：{totalRounds}";
+        }
+
+        /// <summary>
+        /// 重置按钮点击事件（重新开始）
+        /// </summary>
+        /// <param name="sender">事件发送者</param>
+        /// <param name="e">事件参数</param>
+        private void btnReset_Click(object sender, EventArgs e)
+        {
+            tempList = new List<string>(names);
+            // Shuffling on reset changes only the list order, because picks are random indexes
+            // into it.
+            ShuffleList(tempList);
+            totalRounds = 0;
+            currentIndex = 0;  // 重置当前索引
+            namePickCount.Clear();  // 清空点名计数
+            lblResult.Text = "就绪";
+            // Keeps the colour rule in step with CbColorful_CheckedChanged.
+            lblResult.ForeColor = cbColorful.Checked ? GenerateRandomColor() : Color.Black; // 恢复默认颜色或随机颜色
+            UpdateStatus();
+            
+            // 如果是简洁模式，重置后调整字体大小
+            if (isCompactMode)
+            {
+                AdjustFontSize();
+            }
+            else
+            {
+                // Normal mode always goes back to a fixed 72pt size.
+                lblResult.Font = new Font("微软雅黑", 72, FontStyle.Bold); // 重置字体大小
+            }
+        }
+
+        /// <summary>
+        /// 退出按钮点击事件（关闭程序）
+        /// </summary>
+        /// <param name="sender">事件发送者</param>
+        /// <param name="e">事件参数</param>
+        private void btnExit_Click(object sender, EventArgs e)
+        {
+            if (MessageBox.Show("确定要退出吗？", "提示", MessageBoxButtons.YesNo) == DialogResult.Yes)
+            {
+                Application.Exit();
+            }
+        }
+
+        private void MainForm_Load(object sender, EventArgs e)
+        {
+        }
+
+        private void menuItemStart_Click(object sender, EventArgs e)
+        {
+            TogglePicking();
+        }
+
+        private void menuItemCompact_Click(object sender, EventArgs e)
+        {
+            cbCompactMode.Checked = !cbCompactMode.Checked;
+        }
+
+        private void menuItemReset_Click(object sender, EventArgs e)
+        {
+            btnReset_Click(sender, e);
+        }
+
+        private void menuItemExit_Click(object sender, EventArgs e)
+        {
+            btnExit_Click(sender, e);
+        }
+
+        // 添加简洁模式复选框的事件处理
+        private void cbCompactMode_CheckedChanged(object sender, EventArgs e)
+        {
+            isCompactMode = cbCompactMode.Checked;
+            
+            if (isCompactMode)
+            {
+                // 保存当前窗口状态
+                previousWindowState = this.WindowState;
+                // Saved before the form's size is changed, so leaving compact mode can restore it.
+                previousSize = this.Size;
+
+                // 隐藏其他控件
+                foreach (Control control in this.Controls)
+                {
+                    // Everything except the result label is hidden, so it can fill the whole
+                    // client area.
+                    if (control != lblResult)
+                    {
+                        control.Visible = false;
+                    }
+                }
+                
+                // 调整结果标签
+                lblResult.Dock = DockStyle.Fill;
+                lblResult.Padding = new Padding(0);
+                lblResult.Margin = new Padding(0);
+                lblResult.TextAlign = ContentAlignment.MiddleCenter;
+                lblResult.BackColor = Color.White;
+                
+                // 调整窗体样式
+                this.FormBorderStyle = FormBorderStyle.Sizable;
+                this.MinimumSize = new Size(100, 100);
+                this.Text = "点名神器(简洁模式)";
+                this.MaximizeBox = true;
+                this.BackColor = Color.White;
+                this.Padding = new Padding(0);
+                this.Text += " - 双击或按ESC返回，空格键点名";
+
+                // 添加事件处理
+                this.Resize += MainForm_Resize;
+                // Both events go to the same resize handler and are removed when compact mode is
+                // turned off, so they do not stack up over repeated toggles.
+                this.SizeChanged += MainForm_SizeChanged;
+
+                // 如果窗口是普通大小，则设置默认大小
+                if (this.WindowState == FormWindowState.Normal)
+                {
+                    // 获取当前屏幕的工作区大小
+                    Screen currentScreen = Screen.FromControl(this);
+                    int workingWidth = currentScreen.WorkingArea.Width;
+                    int workingHeight = currentScreen.WorkingArea.Height;
+
+                    // 设置窗口大小为工作区大小的一半
+                    this.Size = new Size(workingWidth / 2, workingHeight / 2);
+
+                    // 将窗口居中显示
+                    this.CenterToScreen();
+                }
+                
+                // 初始化时调整字体大小
+                AdjustFontSize();
+            }
+            else
+            {
+                // 恢复原始结果标签
+                lblResult.Dock = DockStyle.None;
+                lblResult.Padding = new Padding(5);
+                lblResult.Location = new Point(20, 20);
+                lblResult.Size = new Size(400, 150);
+                lblResult.Font = new Font("微软雅黑", 72, FontStyle.Bold);
+                lblResult.BackColor = SystemColors.Control;
+                
+                // 恢复窗体样式
+                this.FormBorderStyle = FormBorderStyle.FixedSingle;
+                this.MaximizeBox = false;
+                this.BackColor = SystemColors.Control;
+                this.Padding = new Padding(0);
+                
+                // 显示其他控件
+                foreach (Control control in this.Controls)
+                {
+                    // This shows every control again, including any that were hidden before
+                    // compact mode was turned on.
+                    control.Visible = true;
+                }
+                
+                // 恢复原始窗口状态
+                this.Size = previousSize;
+                // The size is restored before the state, so a window that was maximized keeps its
+                // normal bounds for a later restore.
+                this.WindowState = previousWindowState;
+                this.Text = "点名神器（www.rollcall.example）QQ10000000";
+
+                // 移除事件处理
+                this.Resize -= MainForm_Resize;
+                this.SizeChanged -= MainForm_SizeChanged;
+            }
+        }
+
+        private void MainForm_Resize(object sender, EventArgs e)
+        {
+            if (isCompactMode)
+            {
+                AdjustFontSize();
+            }
+        }
+
+        private void MainForm_SizeChanged(object sender, EventArgs e)
+        {
+            if (isCompactMode)
+            {
+                AdjustFontSize();
+            }
+        }
+
+        private void AdjustFontSize()
+        {
+            // An empty text gives nothing to measure.
+            if (string.IsNullOrEmpty(lblResult.Text)) return;
+
+            try
+            {
+                // 初始字体大小
+                float fontSize = 10;
+                Font testFont;
+                SizeF textSize;
+
+                // 获取可用空间
+                float availableWidth = ClientSize.Width;
+                float availableHeight = ClientSize.Height;
+
+                // 如果控件尺寸无效，直接返回
+                if (availableWidth <= 0 || availableHeight <= 0) return;
+
+                // 二分查找最合适的字体大小
+                float low = 10;
+                float high = 300;
+                float bestSize = low;
+
+                // Binary search between 10pt and 300pt in 1pt steps, which takes about 9
+                // measurements; if nothing fits, bestSize stays at 10.
+                while (low <= high)
+                {
+                    fontSize = (low + high) / 2;
+                    testFont = new Font("微软雅黑", fontSize, FontStyle.Bold);
+                    textSize = TextRenderer.MeasureText(lblResult.Text, testFont);
+                    testFont.Dispose();
+
+                    if (textSize.Width <= availableWidth && textSize.Height <= availableHeight)
+                    {
+                        bestSize = fontSize;
+                        low = fontSize + 1;
+                    }
+                    else
+                    {
+                        high = fontSize - 1;
+                    }
+                }
+
+                // 如果字体大小变化明显，才更新字体
+                if (Math.Abs(lblResult.Font.Size - bestSize) >= 1f)
+                {
+                    Font oldFont = lblResult.Font;
+                    lblResult.Font = new Font("微软雅黑", bestSize, FontStyle.Bold);
+                    // The old font is released only after the label holds the new one.
+                    oldFont?.Dispose();
+                }
+            }
+            catch (Exception ex)
+            {
+                // 发生错误时使用默认字体大小
+                lblResult.Font = new Font("微软雅黑", 72, FontStyle.Bold);
+                Console.WriteLine($"AdjustFontSize error: {ex.Message}");
+            }
+        }
+
+        private void RecordPickingResult()
+        {
+            // 检查是否启用了记录功能
+            if (!cbRecordLog.Checked)
+                return;
+            
+            try
+            {
+                string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "点名记录.txt");
+                
+                // 更新姓名点名次数
+                if (!namePickCount.ContainsKey(lblResult.Text))
+                {
+                    // Counting here happens only while logging is on, so the per-name count covers
+                    // only rounds that were logged.
+                    namePickCount[lblResult.Text] = 0;
+                }
+                namePickCount[lblResult.Text]++;
+                
+                // 规格：时间 - 第N次点名：姓名 (本次第M次)
+                string currentRecord = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} - 第{totalRounds + 1}次点名：{lblResult.Text} (本次第{namePickCount[lblResult.Text]}次)";
+                
+                if (!File.Exists(logPath))
+                {
+                    // 如果文件不存在，直接写入当前记录
+                    File.WriteAllText(logPath, currentRecord + Environment.NewLine, Encoding.UTF8);
+                }
+                else
+                {
+                    // 读取现有记录
+                    string[] existingRecords = File.ReadAllLines(logPath, Encoding.UTF8);
+                    
+                    // 创建新的记录数组，在开头加入新记录
+                    string[] newRecords = new string[existingRecords.Length + 1];
+                    newRecords[0] = currentRecord;
+                    Array.Copy(existingRecords, 0, newRecords, 1, existingRecords.Length);
+                    
+                    // 写入所有记录
+                    File.WriteAllLines(logPath, newRecords, Encoding.UTF8);
+                }
+            }
+            catch (Exception ex)
+            {
+                // 记录失败不影响主功能，只在控制台输出错误
+                Console.WriteLine($"记录点名信息失败：{ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// 保存用户配置到配置文件
+        /// </summary>
+        private void SaveUserConfig(object sender = null, EventArgs e = null)
+        {
+            try
+            {
+                // Each change rewrites all four options, so the file never holds only some of
+                // them.
+                File.WriteAllLines(configPath, new[]
+                {
+                    $"AllowDuplicate={cbAllowDuplicate.Checked}",
+                    $"TopMost={cbTopMost.Checked}",
+                    $"Colorful={cbColorful.Checked}",
+                    $"RecordLog={cbRecordLog.Checked}"
+                }, Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"保存配置失败：{ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// 加载用户配置
+        /// </summary>
+        private void LoadUserConfig()
+        {
+            try
+            {
+                if (File.Exists(configPath))
+                {
+                    string[] lines = File.ReadAllLines(configPath, Encoding.UTF8);
+                    foreach (string line in lines)
+                    {
+                        // A value containing '=' gives more than two parts, and the line is
+                        // skipped.
+                        string[] parts = line.Split('=');
+                        if (parts.Length == 2)
+                        {
+                            // Text that is not a boolean throws here and drops to the catch block,
+                            // which sets every option to false, including ones already read.
+                            bool value = bool.Parse(parts[1]);
+                            switch (parts[0])
+                            {
+                                case "AllowDuplicate":
+                                    // Setting Checked here raises CheckedChanged, so TopMost and
+                                    // colour take effect at once; the save handlers are not
+                                    // attached yet.
+                                    cbAllowDuplicate.Checked = value;
+                                    break;
+                                case "TopMost":
+                                    cbTopMost.Checked = value;
+                                    break;
+                                case "Colorful":
+                                    cbColorful.Checked = value;
+                                    break;
+                                case "RecordLog":
+                                    cbRecordLog.Checked = value;
+                                    break;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"加载配置失败：{ex.Message}");
+                // 如果加载失败，使用默认配置
+                cbAllowDuplicate.Checked = false;
+                cbTopMost.Checked = false;
+                cbColorful.Checked = false;
+                cbRecordLog.Checked = false;
+            }
+        }
+    }
+}
