@@ -16,8 +16,6 @@ using System.Linq;
 using System.Media;
 using System.Windows.Forms;
 using OfficeOpenXml;
-using MediaColor = System.Windows.Media.Color;
-using RotateTransform = System.Windows.Media.RotateTransform;
 using System.Collections.Concurrent;
 
 namespace RandomNamePicker

@@ -25,52 +25,6 @@ namespace RandomNamePicker
         // 字体大小常量
         private const int FONT_SIZE_DEFAULT = 82; // 默认字体大小
         /// <summary>
-        /// PADDING_STANDARD sets the left edge of every control in the consume dialog and the top
-        /// edge of its prompt label.
-        /// </summary>
-        private const int PADDING_STANDARD = 20; // 标准边距大小
-
-        // 按钮宽度常量
-        private const int BUTTON_WIDTH_MEDIUM = 80; // 中等按钮宽度 (px)
-
-        // 学生名单
-        private List<string> names;
-        /// <summary>
-        /// Holds today's running points per student. Single-day and unfiltered views read today's
-        /// points from here, while the range view falls back to it for today only when dailyScores
-        /// has no entry for that student.
-        /// </summary>
-        private Dictionary<string, int> studentScores; // 学生分数字典
-        /// <summary>
-        /// Shown as text in the consume dialog's prompt.
-        /// </summary>
-        private string scoreUnit; // 积分单位
-
-        // 每日分数数据（格式：date -> {studentName -> score}）
-        private Dictionary<string, Dictionary<string, int>> dailyScores = new Dictionary<string, Dictionary<string, int>>();
-        
-        // 每日考勤数据（格式：date -> student -> attendanceType -> count）
-        private Dictionary<string, Dictionary<string, Dictionary<string, int>>> dailyAttendance = new Dictionary<string, Dictionary<string, Dictionary<string, int>>>();
-
-        // 考勤可选类型（来自「设置-积分-考勤事由」）
-        private List<string> attendanceTypes = new List<string>();
-
-        // ---------- 统计筛选状态 ----------
-        /// <summary>
-        /// 当前统计筛选状态，存储了用户是否过滤，以及过滤的模式、日期等信息
-        /// </summary>
-        private FilterState currentFilter = new FilterState();
-
-        // 当前积分页显示模式：实时/已消耗/总积分
-        private ScoreViewType currentScoreViewType = ScoreViewType.Realtime;
-
-        // 当前统计窗体引用，用于弹窗定位
-        private Form currentStatsForm;
-        
-        // 当前积分标签页引用，用于刷新显示
-        private TabPage currentScoreTabPage;
-
-        /// <summary>
         /// 计算筛选后的分数
         /// </summary>
         private Dictionary<string, int> CalculateFilteredScores(int mode, DateTime singleDate, DateTime startDate, DateTime endDate, ScoreViewType scoreViewType)

@@ -477,6 +477,32 @@ namespace RandomNamePicker
             public bool HasFont { get; set; }
         }
 
+        // 得分页显示模式：总积分 / 实时 / 已消耗 / 剩余
+        private enum ScoreViewType { Total, Realtime, Consumed, Remaining }
+
+        // 统计页展示内容：积分或考勤
+        private enum StatsDisplayKind { Score, Attendance }
+
+        // 筛选模式：单日或时间段（数值与旧版 int 模式一致：0 为单日）
+        private enum FilterMode { SingleDay, DateRange }
+
+        // 排序方式，与排序下拉框的项顺序一致：0 得分排序，1 名字排序；ByScore、Score、ScoreDesc 是同一项
+        private enum SortMode { ScoreDesc, ByName, ByScore = ScoreDesc, Score = ScoreDesc }
+
+        private enum ScoreConsumeAction { Consume, Undo }
+
+        private enum ScoreChangeAction { Change, Undo }
+
+        private enum AttendanceRecordAction { Add, Change, Undo }
+
+        private enum StudentRecordKind { ScoreConsume, ScoreChange, Attendance }
+
+        // Excel 导出上下文：各工作表写入同一个工作簿
+        private struct ExcelExportContext
+        {
+            public ExcelPackage package;
+        }
+
         /// <summary>
         /// Holds the dragged student's name with the list box it came from.
         /// </summary>

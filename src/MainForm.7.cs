@@ -28,37 +28,6 @@ namespace RandomNamePicker
         /// before a tick is refreshed.
         /// </summary>
         private TableLayoutPanel pendingRefreshGrid = null;
-        private Label lblResult;
-        private List<string> names;
-        private bool isCompactMode;
-
-        // 【1. 学生评分机制】
-        private Dictionary<string, int> studentScores;
-
-        // 【防抖机制】
-        private System.Windows.Forms.Timer refreshDebounceTimer;
-        /// <summary>
-        /// Flags read by SaveDebounceTimer_Tick; each one causes its save once on the next tick and
-        /// is then cleared.
-        /// </summary>
-        private System.Windows.Forms.Timer saveDebounceTimer;
-        private bool needSaveScores = false;
-        private bool needSaveConfig = false;
-
-        // 【颜色配置】
-        private string colorCondition;
-        /// <summary>
-        /// Compared against a student's score using the operator named by colorCondition in
-        /// GetBackgroundColorForScore.
-        /// </summary>
-        private int colorThreshold;
-        private Color customBackColor;
-        private bool useCustomColor;
-
-        // 【筛选和排序状态】
-        private FilterState currentFilter;
-        private SortMode currentSortMode;
-
         // ====================================================================
         // 【恢复考勤按钮背景色】
         // ====================================================================
