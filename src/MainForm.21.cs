@@ -350,7 +350,7 @@ namespace RandomNamePicker
             }
 
             // 按筛选条件统计总出勤次数
-            var totalCounts = CalculateAttendanceCounts(filterMode, filterSingleDate, filterStartDate, filterEndDate, "");
+            var totalCounts = CalculateAttendanceCounts((int)filterMode, filterSingleDate, filterStartDate, filterEndDate, "");
 
             // 为每种类型按筛选条件统计
             var typeCounts = new Dictionary<string, Dictionary<string, int>>();
@@ -361,7 +361,7 @@ namespace RandomNamePicker
                     // One count dictionary is computed per type with the same date filter, so
                     // every column covers the same day or range.
                     typeCounts[attendanceType] = CalculateAttendanceCounts(
-                        filterMode, filterSingleDate, filterStartDate, filterEndDate, attendanceType);
+                        (int)filterMode, filterSingleDate, filterStartDate, filterEndDate, attendanceType);
                 }
             }
 

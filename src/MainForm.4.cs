@@ -258,7 +258,7 @@ namespace RandomNamePicker
                 WriteConsumptionSheet("消耗分", consumedScores, remainingScores, scoreUnit, ref context);
 
                 // 第三个工作表：出勤
-                WriteAttendanceSheet("出勤", attendanceTypes, mode, singleDate, startDate, endDate, ref context);
+                WriteAttendanceSheet("出勤", attendanceTypes, (FilterMode)mode, singleDate, startDate, endDate, ref context);
 
                 // 保存文件
                 var fileInfo = new FileInfo(filePath);

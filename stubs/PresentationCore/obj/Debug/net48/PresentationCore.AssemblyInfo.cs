@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("PresentationCore")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+0ff5c4aea762f11e2fee02bec8812cf43fe67108")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f9a44d5bf4f5346fe7b2268325b5bb263da0dedf")]
 [assembly: System.Reflection.AssemblyProductAttribute("PresentationCore")]
 [assembly: System.Reflection.AssemblyTitleAttribute("PresentationCore")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
