@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("PresentationCore")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f9a44d5bf4f5346fe7b2268325b5bb263da0dedf")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+70cde0324f902e6aa6c393fcb400209171693d17")]
 [assembly: System.Reflection.AssemblyProductAttribute("PresentationCore")]
 [assembly: System.Reflection.AssemblyTitleAttribute("PresentationCore")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
