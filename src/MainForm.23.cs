@@ -1,5 +1,5 @@
 /*
- * SCAFFOLD: main window (issue 3) -- to be replaced by the real members.
+ * SCAFFOLD: main window: fonts, layout, scaling, titles (issue 3) -- to be replaced by the real members.
  */
 using System;
 using System.Collections.Generic;
@@ -28,11 +28,5 @@ namespace RandomNamePicker
         private void UpdateButtonTexts() { }
         private void UpdateMainWindowTitle() { }
         private void UpdateCompactModeTitle() { }
-        private void cbSequentialPicking_CheckedChanged(object sender, EventArgs e) { throw new NotImplementedException(); }
-        private void ToggleGroupPicking() { throw new NotImplementedException(); }
-        private bool IsGroupPickName(string name) { throw new NotImplementedException(); }
-        private void ApplyGlobalScoreDelta(int delta) { throw new NotImplementedException(); }
-        private void btnScoreStats_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
-        private void btnNameManager_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
     }
 }
