@@ -302,6 +302,8 @@ namespace RandomNamePicker
                     // empty.
                     studentGroups.Clear();
                     currentGroupCount = 0;
+                    groupDisplayOrder.Clear();
+                    groupMemberOrder.Clear();
                     SaveGroupsData();
                     MessageBox.Show("分组已清除！", "提示",
                         MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -493,7 +493,8 @@ namespace RandomNamePicker
 
         private enum ScoreChangeAction { Change, Undo }
 
-        private enum AttendanceRecordAction { Add, Change, Undo }
+        // 出勤变动：Add 与 Change 是同一项（新增的出勤记录，记录写入 Add，撤销时按 Change 判断）
+        private enum AttendanceRecordAction { Add, Change = Add, Undo }
 
         private enum StudentRecordKind { ScoreConsume, ScoreChange, Attendance }
 

@@ -26,11 +26,36 @@ namespace RandomNamePicker
                 return;
             }
 
+            // 分组点名滚动中，停止的是分组点名
+            if (isPicking && isGroupPickingMode)
+            {
+                ToggleGroupPicking();
+                return;
+            }
+
+            if (isSequentialPicking && !isPicking)
+            {
+                // 按顺序点名：每次直接显示名单中的下一位，点完一遍后从第一位重新开始
+                StopScoreEffect(); // 加减分动效结束时会把上一个名字写回
+                if (sequentialIndex >= names.Count) sequentialIndex = 0;
+                lblResult.Text = names[sequentialIndex];
+                currentDisplayedName = lblResult.Text;
+                sequentialIndex = (sequentialIndex + 1) % names.Count;
+                if (cbColorful.Checked) lblResult.ForeColor = GenerateRandomColor();
+                if (isCompactMode) AdjustFontSize();
+                RecordPickingResult();
+                totalRounds++;
+                UpdateStatus();
+                SaveUserConfig(); // 保存点到的位置
+                return;
+            }
+
             if (!isPicking)
             {
                 // 开始点名：启动定时器
+                StopScoreEffect(); // 加减分动效结束时会把上一个名字写回
                 isPicking = true;
-                btnStart.Text = "停止 (Space)";
+                UpdateButtonTexts();
                 timer1.Interval = 100; // 100毫秒滚动
                 timer1.Start();
             }
@@ -38,7 +63,7 @@ namespace RandomNamePicker
             {
                 // 停止点名：暂停定时器并移除当前姓名（如需要）
                 isPicking = false;
-                btnStart.Text = "开始点名 (Space)";
+                UpdateButtonTexts();
                 timer1.Stop();
 
                 // currentIndex is the last index the timer showed, so the removed entry is the one
@@ -64,6 +89,7 @@ namespace RandomNamePicker
                     ShuffleList(tempList);
                 }
 
+                currentDisplayedName = lblResult.Text;
                 // 记录点名结果
                 RecordPickingResult();
                 // Counted after the log entry is written, so the log uses totalRounds + 1 for the
@@ -74,7 +100,8 @@ namespace RandomNamePicker
         }
 
         /// <summary>
-        /// Each tick shows a random member of the remaining pool, not the next item in a sequence.
+        /// Each tick shows a random member of the remaining pool (of groups while group picking), not
+        /// the next item in a sequence: picking in order does not use the timer.
         /// </summary>
         private void timer1_Tick(object sender, EventArgs e)
         {
@@ -83,10 +110,18 @@ namespace RandomNamePicker
                 // 保存当前文本用于比较
                 string oldText = lblResult.Text;
                 
-                // Kept in a field so TogglePicking can remove exactly the name that is displayed
-                // when picking stops.
-                currentIndex = GetRandomIndex(tempList.Count);
-                lblResult.Text = tempList[currentIndex];
+                if (isGroupPickingMode)
+                {
+                    // 分组点名：在剩余班级中滚动（停止时按显示的组名移除）
+                    lblResult.Text = groupList[GetRandomIndex(groupList.Count)];
+                }
+                else
+                {
+                    // Kept in a field so TogglePicking can remove exactly the name that is displayed
+                    // when picking stops.
+                    currentIndex = GetRandomIndex(tempList.Count);
+                    lblResult.Text = tempList[currentIndex];
+                }
                 
                 if (cbColorful.Checked)
                 {
@@ -189,7 +224,15 @@ namespace RandomNamePicker
         /// </summary>
         private void UpdateStatus()
         {
-            lblRemaining.Text = $"剩余人数：{tempList.Count}";
+            // 显示的是分组时给出剩余组数和分组点名轮次
+            if (IsGroupPickName(currentDisplayedName))
+            {
+                lblRemaining.Text = $"剩余组数：{groupList.Count}";
+                lblRound.Text = $"已进行轮次：{totalGroupPickRounds}";
+                return;
+            }
+            // 按顺序点名时剩余的是本遍还没点到的人
+            lblRemaining.Text = $"剩余人数：{(isSequentialPicking ? names.Count - sequentialIndex : tempList.Count)}";
             lblRound.Text = $"已进行轮次：{totalRounds}";
         }
 
@@ -207,6 +250,13 @@ namespace RandomNamePicker
             totalRounds = 0;
             currentIndex = 0;  // 重置当前索引
             namePickCount.Clear();  // 清空点名计数
+            sequentialIndex = 0;  // 按顺序点名从第一位重新开始
+            groupList = new List<string>(tempGroupList);
+            groupPickCount.Clear();
+            totalGroupPickRounds = 0;
+            StopScoreEffect();
+            currentDisplayedName = "就绪";
+            SaveUserConfig();
             lblResult.Text = "就绪";
             // Keeps the colour rule in step with CbColorful_CheckedChanged.
             lblResult.ForeColor = cbColorful.Checked ? GenerateRandomColor() : Color.Black; // 恢复默认颜色或随机颜色
@@ -219,22 +269,20 @@ namespace RandomNamePicker
             }
             else
             {
-                // Normal mode always goes back to a fixed 72pt size.
-                lblResult.Font = new Font("微软雅黑", 72, FontStyle.Bold); // 重置字体大小
+                // Normal mode always goes back to 82pt, scaled with the window like the other
+                // controls.
+                SetControlFont(lblResult, "微软雅黑", 82f, FontStyle.Bold); // 重置字体大小
             }
         }
 
         /// <summary>
-        /// 退出按钮点击事件（关闭程序）
+        /// 倒计时按钮点击事件（打开倒计时窗口）
         /// </summary>
         /// <param name="sender">事件发送者</param>
         /// <param name="e">事件参数</param>
         private void btnExit_Click(object sender, EventArgs e)
         {
-            if (MessageBox.Show("确定要退出吗？", "提示", MessageBoxButtons.YesNo) == DialogResult.Yes)
-            {
-                Application.Exit();
-            }
+            ShowCountdownWindow();
         }
 
         private void MainForm_Load(object sender, EventArgs e)
@@ -283,6 +331,8 @@ namespace RandomNamePicker
                         control.Visible = false;
                     }
                 }
+                // 焦点若留在已隐藏的复选框上（点击复选框进入时），按键就到不了窗体，ESC 和快捷键失效
+                this.ActiveControl = null;
                 
                 // 调整结果标签
                 lblResult.Dock = DockStyle.Fill;
@@ -294,31 +344,35 @@ namespace RandomNamePicker
                 // 调整窗体样式
                 this.FormBorderStyle = FormBorderStyle.Sizable;
                 this.MinimumSize = new Size(100, 100);
-                this.Text = "点名神器(简洁模式)";
                 this.MaximizeBox = true;
                 this.BackColor = Color.White;
                 this.Padding = new Padding(0);
-                this.Text += " - 双击或按ESC返回，空格键点名";
+                UpdateCompactModeTitle();
 
                 // 添加事件处理
                 this.Resize += MainForm_Resize;
                 // Both events go to the same resize handler and are removed when compact mode is
                 // turned off, so they do not stack up over repeated toggles.
                 this.SizeChanged += MainForm_SizeChanged;
+                this.Move += RememberCompactModeBounds;
 
-                // 如果窗口是普通大小，则设置默认大小
+                // 如果窗口是普通大小，则恢复上次简洁模式的大小和位置（没有记录位置时居中）
                 if (this.WindowState == FormWindowState.Normal)
                 {
-                    // 获取当前屏幕的工作区大小
-                    Screen currentScreen = Screen.FromControl(this);
-                    int workingWidth = currentScreen.WorkingArea.Width;
-                    int workingHeight = currentScreen.WorkingArea.Height;
+                    // 先取出记录：设置大小时 Resize 会记下当前位置
+                    bool hasLocation = hasCompactModeLocation;
+                    Point location = compactModeLocation;
+                    this.Size = compactModeSize;
 
-                    // 设置窗口大小为工作区大小的一半
-                    this.Size = new Size(workingWidth / 2, workingHeight / 2);
-
-                    // 将窗口居中显示
-                    this.CenterToScreen();
+                    if (hasLocation)
+                    {
+                        this.Location = location;
+                    }
+                    else
+                    {
+                        // 将窗口居中显示
+                        this.CenterToScreen();
+                    }
                 }
                 
                 // 初始化时调整字体大小
@@ -326,18 +380,15 @@ namespace RandomNamePicker
             }
             else
             {
-                // 恢复原始结果标签
+                // 恢复原始结果标签（位置、大小和字体由 ApplyMainFormScaling 按基准布局恢复）
                 lblResult.Dock = DockStyle.None;
                 lblResult.Padding = new Padding(5);
-                lblResult.Location = new Point(20, 20);
-                lblResult.Size = new Size(400, 150);
-                lblResult.Font = new Font("微软雅黑", 72, FontStyle.Bold);
-                lblResult.BackColor = SystemColors.Control;
+                lblResult.BackColor = Color.White;
                 
                 // 恢复窗体样式
-                this.FormBorderStyle = FormBorderStyle.FixedSingle;
-                this.MaximizeBox = false;
-                this.BackColor = SystemColors.Control;
+                this.FormBorderStyle = FormBorderStyle.Sizable;
+                this.MaximizeBox = true;
+                this.BackColor = Color.White;
                 this.Padding = new Padding(0);
                 
                 // 显示其他控件
@@ -353,11 +404,14 @@ namespace RandomNamePicker
                 // The size is restored before the state, so a window that was maximized keeps its
                 // normal bounds for a later restore.
                 this.WindowState = previousWindowState;
-                this.Text = "点名神器（www.rollcall.example）QQ10000000";
+                UpdateMainWindowTitle();
+                // 尺寸未变时不会触发 Resize，这里按基准布局恢复各控件
+                ApplyMainFormScaling();
 
                 // 移除事件处理
                 this.Resize -= MainForm_Resize;
                 this.SizeChanged -= MainForm_SizeChanged;
+                this.Move -= RememberCompactModeBounds;
             }
         }
 
@@ -366,6 +420,8 @@ namespace RandomNamePicker
             if (isCompactMode)
             {
                 AdjustFontSize();
+                // 记下简洁模式窗口的大小（随配置保存）
+                RememberCompactModeBounds(sender, e);
             }
         }
 
@@ -433,7 +489,7 @@ namespace RandomNamePicker
             catch (Exception ex)
             {
                 // 发生错误时使用默认字体大小
-                lblResult.Font = new Font("微软雅黑", 72, FontStyle.Bold);
+                SetControlFont(lblResult, "微软雅黑", 82f, FontStyle.Bold);
                 Console.WriteLine($"AdjustFontSize error: {ex.Message}");
             }
         }

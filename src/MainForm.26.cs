@@ -6,8 +6,6 @@
  * ("a=b=5" for the name "a=b") are read again from the last separator by the score loaders.
  */
 using System;
-using System.Collections.Generic;
-using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 

@@ -1201,6 +1201,8 @@ namespace RandomNamePicker
                 // 清空分组数据
                 studentGroups.Clear();
                 currentGroupCount = 0;
+                groupDisplayOrder.Clear();
+                groupMemberOrder.Clear();
                 
                 // 清空出勤数据
                 dailyAttendance.Clear();

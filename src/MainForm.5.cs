@@ -81,6 +81,8 @@ namespace RandomNamePicker
             scoreTabPage.BackColor = Color.White;
             // Stored so code outside this method can find the page that holds the grid.
             currentScoreTabPage = scoreTabPage;
+            // Marks the page the window's shortcuts act on.
+            scoreTabPage.Tag = "current";
 
             // The view type, display option and selection are reset before the filter panel and
             // grid are created, because building them reads this state.
@@ -279,6 +281,34 @@ namespace RandomNamePicker
                     if (scoreTabPage.Tag != null && scoreTabPage.Tag.ToString() == "current")
                     {
                         RecreateScoreTabPageWithFilter();
+                    }
+                }
+                else if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Left || e.KeyCode == Keys.Right ||
+                         e.KeyCode == addScoreKey || e.KeyCode == subScoreKey)
+                {
+                    // The arrows move the selection; the add and subtract keys change the selected
+                    // students' points for the day chosen in the filter bar. Handled keeps the
+                    // focused combo or picker from acting on the same key.
+                    TableLayoutPanel gridPanel = scoreTabPage.Controls.OfType<Panel>().FirstOrDefault()?.Controls.OfType<TableLayoutPanel>().FirstOrDefault();
+                    if (gridPanel == null) return;
+                    e.Handled = true;
+                    e.SuppressKeyPress = true;
+                    if (e.KeyCode != addScoreKey && e.KeyCode != subScoreKey)
+                    {
+                        HandleArrowKeyNavigation(gridPanel, e.KeyCode);
+                    }
+                    else if (selectedStudents.Count > 1)
+                    {
+                        HandleMultipleStudentsScoreChange(e.KeyCode, selectedStudents.ToArray(), gridPanel, currentFilter.SelectedDate);
+                    }
+                    else if (!currentFilter.CanEdit)
+                    {
+                        // Same refusal as the batch method: only a single day can be edited.
+                        UpdateFilterStatus();
+                    }
+                    else if (selectedStudents.Count == 1)
+                    {
+                        HandleScoreKeyPressForDate(e.KeyCode, selectedStudents.First(), gridPanel, currentFilter.SelectedDate);
                     }
                 }
             };

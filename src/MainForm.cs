@@ -371,6 +371,8 @@ namespace RandomNamePicker
 
             // 加载用户配置
             LoadUserConfig();
+            // 按钮文本显示配置中保存的快捷键
+            UpdateButtonTexts();
 
             // 初始化按顺序点名状态
             if (isSequentialPicking)
@@ -681,6 +683,8 @@ namespace RandomNamePicker
     this.lblResult.Text = "就绪";
     this.lblResult.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
     this.lblResult.MouseClick += new System.Windows.Forms.MouseEventHandler(this.lblResult_MouseClick);
+    // 双击时 MouseClick 不带 Clicks == 2，双击由 MouseDoubleClick 送到同一处理方法
+    this.lblResult.MouseDoubleClick += new System.Windows.Forms.MouseEventHandler(this.lblResult_MouseClick);
     // 
     // lblStatus
     // 

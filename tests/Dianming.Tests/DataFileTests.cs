@@ -1,0 +1,251 @@
+// Data files (scores, groups, group layout, per-day files, config), the roster manager and grouping.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Windows.Forms;
+using RandomNamePicker;
+using Xunit;
+
+namespace Dianming.Tests
+{
+    public class DataFileTests
+    {
+        private static string Today => DateTime.Now.ToString("yyyy-MM-dd");
+        private static string Yesterday => DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
+        private static string Read(string name) => File.ReadAllText(Path.Combine(TestApp.Dir, name));
+
+        /// <summary>Runs act; while it blocks in a modal loop, every other open form is handed to onForm (default: closed).
+        /// Mono does not re-enter a timer's Tick, so onForm posts (BeginInvoke) whatever opens another dialog.</summary>
+        private static void Modal(Action act, Func<Form, bool> onForm = null)
+        {
+            int ticks = 0;
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    ticks++;
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible).ToList())
+                        if (ticks > 100 || onForm == null || !onForm(f))
+                            f.Close();
+                };
+                timer.Start();
+                act();
+            }
+        }
+
+        private static IEnumerable<Control> All(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        [Fact]
+        public void KeyValueLinesRoundTripEscapedAndOldUnescapedLinesSplitAtTheLastSeparator()
+        {
+            var form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
+            object[] args;
+            foreach (var kv in new[] { ("a=b", "第1组"), ("x\\=y\\", "v=w"), ("多\r\n行", ""), ("", "5"), ("\\n", "\\") })
+            {
+                var line = (string)TestApp.Call(form, "BuildEscapedKeyValueLine", kv.Item1, kv.Item2);
+                Assert.DoesNotContain("\n", line);
+                args = new object[] { line, null, null };
+                Assert.True((bool)TestApp.Call(form, "TryParseEscapedKeyValueLine", args));
+                Assert.Equal(kv.Item1, args[1]);
+                Assert.Equal(kv.Item2, args[2]);
+            }
+            Assert.Equal("郑一\\=甲=3", TestApp.Call(form, "BuildEscapedKeyValueLine", "郑一=甲", "3"));
+
+            args = new object[] { "a=b=5", null, null };
+            Assert.True((bool)TestApp.Call(form, "TryParseEscapedKeyValueLine", args));
+            Assert.Equal(new object[] { "a", "b=5" }, args.Skip(1));
+            Assert.True((bool)TestApp.Call(form, "TryParseEscapedKeyValueLineFromLastSeparator", args));
+            Assert.Equal(new object[] { "a=b", "5" }, args.Skip(1));
+
+            Assert.False((bool)TestApp.Call(form, "TryParseEscapedKeyValueLine", "没有分隔符", null, null));
+            Assert.False((bool)TestApp.Call(form, "TryParseEscapedKeyValueLineFromLastSeparator", "a\\=b", null, null));
+        }
+
+        [Fact]
+        public void RosterManagerSavesTheEditedNamesAndDropsARemovedStudentsData()
+        {
+            var form = TestApp.Start("张三", "李四", "王五");
+            try
+            {
+                TestApp.Get<Dictionary<string, int>>(form, "studentScores")["李四"] = 3;
+                var groups = TestApp.Get<Dictionary<string, string>>(form, "studentGroups");
+                groups["李四"] = "第1组";
+                groups["张三"] = "第1组";
+                TestApp.Call(form, "RecordAttendance", "李四", DateTime.Now, "迟到");
+
+                bool saved = false;
+                Modal(() => TestApp.Call(form, "ShowNameManagerForm"), f =>
+                {
+                    if (f.Text != "名单管理") return false;
+                    if (!saved)
+                    {
+                        saved = true;
+                        All(f).OfType<TextBox>().First(t => t.Multiline).Text = "张三\r\n王五\r\n赵六";
+                        var ok = All(f).OfType<Button>().First(b => b.Text == "确定");
+                        f.BeginInvoke(new Action(ok.PerformClick));
+                    }
+                    return true;
+                });
+
+                Assert.Equal(new[] { "张三", "王五", "赵六" }, File.ReadAllLines(Path.Combine(TestApp.Dir, "学生姓名.txt")));
+                Assert.Equal("总人数：3", TestApp.Get<Label>(form, "lblTotal").Text);
+                Assert.False(TestApp.Get<Dictionary<string, int>>(form, "studentScores").ContainsKey("李四"));
+                Assert.DoesNotContain("李四", Read("groups.ini"));
+                Assert.Contains("张三=第1组", Read("groups.ini"));
+                Assert.DoesNotContain("李四", Read("DailyData/" + Today + "_attendance.ini"));
+            }
+            finally { form.Dispose(); }
+        }
+
+        [Fact]
+        public void RandomGroupingDealsEveryoneIntoNGroupsAndSavesThem()
+        {
+            var form = TestApp.Start("a", "b", "c", "d", "e", "f", "g");
+            try
+            {
+                Modal(() => TestApp.Call(form, "DivideIntoGroups", 3));
+                var groups = TestApp.Get<Dictionary<string, string>>(form, "studentGroups");
+                Assert.Equal(7, groups.Count);
+                Assert.Equal(new[] { 3, 2, 2 }, new[] { "第1组", "第2组", "第3组" }.Select(g => groups.Values.Count(v => v == g)));
+                Assert.Equal(7, File.ReadAllLines(Path.Combine(TestApp.Dir, "groups.ini")).Length);
+                Assert.StartsWith("__GroupCount=3", Read("groups.layout.ini").TrimStart('\uFEFF'));
+            }
+            finally { form.Dispose(); }
+        }
+
+        [Fact]
+        public void ManualGroupingKeepsGroupAndMemberOrderOverARestart()
+        {
+            var form = TestApp.Start("张三", "李四", "王五", "赵=六");
+            try
+            {
+                var order = new List<string> { "第2组", "第1组" };
+                var members = new Dictionary<string, List<string>>
+                {
+                    ["第1组"] = new List<string> { "王五", "张三" },
+                    ["第2组"] = new List<string> { "赵=六", "李四" },
+                };
+                TestApp.Call(form, "ApplyManualGroupingState", order, members, null);
+                TestApp.Call(form, "SaveGroupsData");
+            }
+            finally { form.Dispose(); }
+
+            form = TestApp.Open();
+            try
+            {
+                Assert.Equal(new[] { "第1组", "第2组" }, TestApp.Get<List<string>>(form, "groupDisplayOrder"));
+                var memberOrder = TestApp.Get<Dictionary<string, List<string>>>(form, "groupMemberOrder");
+                Assert.Equal(new[] { "赵=六", "李四" }, memberOrder["第1组"]);
+                Assert.Equal(new[] { "王五", "张三" }, memberOrder["第2组"]);
+            }
+            finally { form.Dispose(); }
+        }
+
+        [Fact]
+        public void ControlPanelSettingsAreKeptOverARestart()
+        {
+            var form = TestApp.Start("张三");
+            try
+            {
+                using (var stats = new Form())
+                {
+                    var panel = (Panel)TestApp.Call(form, "CreateSharedControlPanel", stats, new TabPage());
+                    var boxes = All(panel).OfType<TextBox>().ToList();
+                    boxes.First(t => t.Text == "星").Text = "分";
+                    boxes.First(t => t.Text == "3").Text = "5";
+                    boxes.First(t => t.Text == "0.5").Text = "1.5";
+                    boxes.First(t => t.Text == "1").Text = "4";
+                    All(panel).OfType<ComboBox>().First().SelectedItem = "小于";
+                    All(panel).OfType<Button>().First(b => b.Text == "音效:开").PerformClick();
+                }
+                TestApp.Set(form, "customBackColor", Color.FromArgb(255, 10, 20, 30));
+                TestApp.Set(form, "addScoreSoundPath", "C:\\声音\\加=分.wav");
+                TestApp.Set(form, "subScoreSoundPath", "sub.mp3");
+                TestApp.Call(form, "SaveDebounceTimer_Tick", null, EventArgs.Empty);
+            }
+            finally { form.Dispose(); }
+
+            form = TestApp.Open();
+            try
+            {
+                Assert.Equal("分", TestApp.Get<string>(form, "scoreUnit"));
+                Assert.Equal(5, TestApp.Get<int>(form, "colorThreshold"));
+                Assert.Equal(1500, TestApp.Get<int>(form, "numberInputTimeout"));
+                Assert.Equal(4000, TestApp.Get<int>(form, "scoreEffectDuration"));
+                Assert.Equal("小于", TestApp.Get<string>(form, "colorCondition"));
+                Assert.False(TestApp.Get<bool>(form, "soundEnabled"));
+                Assert.Equal(Color.FromArgb(255, 10, 20, 30).ToArgb(), TestApp.Get<Color>(form, "customBackColor").ToArgb());
+                Assert.Equal("C:\\声音\\加=分.wav", TestApp.Get<string>(form, "addScoreSoundPath"));
+                Assert.Equal("sub.mp3", TestApp.Get<string>(form, "subScoreSoundPath"));
+            }
+            finally { form.Dispose(); }
+        }
+
+        [Fact]
+        public void RestoreDefaultsResetsSettingsAndLeavesNoScoresOrGroupsAfterARestart()
+        {
+            var form = TestApp.Start("张三", "李四");
+            try
+            {
+                TestApp.Get<Dictionary<string, int>>(form, "studentScores")["张三"] = 2;
+                TestApp.Set(form, "colorThreshold", 9);
+                TestApp.Call(form, "SaveUserConfigImmediate");
+                TestApp.Call(form, "SaveScoresDataImmediate");
+                Modal(() => TestApp.Call(form, "DivideIntoGroups", 2));
+
+                Modal(() => TestApp.Call(form, "RestoreDefaultConfiguration"));
+                Assert.False(File.Exists(Path.Combine(TestApp.Dir, "DailyData", Today + "_scores.ini")));
+                Assert.Equal(3, TestApp.Get<int>(form, "colorThreshold"));
+                TestApp.Call(form, "SaveDebounceTimer_Tick", null, EventArgs.Empty);
+            }
+            finally { form.Dispose(); }
+
+            form = TestApp.Open();
+            try
+            {
+                Assert.Empty(TestApp.Get<Dictionary<string, int>>(form, "studentScores"));
+                Assert.Empty(TestApp.Get<Dictionary<string, string>>(form, "studentGroups"));
+                Assert.Empty(TestApp.Get<List<string>>(form, "groupDisplayOrder"));
+                Assert.Equal(0, TestApp.Get<int>(form, "currentGroupCount"));
+                Assert.Equal(3, TestApp.Get<int>(form, "colorThreshold"));
+            }
+            finally { form.Dispose(); }
+        }
+
+        [Fact]
+        public void DayFilesReloadAfterARestartAndMidnightFilesTheScoresUnderTheDayThatEnded()
+        {
+            var form = TestApp.Start("张三", "李=四");
+            try
+            {
+                var scores = TestApp.Get<Dictionary<string, int>>(form, "studentScores");
+                scores["张三"] = 2;
+                scores["李=四"] = -1;
+                TestApp.Call(form, "SaveScoresDataImmediate");
+                TestApp.Call(form, "RecordAttendance", "李=四", DateTime.Now, "请假");
+            }
+            finally { form.Dispose(); }
+
+            form = TestApp.Open();
+            try
+            {
+                var scores = TestApp.Get<Dictionary<string, int>>(form, "studentScores");
+                Assert.Equal(2, scores["张三"]);
+                Assert.Equal(-1, scores["李=四"]);
+                var attendance = TestApp.Get<Dictionary<string, Dictionary<string, Dictionary<string, int>>>>(form, "dailyAttendance");
+                Assert.Equal(1, attendance[Today]["李=四"]["请假"]);
+
+                TestApp.Call(form, "MidnightTimer_Tick", null, EventArgs.Empty);
+                Assert.Empty(scores);
+                var archived = File.ReadAllLines(Path.Combine(TestApp.Dir, "DailyData", Yesterday + "_scores.ini"));
+                Assert.Contains("张三=2", archived);
+                Assert.Contains("李\\=四=-1", archived);
+            }
+            finally { form.Dispose(); }
+        }
+    }
+}
