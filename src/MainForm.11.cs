@@ -5,7 +5,7 @@
  * gutter in step with scrolling, and the dialog's close handler stops the timer. Closing the main
  * window flushes pending scores, config and groups before it releases timers, media players, the
  * RNG and a font. The group helpers give a group's members in their recorded order, apply one
- * score change to each member with a history record per student, and read "[N]" group names as
+ * score change to each member with a history record per student, and read "第N组" group names as
  * numbers.
  */
 using System;
@@ -738,7 +738,7 @@ namespace RandomNamePicker
             }
 
             // The text between the first and last characters is parsed, and only positive numbers
-            // count. "[12]" gives 12, while "[0]" and "[-1]" return false.
+            // count. "第12组" gives 12, while "第0组" and "第-1组" return false.
             return int.TryParse(groupName.Substring(1, groupName.Length - 2), out groupNumber) && groupNumber > 0;
         }
 
@@ -747,8 +747,8 @@ namespace RandomNamePicker
         /// </summary>
         private int GetMaxGroupNumber(IEnumerable<string> groupNames)
         {
-            // The result is 0 for null input or when no name parses. ["[2]","[10]"] gives 10, and
-            // names that fail parsing are ignored.
+            // The result is 0 for null input or when no name parses. ["第2组","第10组"] gives 10,
+            // and names that fail parsing are ignored.
             int maxGroupNumber = 0;
 
             if (groupNames == null)

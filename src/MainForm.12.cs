@@ -492,9 +492,9 @@ namespace RandomNamePicker
                     string[] lines = File.ReadAllLines(todayScoresPath, Encoding.UTF8);
                     foreach (string line in lines)
                     {
-                        // Section header lines starting with '[', such as the one
-                        // SaveDailyScoreData writes, are skipped.
-                        if (string.IsNullOrWhiteSpace(line) || line.StartsWith("["))
+                        // The "[StudentScores]" header SaveDailyScoreData writes has no '=' and
+                        // is skipped by the parse below; a name may itself start with '['.
+                        if (string.IsNullOrWhiteSpace(line))
                             continue;
 
                         if (!TryParseEscapedKeyValueLine(line, out var key, out var value))
@@ -609,7 +609,7 @@ namespace RandomNamePicker
                     {
                         // Unlike the loader for today, the unit line is skipped by its prefix
                         // here, because only student totals belong in dailyScores.
-                        if (string.IsNullOrWhiteSpace(line) || line.StartsWith("[") || line.StartsWith("ScoreUnit="))
+                        if (string.IsNullOrWhiteSpace(line) || line.StartsWith("ScoreUnit="))
                             continue;
 
                         if (!TryParseEscapedKeyValueLine(line, out var key, out var value))
@@ -894,9 +894,8 @@ namespace RandomNamePicker
 
                 string scoreFile = Path.Combine(dailyDataPath, dateKey + "_scores.ini");
                 List<string> lines = new List<string>();
-                // The "[StudentScores]" header is skipped by both score loaders because it starts
-                // with '['. No unit line is written here, and every entry is written, including
-                // zeros.
+                // The "[StudentScores]" header is skipped by both score loaders because it has no
+                // '='. No unit line is written here, and every entry is written, including zeros.
                 lines.Add("[StudentScores]");
 
                 foreach (var kvp in scores)

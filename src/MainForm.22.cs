@@ -227,6 +227,7 @@ namespace RandomNamePicker
             // 显示的是分组时给出剩余组数和分组点名轮次
             if (IsGroupPickName(currentDisplayedName))
             {
+                SyncGroupList(); // 还没有分组点名或分组变化时，剩余的是全部班级
                 lblRemaining.Text = $"剩余组数：{groupList.Count}";
                 lblRound.Text = $"已进行轮次：{totalGroupPickRounds}";
                 return;

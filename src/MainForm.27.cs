@@ -2,8 +2,9 @@
  * The main window's picking switches, group picking and score keys. Group picking shares timer1
  * and isPicking with TogglePicking: isGroupPickingMode tells timer1_Tick to roll the remaining
  * groups (groupList) instead of the remaining students, and tempGroupList keeps the groups the
- * remaining list was filled from, so a new grouping refills it. A picked group shows as its name
- * (第N组), which IsGroupPickName recognises, so the add and subtract keys score the whole group.
+ * remaining list was filled from, so other groups (a grouping with another count) refill it. A
+ * picked group shows as its name (第N组), which IsGroupPickName recognises, so the add and subtract
+ * keys score the whole group.
  */
 using System;
 using System.Collections.Generic;
@@ -36,19 +37,10 @@ namespace RandomNamePicker
         {
             if (!isPicking)
             {
-                // 只抽有学生的班级，顺序与分组界面一致
-                List<string> currentGroups = groupDisplayOrder.Where(g => GetStudentsInGroup(g).Count > 0).ToList();
-                if (currentGroups.Count == 0)
+                if (SyncGroupList().Count == 0)
                 {
                     MessageBox.Show("还没有分组，请先在名单管理中分组！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
-                }
-
-                // 分组变化后重新填满剩余班级
-                if (!currentGroups.SequenceEqual(tempGroupList))
-                {
-                    tempGroupList = currentGroups;
-                    groupList = new List<string>(currentGroups);
                 }
 
                 StopScoreEffect(); // 加减分动效结束时会把上一个名字写回
@@ -85,6 +77,20 @@ namespace RandomNamePicker
                 totalGroupPickRounds++;
                 UpdateStatus();
             }
+        }
+
+        /// <summary>
+        /// 取有学生的班级（顺序与分组界面一致）；分组变化后重新填满剩余班级
+        /// </summary>
+        private List<string> SyncGroupList()
+        {
+            List<string> currentGroups = groupDisplayOrder.Where(g => GetStudentsInGroup(g).Count > 0).ToList();
+            if (!currentGroups.SequenceEqual(tempGroupList))
+            {
+                tempGroupList = currentGroups;
+                groupList = new List<string>(currentGroups);
+            }
+            return currentGroups;
         }
 
         /// <summary>

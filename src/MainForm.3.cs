@@ -1234,10 +1234,11 @@ namespace RandomNamePicker
                 
                 // 重置模式
                 isPicking = false;
+                timer1.Stop();
                 isGroupPickingMode = false;
                 isSequentialPicking = false;
                 sequentialIndex = 0;
-                btnStart.Text = "开始点名";
+                UpdateButtonTexts();
                 
                 // 删除所有配置和数据文件
                 try

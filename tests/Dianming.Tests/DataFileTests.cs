@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
 using RandomNamePicker;
@@ -107,7 +108,18 @@ namespace Dianming.Tests
             var form = TestApp.Start("a", "b", "c", "d", "e", "f", "g");
             try
             {
-                Modal(() => TestApp.Call(form, "DivideIntoGroups", 3));
+                bool done = false;
+                Modal(() => TestApp.Call(form, "ShowCustomGroupDialog"), f =>
+                {
+                    if (f.Text != "随机分组") return false;
+                    if (!done)
+                    {
+                        done = true;
+                        All(f).OfType<TextBox>().First().Text = "3";
+                        f.BeginInvoke(new Action(All(f).OfType<Button>().First(b => b.Text == "确定").PerformClick));
+                    }
+                    return true;
+                });
                 var groups = TestApp.Get<Dictionary<string, string>>(form, "studentGroups");
                 Assert.Equal(7, groups.Count);
                 Assert.Equal(new[] { 3, 2, 2 }, new[] { "第1组", "第2组", "第3组" }.Select(g => groups.Values.Count(v => v == g)));
@@ -118,19 +130,37 @@ namespace Dianming.Tests
         }
 
         [Fact]
-        public void ManualGroupingKeepsGroupAndMemberOrderOverARestart()
+        public void ManualGroupingByDoubleClickAndDragKeepsGroupAndMemberOrderOverARestart()
         {
-            var form = TestApp.Start("张三", "李四", "王五", "赵=六");
+            TestApp.CleanFolder("张三", "李四", "王五", "赵=六");
+            File.WriteAllLines(Path.Combine(TestApp.Dir, "groups.ini"), new[] { "张三=第1组", "李四=第1组", "王五=第2组", "赵\\=六=第2组" });
+            var form = TestApp.Open();
             try
             {
-                var order = new List<string> { "第2组", "第1组" };
-                var members = new Dictionary<string, List<string>>
+                bool done = false;
+                object[] ungrouped = null;
+                Modal(() => TestApp.Call(form, "ShowManualGroupingForm"), f =>
                 {
-                    ["第1组"] = new List<string> { "王五", "张三" },
-                    ["第2组"] = new List<string> { "赵=六", "李四" },
-                };
-                TestApp.Call(form, "ApplyManualGroupingState", order, members, null);
-                TestApp.Call(form, "SaveGroupsData");
+                    if (f.Text != "手动分组") return false;
+                    if (done) return true;
+                    done = true;
+                    var lists = All(f).OfType<ListBox>().ToDictionary(l => (string)l.Tag);
+                    var headers = All(f).OfType<Label>().Where(l => l.Tag is Panel).ToDictionary(l => l.Text);
+                    Point top = lists["第2组"].PointToScreen(new Point(2, 0));
+
+                    lists["第1组"].SelectedItem = "李四";
+                    TestApp.Call(lists["第1组"], "OnDoubleClick", EventArgs.Empty);
+                    var drag = Activator.CreateInstance(typeof(MainForm).GetNestedType("ManualGroupStudentDragInfo", BindingFlags.NonPublic), true);
+                    drag.GetType().GetProperty("StudentName").SetValue(drag, "张三");
+                    drag.GetType().GetProperty("SourceListBox").SetValue(drag, lists["第1组"]);
+                    TestApp.Call(lists["第2组"], "OnDragDrop", new DragEventArgs(new DataObject(drag), 0, top.X, top.Y, DragDropEffects.Move, DragDropEffects.Move));
+                    TestApp.Call(headers["第1组"], "OnDragDrop", new DragEventArgs(new DataObject(headers["第2组"].Tag), 0, 0, 0, DragDropEffects.Move, DragDropEffects.Move));
+
+                    ungrouped = lists.Values.Single(l => !l.Tag.ToString().StartsWith("第")).Items.Cast<object>().ToArray();
+                    f.BeginInvoke(new Action(All(f).OfType<Button>().First(b => b.Text == "保存分组").PerformClick));
+                    return true;
+                });
+                Assert.Equal(new object[] { "李四" }, ungrouped);
             }
             finally { form.Dispose(); }
 
@@ -139,8 +169,9 @@ namespace Dianming.Tests
             {
                 Assert.Equal(new[] { "第1组", "第2组" }, TestApp.Get<List<string>>(form, "groupDisplayOrder"));
                 var memberOrder = TestApp.Get<Dictionary<string, List<string>>>(form, "groupMemberOrder");
-                Assert.Equal(new[] { "赵=六", "李四" }, memberOrder["第1组"]);
-                Assert.Equal(new[] { "王五", "张三" }, memberOrder["第2组"]);
+                Assert.Equal(new[] { "张三", "王五", "赵=六" }, memberOrder["第1组"]);
+                Assert.Empty(memberOrder["第2组"]);
+                Assert.False(TestApp.Get<Dictionary<string, string>>(form, "studentGroups").ContainsKey("李四"));
             }
             finally { form.Dispose(); }
         }
@@ -197,8 +228,20 @@ namespace Dianming.Tests
                 TestApp.Call(form, "SaveScoresDataImmediate");
                 Modal(() => TestApp.Call(form, "DivideIntoGroups", 2));
 
-                Modal(() => TestApp.Call(form, "RestoreDefaultConfiguration"));
-                Assert.False(File.Exists(Path.Combine(TestApp.Dir, "DailyData", Today + "_scores.ini")));
+                TestApp.Call(form, "RecordAttendance", "李四", DateTime.Now, "迟到");
+
+                using (var stats = new Form())
+                {
+                    var panel = (Panel)TestApp.Call(form, "CreateSharedControlPanel", stats, new TabPage());
+                    Modal(All(panel).OfType<Button>().First(b => b.Text == "默认配置").PerformClick, f =>
+                    {
+                        var yes = All(f).OfType<Button>().FirstOrDefault(b => b.Text == "Yes");
+                        if (yes == null) return false;
+                        f.BeginInvoke(new Action(yes.PerformClick));
+                        return true;
+                    });
+                }
+                Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.Dir, "DailyData")));
                 Assert.Equal(3, TestApp.Get<int>(form, "colorThreshold"));
                 TestApp.Call(form, "SaveDebounceTimer_Tick", null, EventArgs.Empty);
             }
@@ -219,11 +262,11 @@ namespace Dianming.Tests
         [Fact]
         public void DayFilesReloadAfterARestartAndMidnightFilesTheScoresUnderTheDayThatEnded()
         {
-            var form = TestApp.Start("张三", "李=四");
+            var form = TestApp.Start("[1]张三", "李=四");
             try
             {
                 var scores = TestApp.Get<Dictionary<string, int>>(form, "studentScores");
-                scores["张三"] = 2;
+                scores["[1]张三"] = 2;
                 scores["李=四"] = -1;
                 TestApp.Call(form, "SaveScoresDataImmediate");
                 TestApp.Call(form, "RecordAttendance", "李=四", DateTime.Now, "请假");
@@ -234,7 +277,7 @@ namespace Dianming.Tests
             try
             {
                 var scores = TestApp.Get<Dictionary<string, int>>(form, "studentScores");
-                Assert.Equal(2, scores["张三"]);
+                Assert.Equal(2, scores["[1]张三"]);
                 Assert.Equal(-1, scores["李=四"]);
                 var attendance = TestApp.Get<Dictionary<string, Dictionary<string, Dictionary<string, int>>>>(form, "dailyAttendance");
                 Assert.Equal(1, attendance[Today]["李=四"]["请假"]);
@@ -242,7 +285,7 @@ namespace Dianming.Tests
                 TestApp.Call(form, "MidnightTimer_Tick", null, EventArgs.Empty);
                 Assert.Empty(scores);
                 var archived = File.ReadAllLines(Path.Combine(TestApp.Dir, "DailyData", Yesterday + "_scores.ini"));
-                Assert.Contains("张三=2", archived);
+                Assert.Contains("[1]张三=2", archived);
                 Assert.Contains("李\\=四=-1", archived);
             }
             finally { form.Dispose(); }
