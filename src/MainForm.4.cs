@@ -781,9 +781,10 @@ namespace RandomNamePicker
                 try
                 {
                     // Stopping at the start of the first tick makes the timer fire only once. The
-                    // finally block disposes it even if RefreshScoreGrid throws.
+                    // finally block disposes it even if the refresh throws. The filtered values are
+                    // computed again, so the grid shows the scores as they are now.
                     refreshTimer.Stop();
-                    RefreshScoreGrid(scoreTabPage);
+                    RefreshScoreGridWithCurrentFilter();
                 }
                 finally
                 {
