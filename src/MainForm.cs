@@ -346,11 +346,13 @@ namespace RandomNamePicker
         // 如果启用了密码功能，验证密码
         if (passwordEnabled)
         {
-            // When the dialog returns false, Application.Exit is requested and the constructor
-            // returns at once, so none of the config, data, handler or hotkey setup below runs.
+            // When the dialog returns false, Application.Exit is requested, the form is disposed
+            // so that Program does not run it, and the constructor returns at once, so none of
+            // the config, data, handler or hotkey setup below runs.
             if (!ShowPasswordDialog())
             {
                 Application.Exit();
+                Dispose();
                 return;
             }
         }

@@ -10,7 +10,12 @@ namespace RandomNamePicker
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            MainForm form = new MainForm();
+            // 密码验证未通过时窗体已在构造函数中释放，不再显示
+            if (!form.IsDisposed)
+            {
+                Application.Run(form);
+            }
         }
     }
 }
