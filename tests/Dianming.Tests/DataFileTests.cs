@@ -241,7 +241,9 @@ namespace Dianming.Tests
                         return true;
                     });
                 }
-                Assert.Empty(Directory.GetFiles(Path.Combine(TestApp.Dir, "DailyData")));
+                // The day's files may already be written again, fresh; none holds the old data.
+                Assert.DoesNotContain(Directory.GetFiles(Path.Combine(TestApp.Dir, "DailyData")).Select(File.ReadAllText),
+                    text => text.Contains("张三=2") || text.Contains("迟到"));
                 Assert.Equal(3, TestApp.Get<int>(form, "colorThreshold"));
                 TestApp.Call(form, "SaveDebounceTimer_Tick", null, EventArgs.Empty);
             }
