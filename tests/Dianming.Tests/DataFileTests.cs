@@ -9,37 +9,12 @@ using System.Runtime.Serialization;
 using System.Windows.Forms;
 using RandomNamePicker;
 using Xunit;
+using static Dianming.Tests.TestApp;
 
 namespace Dianming.Tests
 {
     public class DataFileTests
     {
-        private static string Today => DateTime.Now.ToString("yyyy-MM-dd");
-        private static string Yesterday => DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
-        private static string Read(string name) => File.ReadAllText(Path.Combine(TestApp.Dir, name));
-
-        /// <summary>Runs act; while it blocks in a modal loop, every other open form is handed to onForm (default: closed).
-        /// Mono does not re-enter a timer's Tick, so onForm posts (BeginInvoke) whatever opens another dialog.</summary>
-        private static void Modal(Action act, Func<Form, bool> onForm = null)
-        {
-            int ticks = 0;
-            using (var timer = new Timer { Interval = 50 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    ticks++;
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible).ToList())
-                        if (ticks > 100 || onForm == null || !onForm(f))
-                            f.Close();
-                };
-                timer.Start();
-                act();
-            }
-        }
-
-        private static IEnumerable<Control> All(Control parent) =>
-            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
         [Fact]
         public void KeyValueLinesRoundTripEscapedAndOldUnescapedLinesSplitAtTheLastSeparator()
         {

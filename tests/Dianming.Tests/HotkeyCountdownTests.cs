@@ -9,18 +9,12 @@ using System.Threading;
 using System.Windows.Forms;
 using RandomNamePicker;
 using Xunit;
+using static Dianming.Tests.TestApp;
 
 namespace Dianming.Tests
 {
     public class HotkeyCountdownTests
     {
-        private static string Read(string name) => File.ReadAllText(Path.Combine(TestApp.Dir, name));
-
-        private static IEnumerable<Control> All(Control parent) =>
-            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
-        private static Button Btn(Control parent, string text) => All(parent).OfType<Button>().First(b => b.Text == text);
-
         /// <summary>The text of a message box, which Mono draws itself rather than in a Label.</summary>
         private static string BoxText(Form box) => TestApp.Get<string>(box, "msgbox_text");
 
@@ -37,24 +31,6 @@ namespace Dianming.Tests
         /// <summary>Posts step to the dialog until it returns true; the dialog's messages also run in a message box's loop.</summary>
         private static void Repost(Form dialog, Func<bool> step) =>
             dialog.BeginInvoke(new Action(() => { if (!step()) Repost(dialog, step); }));
-
-        /// <summary>As in DataFileTests: runs act; every other open form meanwhile goes to onForm (default: closed).</summary>
-        private static void Modal(Action act, Func<Form, bool> onForm = null)
-        {
-            int ticks = 0;
-            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    ticks++;
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible).ToList())
-                        if (ticks > 200 || onForm == null || !onForm(f))
-                            f.Close();
-                };
-                timer.Start();
-                act();
-            }
-        }
 
         /// <summary>Pumps messages until done() holds or the time runs out.</summary>
         private static bool Pump(Func<bool> done, int ms)

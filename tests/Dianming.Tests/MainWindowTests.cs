@@ -8,31 +8,13 @@ using System.Linq;
 using System.Windows.Forms;
 using RandomNamePicker;
 using Xunit;
+using static Dianming.Tests.TestApp;
 
 namespace Dianming.Tests
 {
     public class MainWindowTests
     {
-        private static string Read(string name) => File.ReadAllText(Path.Combine(TestApp.Dir, name));
         private static string Text(MainForm form, string label) => TestApp.Get<Label>(form, label).Text;
-
-        /// <summary>Closes (or hands to onForm) every other form opened while act blocks in a modal loop; see DataFileTests.</summary>
-        private static void Modal(Action act, Func<Form, bool> onForm = null)
-        {
-            int ticks = 0;
-            using (var timer = new Timer { Interval = 50 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    ticks++;
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible).ToList())
-                        if (ticks > 100 || onForm == null || !onForm(f))
-                            f.Close();
-                };
-                timer.Start();
-                act();
-            }
-        }
 
         /// <summary>Start key, one roll of the timer, start key again.</summary>
         private static string PickAtRandom(MainForm form)

@@ -9,14 +9,12 @@ using System.Windows.Forms;
 using OfficeOpenXml;
 using RandomNamePicker;
 using Xunit;
+using static Dianming.Tests.TestApp;
 
 namespace Dianming.Tests
 {
     public class StatsWindowTests
     {
-        private static string Today => DateTime.Now.ToString("yyyy-MM-dd");
-        private static string Yesterday => DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
-
         /// <summary>Runs start; once the form titled title shows, act runs on it (posted, so it may open
         /// further dialogs), then it is closed. Every other form goes to other, or is closed.</summary>
         private static void Drive(Action start, string title, Action<Form> act, Func<Form, bool> other = null)
@@ -45,11 +43,6 @@ namespace Dianming.Tests
             if (error != null) throw error;
             Assert.True(done);
         }
-
-        private static IEnumerable<Control> All(Control parent) =>
-            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
-        private static Button Btn(Control f, string text) => All(f).OfType<Button>().First(b => b.Text == text);
 
         private static Label Tile(Form f, string name) =>
             All(f).OfType<TableLayoutPanel>().First().Controls.OfType<Label>().First(l => (string)l.Tag == name);

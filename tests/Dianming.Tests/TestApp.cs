@@ -1,6 +1,7 @@
 // Shared by the tests: a clean program folder, the main form built as Program builds it, and
 // reflection access to MainForm's private members.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -60,6 +61,34 @@ namespace Dianming.Tests
         /// <summary>Fires the form's KeyDown as a key press in the window does.</summary>
         public static void Press(Form form, Keys key) =>
             Call(form, "OnKeyDown", new KeyEventArgs(key));
+
+        public static string Today => DateTime.Now.ToString("yyyy-MM-dd");
+        public static string Yesterday => DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
+        public static string Read(string name) => File.ReadAllText(Path.Combine(Dir, name));
+
+        public static IEnumerable<Control> All(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        public static Button Btn(Control parent, string text) => All(parent).OfType<Button>().First(b => b.Text == text);
+
+        /// <summary>Runs act; while it blocks in a modal loop, every other open form is handed to onForm (default: closed).
+        /// Mono does not re-enter a timer's Tick, so onForm posts (BeginInvoke) whatever opens another dialog.</summary>
+        public static void Modal(Action act, Func<Form, bool> onForm = null)
+        {
+            int ticks = 0;
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    ticks++;
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm) && f.Visible).ToList())
+                        if (ticks > 200 || onForm == null || !onForm(f))
+                            f.Close();
+                };
+                timer.Start();
+                act();
+            }
+        }
 
         private static FieldInfo Field(Type type, string name) =>
             type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static)
