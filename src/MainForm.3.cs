@@ -341,6 +341,8 @@ namespace RandomNamePicker
             isSequentialPicking = false;
             sequentialIndex = 0;
             numberInputTimeout = 500;
+            // The running timer follows at once, so the default wait applies without a restart.
+            numberInputTimer.Interval = numberInputTimeout;
             // The delay in milliseconds between the end of the flashing and the label going back
             // to the plain name.
             scoreEffectDuration = STATS_WINDOW_WIDTH;
@@ -1167,14 +1169,14 @@ namespace RandomNamePicker
         // 重置所有分数
         private bool ResetAllScores()
         {
-            // Returns true only when the user confirms. Scores are cleared in memory and saved
-            // through the debounced SaveScoresData, so the file is rewritten later; daily data is
-            // not touched.
+            // Returns true only when the user confirms. Scores are cleared in memory and saved at
+            // once, which also empties today's daily data, so a date-range grid refreshed next
+            // reads no old values.
             var result = MessageBox.Show("确定要重置所有学生的得分吗？", "确认重置", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (result == DialogResult.Yes)
             {
                 studentScores.Clear();
-                SaveScoresData();
+                SaveScoresDataImmediate();
                 MessageBox.Show("所有得分已重置！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return true;
             }

@@ -199,6 +199,7 @@ namespace Dianming.Tests
             {
                 TestApp.Get<Dictionary<string, int>>(form, "studentScores")["张三"] = 2;
                 TestApp.Set(form, "colorThreshold", 9);
+                TestApp.Get<Timer>(form, "numberInputTimer").Interval = 1500;
                 TestApp.Call(form, "SaveUserConfigImmediate");
                 TestApp.Call(form, "SaveScoresDataImmediate");
                 Modal(() => TestApp.Call(form, "DivideIntoGroups", 2));
@@ -220,6 +221,7 @@ namespace Dianming.Tests
                 Assert.DoesNotContain(Directory.GetFiles(Path.Combine(TestApp.Dir, "DailyData")).Select(File.ReadAllText),
                     text => text.Contains("张三=2") || text.Contains("迟到"));
                 Assert.Equal(3, TestApp.Get<int>(form, "colorThreshold"));
+                Assert.Equal(500, TestApp.Get<Timer>(form, "numberInputTimer").Interval);
                 TestApp.Call(form, "SaveDebounceTimer_Tick", null, EventArgs.Empty);
             }
             finally { form.Dispose(); }

@@ -269,14 +269,16 @@ namespace Dianming.Tests
         }
 
         [Fact]
-        public void ResetScoresClearsTodaysPointsAndTheOpenGridShowsZero()
+        public void ResetScoresClearsTodaysPointsAndTheOpenDateRangeGridShowsZero()
         {
             var form = TestApp.Start("A", "B");
             try
             {
                 Scores(form)["A"] = 2;
+                TestApp.Call(form, "SaveScoresDataImmediate");
                 Drive(() => ShowStats(form), "统计窗口", f =>
                 {
+                    Choose(f, "时间段");
                     Assert.Equal("2 星", Value(f, "A"));
                     Btn(f, "重置分数").PerformClick();
                     Assert.Empty(Scores(form));
