@@ -36,7 +36,7 @@ namespace RandomNamePicker
         /// </summary>
         private void ShowAttendanceTypeSettingForm(SystemForm parentForm)
         {
-            SystemForm attendanceForm = new SystemForm();
+            using SystemForm attendanceForm = new SystemForm();
             attendanceForm.Text = "出勤类型设置";
             attendanceForm.Size = new Size(560, 400);
             attendanceForm.StartPosition = FormStartPosition.CenterParent;
@@ -86,7 +86,7 @@ namespace RandomNamePicker
             // the list.
             Func<string, int, Tuple<string, int>> showEditTypeDialog = delegate (string currentTypeName, int currentValue)
             {
-                SystemForm editDialog = new SystemForm();
+                using SystemForm editDialog = new SystemForm();
                 editDialog.Text = "编辑类型";
                 editDialog.Size = new Size(300, 240);
                 editDialog.StartPosition = FormStartPosition.CenterParent;
@@ -455,7 +455,7 @@ namespace RandomNamePicker
 
                 // The filter also offers all files, so the extension is checked again after a file
                 // is chosen.
-                FormsOpenFileDialog soundDialog = new FormsOpenFileDialog();
+                using FormsOpenFileDialog soundDialog = new FormsOpenFileDialog();
                 soundDialog.Filter = "音频文件|*.wav;*.mp3|所有文件|*.*";
                 soundDialog.Title = "选择出勤类型音效文件";
                 if (soundDialog.ShowDialog() != FormsDialogResult.OK)

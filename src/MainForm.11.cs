@@ -31,7 +31,7 @@ namespace RandomNamePicker
         {
             // A new dialog is built on every call, and ShowDialog(this) at the end blocks this
             // method until the user closes it.
-            Form nameManagerForm = new Form();
+            using Form nameManagerForm = new Form();
             nameManagerForm.Text = "名单管理";
             nameManagerForm.Size = new Size(600, NAME_MANAGER_HEIGHT);
             nameManagerForm.MinimumSize = new Size(400, 350);

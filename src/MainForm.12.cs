@@ -58,10 +58,16 @@ namespace RandomNamePicker
             if (currentGroupCount == 0 && normalizedOrder.Count == 0 && studentGroups.Count > 0)
                 currentGroupCount = studentGroups.Values.Distinct().Count();
 
-            // Ensures a numbered placeholder group exists for every slot up to the count, so empty
-            // groups still show. With the count at 2 above, two placeholder names are appended
-            // after any existing order.
-            for (int i = 1; i <= currentGroupCount; i++)
+            // Groups with their own (unnumbered) names take slots of the count as well.
+            int namedGroupCount = normalizedOrder.Concat(studentGroups.Values)
+                .Where(groupName => !string.IsNullOrWhiteSpace(groupName) && !TryGetGroupNumber(groupName, out _))
+                .Distinct()
+                .Count();
+
+            // Ensures a numbered placeholder group exists for every slot the named groups leave
+            // up to the count, so empty groups still show. With X and Y above filling both slots,
+            // no placeholder is added.
+            for (int i = 1; i <= currentGroupCount - namedGroupCount; i++)
             {
                 string placeholderGroup = $"第{i}组";
                 if (orderedGroups.Add(placeholderGroup))
@@ -82,7 +88,7 @@ namespace RandomNamePicker
 
             groupDisplayOrder = normalizedOrder;
             // The count never ends below the number of displayed groups. In the example, the order
-            // is two placeholders plus X and Y, so the count becomes 4.
+            // is X and Y, so the count stays 2.
             if (currentGroupCount < groupDisplayOrder.Count)
                 currentGroupCount = groupDisplayOrder.Count;
 
@@ -336,13 +342,13 @@ namespace RandomNamePicker
                 }
 
                 // The groups file is written before the layout. If it throws, the catch below
-                // skips the layout save, and the failure is only printed to the console.
+                // skips the layout save and shows the failure to the user.
                 File.WriteAllLines(groupsPath, lines, Encoding.UTF8);
                 SaveGroupLayoutData();
             }
             catch (Exception ex)
             {
-                Console.WriteLine("保存分组数据失败：" + ex.Message);
+                MessageBox.Show("保存分组数据失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -814,7 +820,7 @@ namespace RandomNamePicker
             }
             catch (Exception ex)
             {
-                Console.WriteLine("保存每日数据失败：" + ex.Message);
+                MessageBox.Show("保存每日数据失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

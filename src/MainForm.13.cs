@@ -656,7 +656,7 @@ namespace RandomNamePicker
         {
             // The dialog is built in code with fixed pixel sizes, and it is modal over the main
             // form.
-            Form customGroupForm = new Form();
+            using Form customGroupForm = new Form();
             customGroupForm.Text = "随机分组";
             customGroupForm.Size = new Size(360, 180);
             customGroupForm.StartPosition = FormStartPosition.CenterParent;

@@ -100,7 +100,7 @@ namespace RandomNamePicker
                 .Where(studentName => !groupedVisibleStudents.Contains(studentName))
                 .ToList();
 
-            Form manualGroupForm = new Form();
+            using Form manualGroupForm = new Form();
             manualGroupForm.Text = "手动分组";
             manualGroupForm.Size = new Size(MANUAL_GROUP_WIDTH, 600);
             manualGroupForm.StartPosition = FormStartPosition.CenterParent;

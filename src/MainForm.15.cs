@@ -173,7 +173,7 @@ namespace RandomNamePicker
         /// </summary>
         private int GetGroupCountFromUser()
         {
-            Form groupCountForm = new Form();
+            using Form groupCountForm = new Form();
             groupCountForm.Text = "设置分组数量";
             groupCountForm.Size = new Size(350, 200);
             groupCountForm.StartPosition = FormStartPosition.CenterParent;
@@ -445,16 +445,16 @@ namespace RandomNamePicker
             btnReset.Cursor = Cursors.Hand;
             panel.Controls.Add(btnReset);
 
-            // ResetScoreTimeFilter runs first. Resetting the controls afterwards raises their
-            // change handlers whenever a value differs, which filters again with the restored
-            // defaults.
+            // The controls are reset first. That raises their change handlers whenever a value
+            // differs, which filters again, so ResetScoreTimeFilter runs last and leaves the table
+            // unfiltered.
             btnReset.Click += (s, e) =>
             {
-                ResetScoreTimeFilter(scoreTabPage);
                 cmbMode.SelectedIndex = 0;
                 dtpSingleDate.Value = DateTime.Now;
                 dtpStartDate.Value = DateTime.Now.AddDays(-7);
                 dtpEndDate.Value = DateTime.Now;
+                ResetScoreTimeFilter(scoreTabPage);
             };
 
             return panel;
@@ -602,7 +602,7 @@ namespace RandomNamePicker
                 {
                     // Centring on both axes inside e.Bounds places the text in the middle of each
                     // drop-down row and of the closed box.
-                    StringFormat format = new StringFormat();
+                    using StringFormat format = new StringFormat();
                     format.Alignment = StringAlignment.Center;
                     format.LineAlignment = StringAlignment.Center;
                     e.Graphics.DrawString(itemText, e.Font, brush, e.Bounds, format);
@@ -637,15 +637,15 @@ namespace RandomNamePicker
             cmbMode.SelectedIndexChanged += (s, e) =>
                 ApplyScoreTimeFilter(scoreTabPage, cmbMode.SelectedIndex, dtpSingleDate.Value, dtpStartDate.Value, dtpEndDate.Value);
 
-            // Same order as in the vertical panel: the filter is reset first, then the controls go
-            // back to the single-date mode and the seven-day range.
+            // Same order as in the vertical panel: the controls go back to the single-date mode and
+            // the seven-day range, then the filter is reset last.
             btnReset.Click += (s, e) =>
             {
-                ResetScoreTimeFilter(scoreTabPage);
                 cmbMode.SelectedIndex = 0;
                 dtpSingleDate.Value = DateTime.Now;
                 dtpStartDate.Value = DateTime.Now.AddDays(-7);
                 dtpEndDate.Value = DateTime.Now;
+                ResetScoreTimeFilter(scoreTabPage);
             };
 
             return panel;

@@ -81,7 +81,7 @@ namespace RandomNamePicker
                 string text = cmbMode.Items[e.Index].ToString() ?? "";
                 using (Brush brush = new SolidBrush(e.ForeColor))
                 {
-                    StringFormat format = new StringFormat();
+                    using StringFormat format = new StringFormat();
                     format.Alignment = StringAlignment.Center;
                     format.LineAlignment = StringAlignment.Center;
                     // Centering the text both ways inside e.Bounds makes it line up the same in
@@ -199,7 +199,7 @@ namespace RandomNamePicker
                 string text = cmbSortMode.Items[e.Index].ToString() ?? "";
                 using (Brush brush = new SolidBrush(e.ForeColor))
                 {
-                    StringFormat format = new StringFormat();
+                    using StringFormat format = new StringFormat();
                     format.Alignment = StringAlignment.Center;
                     format.LineAlignment = StringAlignment.Center;
                     e.Graphics.DrawString(text, e.Font, brush, e.Bounds, format);
@@ -246,7 +246,7 @@ namespace RandomNamePicker
                 string text = cmbScoreType.Items[e.Index].ToString() ?? "";
                 using (Brush brush = new SolidBrush(e.ForeColor))
                 {
-                    StringFormat format = new StringFormat();
+                    using StringFormat format = new StringFormat();
                     format.Alignment = StringAlignment.Center;
                     format.LineAlignment = StringAlignment.Center;
                     e.Graphics.DrawString(text, e.Font, brush, e.Bounds, format);

@@ -462,7 +462,7 @@ namespace RandomNamePicker
                 return;
 
             // 创建积分消耗对话框
-            Form consumeForm = new Form();
+            using Form consumeForm = new Form();
             consumeForm.Text = "消耗分数 - " + studentName;
             consumeForm.Size = new Size(320, 180);
             consumeForm.StartPosition = FormStartPosition.CenterParent;

@@ -28,7 +28,7 @@ namespace RandomNamePicker
             // it, so ShowDialog's result alone never grants access.
             bool verified = false;
 
-            Form passwordForm = new Form();
+            using Form passwordForm = new Form();
             passwordForm.Text = title;
             passwordForm.Size = new Size(360, 200);
             passwordForm.StartPosition = FormStartPosition.CenterParent;

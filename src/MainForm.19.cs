@@ -22,7 +22,7 @@ namespace RandomNamePicker
         {
             // Clearing controls and styles first means later layout and the first-label lookup see
             // only the tiles added here.
-            gridPanel.Controls.Clear();
+            ClearGridTiles(gridPanel);
             gridPanel.ColumnStyles.Clear();
             gridPanel.RowStyles.Clear();
 
@@ -102,6 +102,23 @@ namespace RandomNamePicker
             gridPanel.Tag = string.Join(",", selectedStudents);
             UpdateMultiSelectionStatus();
             AdjustGridFontSizeDynamic(gridPanel);
+        }
+
+        /// <summary>
+        /// 清空网格，并释放移除的学生标签、各自的字体和右键菜单。菜单可能正处在它自己的点击
+        /// 处理中（消耗分数后会重建网格），所以留到当前消息处理完再释放。
+        /// </summary>
+        private void ClearGridTiles(TableLayoutPanel gridPanel)
+        {
+            foreach (Control oldTile in gridPanel.Controls.Cast<Control>().ToList())
+            {
+                Font oldFont = oldTile.Font;
+                if (oldTile.ContextMenuStrip != null)
+                    BeginInvoke(new Action(oldTile.ContextMenuStrip.Dispose));
+                oldTile.Dispose();
+                DisposeFontSafely(oldFont);
+            }
+            gridPanel.Controls.Clear();
         }
     }
 }

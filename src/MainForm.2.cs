@@ -29,7 +29,7 @@ namespace RandomNamePicker
         /// </summary>
         private void ShowPickRecordDialog()
         {
-            var record = new Form
+            using var record = new Form
             {
                 Text = "点名记录",
                 Size = new Size(760, 520),

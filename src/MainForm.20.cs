@@ -212,7 +212,7 @@ namespace RandomNamePicker
                     var oldFontButton = btnStart.Font;
                     
                     // Each new Font instance is shared by two or three controls, so each old
-                    // instance is checked and disposed at most once below.
+                    // instance is disposed once below.
                     var newFontLabel = new Font("微软雅黑", fontSize, FontStyle.Regular);
                     var newFontNum = new Font("微软雅黑", fontSizeLabel, FontStyle.Regular);
                     var newFontButton = new Font("微软雅黑", fontSizeButton, FontStyle.Regular);
@@ -225,12 +225,9 @@ namespace RandomNamePicker
                     btnPause.Font = newFontButton;
                     btnReset.Font = newFontButton;
                     
-                    if (oldFontLabel != null && oldFontLabel.Size != fontSize)
-                        oldFontLabel.Dispose();
-                    if (oldFontNum != null && oldFontNum.Size != fontSizeLabel)
-                        oldFontNum.Dispose();
-                    if (oldFontButton != null && oldFontButton.Size != fontSizeButton)
-                        oldFontButton.Dispose();
+                    oldFontLabel?.Dispose();
+                    oldFontNum?.Dispose();
+                    oldFontButton?.Dispose();
                     
                     // 布局控件
                     int controlY = (panelHeight - controlHeight) / 2;
@@ -385,10 +382,8 @@ namespace RandomNamePicker
                     // 设置优化后的字体大小
                     Font oldFont = lblCountdown.Font;
                     lblCountdown.Font = new Font("微软雅黑", bestSize, FontStyle.Bold);
-                    // The old font is disposed only when the fitted size changed; otherwise it is
-                    // left as it is.
-                    if (oldFont != null && oldFont.Size != bestSize) 
-                        oldFont.Dispose();
+                    // The old font is no longer used once the new one is set, so it is disposed.
+                    oldFont?.Dispose();
                 };
 
                 Action updateDisplay = () =>

@@ -55,6 +55,7 @@ namespace RandomNamePicker
                 // 开始点名：启动定时器
                 StopScoreEffect(); // 加减分动效结束时会把上一个名字写回
                 isPicking = true;
+                currentIndex = -1; // 还没有滚动出名字
                 UpdateButtonTexts();
                 timer1.Interval = 100; // 100毫秒滚动
                 timer1.Start();
@@ -67,8 +68,8 @@ namespace RandomNamePicker
                 timer1.Stop();
 
                 // currentIndex is the last index the timer showed, so the removed entry is the one
-                // on screen; a stop with no tick in between reuses the previous index.
-                if (!cbAllowDuplicate.Checked && !string.IsNullOrEmpty(lblResult.Text))
+                // on screen; a stop with no tick in between (index -1) removes nothing.
+                if (!cbAllowDuplicate.Checked && !string.IsNullOrEmpty(lblResult.Text) && currentIndex >= 0)
                 {
                     tempList.RemoveAt(currentIndex);  // 使用当前索引而不是 IndexOf
                     if (tempList.Count == 0)

@@ -156,13 +156,14 @@ namespace RandomNamePicker
             };
             
             // Each tick refreshes the countdown text. Once the freeze end has passed, the tick
-            // stops the timer, re-enables input, shows the full retry count again, clears
+            // stops the timer, re-enables input, gives back the full retry count, clears
             // freezeEndTime and saves it, so a restart will not freeze again.
             freezeTimer.Tick += (s, e) =>
             {
                 if (!checkFreezeStatus())
                 {
                     freezeTimer.Stop();
+                    retryCount = 0;
                     btnOK.Enabled = true;
                     txtPassword.Enabled = true;
                     lblError.Text = "";
@@ -554,10 +555,10 @@ namespace RandomNamePicker
             // 只有在显示该学生时才提示
             string currentDisplay = !string.IsNullOrEmpty(currentDisplayedName) ? currentDisplayedName : lblResult.Text;
             // Prefers currentDisplayedName over the label text. The flash runs only when nothing
-            // is shown, the name is shown, or the display starts with the name; for example
-            // "Ann+1星" left by an earlier change still matches "Ann", so repeated changes keep
-            // flashing.
-            if (!string.IsNullOrEmpty(currentDisplay) && currentDisplay != studentName && !currentDisplay.StartsWith(studentName))
+            // is shown, the name is shown, or the display is the name followed by a change; for
+            // example "Ann+1星" left by an earlier change still matches "Ann", so repeated changes
+            // keep flashing, while "Anna" does not.
+            if (!string.IsNullOrEmpty(currentDisplay) && currentDisplay != studentName && !currentDisplay.StartsWith(studentName + "+") && !currentDisplay.StartsWith(studentName + "-"))
                 return;
             
             // Worked example with unit 星: +2 gives "+2星", -1 gives "-1星" because the negative
@@ -900,11 +901,14 @@ namespace RandomNamePicker
                 
                 // 更新当日临时数据
                 string today = DateTime.Now.ToString("yyyy-MM-dd");
-                // Today's daily file is rewritten too, named by the yyyy-MM-dd date. Any exception
-                // in either write is swallowed without notice.
+                // Today's daily file is rewritten too, named by the yyyy-MM-dd date. A failure of
+                // either write is shown to the user.
                 SaveDailyData(today);
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("保存得分数据失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         // 加载得分数据

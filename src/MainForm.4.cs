@@ -141,9 +141,9 @@ namespace RandomNamePicker
 
                             foreach (var student in sortedData)
                             {
-                                // Fields are joined with bare commas, one row per student, in the
-                                // header's column order.
-                                exportLines.Add($"{student.Name},{student.Group},{student.Score},{student.Unit}");
+                                // Fields are joined with commas, one row per student, in the header's
+                                // column order; text fields are quoted where CSV needs it.
+                                exportLines.Add($"{CsvField(student.Name)},{CsvField(student.Group)},{student.Score},{CsvField(student.Unit)}");
                             }
                         }
                         else
@@ -272,13 +272,19 @@ namespace RandomNamePicker
         }
         
         /// <summary>
+        /// CSV 字段：含逗号、引号或换行时加引号，内部引号写两次
+        /// </summary>
+        private static string CsvField(string value) =>
+            value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
+
+        /// <summary>
         /// Builds a modal confirmation dialog in code, with fixed pixel layout, an optional icon,
         /// an open-file button and, for non-Excel files, a formatting-help button.
         /// </summary>
         private void ShowExportSuccessDialog(string filePath)
         {
             // 创建自定义的成功对话框
-            Form dialog = new Form();
+            using Form dialog = new Form();
             dialog.Text = "导出成功";
             dialog.ClientSize = new Size(450, 180);
             dialog.StartPosition = FormStartPosition.CenterParent;
@@ -700,7 +706,7 @@ namespace RandomNamePicker
                 foreach (var item in sortedData)
                 {
                     string group = studentGroups.ContainsKey(item.Key) ? studentGroups[item.Key] : "未分组";
-                    exportLines.Add($"{item.Key},{group},{item.Value},{scoreUnit},{timeRange}");
+                    exportLines.Add($"{CsvField(item.Key)},{CsvField(group)},{item.Value},{CsvField(scoreUnit)},{timeRange}");
                 }
             }
             else

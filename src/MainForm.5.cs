@@ -26,7 +26,7 @@ namespace RandomNamePicker
         /// </summary>
         private void ShowScoreStatsForm()
         {
-            Form statsForm = new Form();
+            using Form statsForm = new Form();
             // Kept in a field so other methods can reach the open window; the FormClosed handler
             // sets it back to null.
             currentStatsForm = statsForm;

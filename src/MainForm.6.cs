@@ -203,8 +203,8 @@ namespace RandomNamePicker
             styleButton(btnHotkeySetting, Color.FromArgb(111, 66, 193));
             btnHotkeySetting.Click += (s, e) =>
             {
-                // The hotkey form is owned by the score window. The hint label below is not
-                // rebuilt by this handler.
+                // The hotkey form is owned by the score window. The hint label below is updated
+                // by a second handler, attached where the label is made.
                 ShowHotkeySettingForm(parentForm);
             };
 
@@ -331,7 +331,7 @@ namespace RandomNamePicker
                         // control's own Font stays at 12 pt for sizing.
                         using (var font = CreateFont("微软雅黑", 9F, FontStyle.Regular)) // 9号字体
                         {
-                            var format = new StringFormat();
+                            using var format = new StringFormat();
                             format.Alignment = StringAlignment.Center;
                             format.LineAlignment = StringAlignment.Center;
                             e.Graphics.DrawString(text, font, brush, e.Bounds, format);
@@ -672,9 +672,11 @@ namespace RandomNamePicker
 
             // 提示标签（使用键名而非按键值显示）
             Label lblHelp = new Label();
-            // Reads addScoreKey and subScoreKey once, when the strip is built, and shows their
-            // display names rather than raw key codes.
+            // Reads addScoreKey and subScoreKey when the strip is built and again after the hotkey
+            // dialog closes, and shows their display names rather than raw key codes.
             lblHelp.Text = $"💡 提示：点击选中学生，然后按 {GetKeyDisplayName(addScoreKey)} 加分，{GetKeyDisplayName(subScoreKey)} 减分";
+            btnHotkeySetting.Click += (s, e) =>
+                lblHelp.Text = $"💡 提示：点击选中学生，然后按 {GetKeyDisplayName(addScoreKey)} 加分，{GetKeyDisplayName(subScoreKey)} 减分";
             lblHelp.ForeColor = Color.FromArgb(108, 117, 125);
             lblHelp.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
 
@@ -830,10 +832,10 @@ namespace RandomNamePicker
                 lblHelp.Location = new Point(leftStart, secondRowY + buttonHeight + 8);
                 lblHelp.Size = new Size(availableWidth, PADDING_STANDARD);
                 // The combo box height and font are applied again at the end of every layout pass,
-                // after its Size was set in the loop above.
+                // after its Size was set in the loop above; the replaced font is disposed.
                 cmbCondition.IntegralHeight = false;
                 cmbCondition.Height = buttonHeight;
-                cmbCondition.Font = CreateFont("微软雅黑", 12F, FontStyle.Regular);
+                SetControlFont(cmbCondition, "微软雅黑", 12F, FontStyle.Regular);
             };
 
             // 添加控件到控制面板

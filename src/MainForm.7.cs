@@ -136,7 +136,7 @@ namespace RandomNamePicker
             gridPanel.SuspendLayout();
             try
             {
-                gridPanel.Controls.Clear();
+                ClearGridTiles(gridPanel);
                 gridPanel.ColumnStyles.Clear();
                 gridPanel.RowStyles.Clear();
 
@@ -453,7 +453,7 @@ namespace RandomNamePicker
             try
             {
                 // 清空旧内容
-                gridPanel.Controls.Clear();
+                ClearGridTiles(gridPanel);
 
                 int totalCount = updatedScores.Count;
                 // Same square-root layout as the rebuild: 10 students gives 4 columns and 3 rows,

@@ -26,7 +26,7 @@ namespace RandomNamePicker
         {
             // A new Form is built on each call. It has a fixed border, no minimize or maximize box
             // and no taskbar entry, and it opens centered over the parent passed to ShowDialog.
-            Form hotkeyForm = new Form();
+            using Form hotkeyForm = new Form();
             hotkeyForm.Text = "快捷键设置";
             hotkeyForm.Size = new Size(420, 540);
             hotkeyForm.StartPosition = FormStartPosition.CenterParent;

@@ -26,7 +26,7 @@ namespace RandomNamePicker
         {
             // A new form is built on every call and nothing is kept between calls, so the fields
             // start empty each time the dialog opens.
-            Form passwordForm = new Form();
+            using Form passwordForm = new Form();
             passwordForm.Text = "密码设置";
             passwordForm.Size = new Size(400, 350);
             passwordForm.StartPosition = FormStartPosition.CenterParent;
@@ -156,9 +156,9 @@ namespace RandomNamePicker
             cbPasswordEnabled.CheckedChanged += (s, e) =>
             {
                 bool enabled = cbPasswordEnabled.Checked;
-                // This repeats the opening rule for the current-password box and clears any stale
-                // error whenever the checkbox is toggled.
-                txtCurrentPassword.Enabled = enabled && !string.IsNullOrEmpty(this.password);
+                // The current-password box stays open while protection is on, so switching it off
+                // can be confirmed; any stale error is cleared whenever the checkbox is toggled.
+                txtCurrentPassword.Enabled = (enabled || this.passwordEnabled) && !string.IsNullOrEmpty(this.password);
                 txtNewPassword.Enabled = enabled;
                 txtConfirmPassword.Enabled = enabled;
                 lblError.Text = "";
@@ -175,6 +175,30 @@ namespace RandomNamePicker
                 string newPassword = txtNewPassword.Text.Trim();
                 string confirmPassword = txtConfirmPassword.Text.Trim();
 
+                // 如果已经有密码，需要验证当前密码
+                // This runs before any change, so clearing the password (an empty new password)
+                // and switching protection off both need it too, the latter while protection is on.
+                if ((enabled || this.passwordEnabled) && !string.IsNullOrEmpty(this.password))
+                {
+                    // Once a password exists, the current one must be typed and accepted by
+                    // VerifyPassword. Each failure leaves the dialog open and returns focus to
+                    // the field that needs correcting.
+                    if (string.IsNullOrEmpty(currentPassword))
+                    {
+                        lblError.Text = "请输入当前密码！";
+                        txtCurrentPassword.Focus();
+                        return;
+                    }
+
+                    if (!VerifyPassword(currentPassword))
+                    {
+                        lblError.Text = "当前密码错误！";
+                        txtCurrentPassword.SelectAll();
+                        txtCurrentPassword.Focus();
+                        return;
+                    }
+                }
+
                 if (enabled)
                 {
                     // 验证新密码
@@ -185,28 +209,6 @@ namespace RandomNamePicker
                         MessageBox.Show("密码为空，已自动关闭密码保护。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         passwordForm.Close();
                         return;
-                    }
-
-                    // 如果已经有密码，需要验证当前密码
-                    if (!string.IsNullOrEmpty(this.password))
-                    {
-                        // Once a password exists, the current one must be typed and accepted by
-                        // VerifyPassword. Each failure leaves the dialog open and returns focus to
-                        // the field that needs correcting.
-                        if (string.IsNullOrEmpty(currentPassword))
-                        {
-                            lblError.Text = "请输入当前密码！";
-                            txtCurrentPassword.Focus();
-                            return;
-                        }
-
-                        if (!VerifyPassword(currentPassword))
-                        {
-                            lblError.Text = "当前密码错误！";
-                            txtCurrentPassword.SelectAll();
-                            txtCurrentPassword.Focus();
-                            return;
-                        }
                     }
 
                     // 验证新密码和确认密码

@@ -876,9 +876,9 @@ namespace RandomNamePicker
 
         private void lblResult_MouseClick(object sender, MouseEventArgs e)
         {
-            // This runs on every left click, including one reported with Clicks == 2, so a
-            // double-click that leaves compact mode also toggles picking.
-            if (e.Button == MouseButtons.Left) TogglePicking();
+            // This runs on every left click except the double-click (Clicks == 2, sent by
+            // MouseDoubleClick) that leaves compact mode, which toggles no picking.
+            if (e.Button == MouseButtons.Left && !(e.Clicks == 2 && isCompactMode)) TogglePicking();
 
             // 仅在简洁模式下左键双击恢复
             if (e.Button == MouseButtons.Left && e.Clicks == 2 && isCompactMode)

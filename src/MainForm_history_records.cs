@@ -27,7 +27,7 @@ namespace RandomNamePicker
         private void ShowScoreAttendanceRecordsForm(string studentName)
         {
             if (string.IsNullOrEmpty(studentName)) return;
-            var recordsForm = new Form
+            using var recordsForm = new Form
             {
                 Text = studentName + " 分数出勤记录",
                 Size = new Size(520, 420),

@@ -270,7 +270,7 @@ namespace RandomNamePicker
                 if (gridPanel == null) return;
                 
                 // 清除当前学生布局
-                gridPanel.Controls.Clear();
+                ClearGridTiles(gridPanel);
                 // The old styles are cleared so the percentages from a previous layout do not pile
                 // up alongside the new ones.
                 gridPanel.ColumnStyles.Clear();
@@ -355,7 +355,7 @@ namespace RandomNamePicker
                 if (gridPanel == null) return;
                 
                 // 清除当前布局
-                gridPanel.Controls.Clear();
+                ClearGridTiles(gridPanel);
                 gridPanel.ColumnStyles.Clear();
                 gridPanel.RowStyles.Clear();
                 

@@ -149,6 +149,20 @@ namespace Dianming.Tests
                 Assert.False(TestApp.Get<Dictionary<string, string>>(form, "studentGroups").ContainsKey("李四"));
             }
             finally { form.Dispose(); }
+
+            // Groups with their own names gain no empty numbered groups, however often they are saved and loaded.
+            TestApp.CleanFolder("张三", "李四");
+            File.WriteAllLines(Path.Combine(TestApp.Dir, "groups.ini"), new[] { "张三=红队", "李四=蓝队" });
+            for (int i = 0; i < 2; i++)
+            {
+                form = TestApp.Open();
+                try
+                {
+                    TestApp.Call(form, "SaveGroupsData");
+                    Assert.Equal(new[] { "红队", "蓝队" }, TestApp.Get<List<string>>(form, "groupDisplayOrder"));
+                }
+                finally { form.Dispose(); }
+            }
         }
 
         [Fact]

@@ -290,11 +290,27 @@ namespace Dianming.Tests
                 });
                 dialog.Dispose();
                 Assert.Contains("PasswordEnabled=1", Read("password.ini"));
+
+                // With a password set, clearing it (an empty new password) or unticking protection first asks for the current one.
+                var errors = new List<string>();
+                Modal(() => TestApp.Call(form, "ShowPasswordSettingForm", form), f =>
+                {
+                    if (f.Text != "密码设置") return false;
+                    var error = All(f).OfType<Label>().First(l => l.ForeColor == System.Drawing.Color.Red);
+                    if (errors.Count > 0 || error.Text != "") errors.Add(error.Text);
+                    if (errors.Count == 1) All(f).OfType<CheckBox>().First().Checked = false;
+                    if (errors.Count < 2) f.BeginInvoke(new Action(Btn(f, "确定").PerformClick));
+                    return errors.Count < 2;
+                });
+                Assert.Equal(new[] { "请输入当前密码！", "请输入当前密码！" }, errors);
+                Assert.Contains("PasswordEnabled=1", Read("password.ini"));
+                Assert.Contains("Password=abc", Read("password.ini"));
             }
             finally { form.Dispose(); }
 
             var retries = new List<string>();
             bool frozenHeld = false;
+            string afterFreeze = null;
             MainForm opened = null;
             Modal(() => opened = TestApp.Open(), f =>
             {
@@ -315,16 +331,26 @@ namespace Dianming.Tests
                     TestApp.Call(ok, "OnClick", EventArgs.Empty);
                     frozenHeld = !ok.Enabled && !txt.Enabled && f.DialogResult != DialogResult.OK
                         && !File.ReadAllLines(Path.Combine(TestApp.Dir, "password.ini")).Contains("FreezeEndTime=");
-                    // The freeze lasts minutes; end it, as the clock would, in the form being built (the OK handler's closure holds it).
-                    var events = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component)
-                        .GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ok);
-                    var closure = events[typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)].Target;
-                    TestApp.Set(closure.GetType().GetField("<>4__this").GetValue(closure), "freezeEndTime", DateTime.MinValue);
+                }
+                else if (ok.Enabled && f.DialogResult != DialogResult.OK && afterFreeze == null)
+                {
+                    // Once the freeze is over, a wrong password uses up one retry of a full set.
+                    txt.Text = "wrong";
+                    ok.PerformClick();
+                    afterFreeze = info.Text;
                 }
                 else if (ok.Enabled && f.DialogResult != DialogResult.OK)
                 {
                     txt.Text = "abc";
                     ok.PerformClick();
+                }
+                if (!ok.Enabled)
+                {
+                    // The freeze lasts minutes; end it, as the clock would, in the form being built (the OK handler's closure holds it).
+                    var events = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component)
+                        .GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ok);
+                    var closure = events[typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)].Target;
+                    TestApp.Set(closure.GetType().GetField("<>4__this").GetValue(closure), "freezeEndTime", DateTime.MinValue);
                 }
                 return true;
             });
@@ -332,6 +358,7 @@ namespace Dianming.Tests
             {
                 Assert.Equal(new[] { "剩余重试次数：2", "剩余重试次数：1", "重试次数已用完" }, retries);
                 Assert.True(frozenHeld);
+                Assert.Equal("剩余重试次数：2", afterFreeze);
                 Assert.Equal("总人数：2", TestApp.Get<Label>(opened, "lblTotal").Text);
                 Assert.Contains("FreezeEndTime=", File.ReadAllLines(Path.Combine(TestApp.Dir, "password.ini")));
             }

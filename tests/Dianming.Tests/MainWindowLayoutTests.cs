@@ -68,6 +68,7 @@ namespace Dianming.Tests
                 var lblResult = TestApp.Get<Label>(form, "lblResult");
                 TestApp.Call(lblResult, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 5, 5, 0));
                 Assert.False(TestApp.Get<CheckBox>(form, "cbCompactMode").Checked);
+                Assert.False(TestApp.Get<bool>(form, "isPicking"));
                 Assert.Equal(DockStyle.None, lblResult.Dock);
             }
             finally { form.Dispose(); }

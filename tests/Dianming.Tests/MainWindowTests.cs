@@ -52,6 +52,12 @@ namespace Dianming.Tests
                 PickAtRandom(form);
                 Assert.Equal("剩余人数：3", Text(form, "lblRemaining"));
                 Assert.Equal("已进行轮次：5", Text(form, "lblRound"));
+
+                // Stopped before the first roll: no one leaves the pool.
+                TestApp.Get<CheckBox>(form, "cbAllowDuplicate").Checked = false;
+                TestApp.Press(form, Keys.Decimal);
+                TestApp.Press(form, Keys.Decimal);
+                Assert.Equal("剩余人数：3", Text(form, "lblRemaining"));
             }
             finally { form.Dispose(); }
         }

@@ -133,8 +133,10 @@ namespace Dianming.Tests
                 {
                     Func<string> order = () => string.Concat(All(f).OfType<TableLayoutPanel>().First().Controls.OfType<Label>().Select(l => l.Tag));
                     Assert.Equal("CAB", order());
+                    var oldTile = Tile(f, "A");
                     Choose(f, "名字排序");
                     Assert.Equal("ABC", order());
+                    Assert.True(oldTile.IsDisposed);
                     Choose(f, "消耗分");
                     Assert.Equal("2 星", Value(f, "C"));
                     Choose(f, "剩余分");
