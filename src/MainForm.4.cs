@@ -274,8 +274,12 @@ namespace RandomNamePicker
         /// <summary>
         /// CSV 字段：含逗号、引号或换行时加引号，内部引号写两次
         /// </summary>
-        private static string CsvField(string value) =>
-            value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
+        private static string CsvField(string value)
+        {
+            if (value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
+        }
 
         /// <summary>
         /// Builds a modal confirmation dialog in code, with fixed pixel layout, an optional icon,
