@@ -151,11 +151,11 @@ namespace RandomNamePicker
                 {
                     Control control = pair.Key;
                     ControlLayoutInfo info = pair.Value;
-                    Rectangle b = info.Bounds;
+                    Rectangle baseBounds = info.Bounds;
                     control.Dock = info.Dock;
                     control.Bounds = new Rectangle(
-                        (int)Math.Round(b.X * scaleX), (int)Math.Round(b.Y * scaleY),
-                        (int)Math.Round(b.Width * scaleX), (int)Math.Round(b.Height * scaleY));
+                        (int)Math.Round(baseBounds.X * scaleX), (int)Math.Round(baseBounds.Y * scaleY),
+                        (int)Math.Round(baseBounds.Width * scaleX), (int)Math.Round(baseBounds.Height * scaleY));
 
                     if (info.HasFont)
                     {

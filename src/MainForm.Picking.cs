@@ -273,7 +273,7 @@ namespace RandomNamePicker
             {
                 // Normal mode always goes back to 82pt, scaled with the window like the other
                 // controls.
-                SetControlFont(lblResult, "微软雅黑", 82f, FontStyle.Bold); // 重置字体大小
+                SetControlFont(lblResult, "微软雅黑", FONT_SIZE_DEFAULT, FontStyle.Bold); // 重置字体大小
             }
         }
 
@@ -491,7 +491,7 @@ namespace RandomNamePicker
             catch (Exception ex)
             {
                 // 发生错误时使用默认字体大小
-                SetControlFont(lblResult, "微软雅黑", 82f, FontStyle.Bold);
+                SetControlFont(lblResult, "微软雅黑", FONT_SIZE_DEFAULT, FontStyle.Bold);
                 Console.WriteLine($"AdjustFontSize error: {ex.Message}");
             }
         }

@@ -366,7 +366,7 @@ namespace RandomNamePicker
             // not write config; cbRecordLog's designer default of true is overridden here.
             // cbColorful's designer-attached handler sets black text if the box changes state.
             cbTopMost.Checked = false;
-            cbColorful.Checked = false; // 根据需求，将默认值设置为false
+            cbColorful.Checked = false; // 将默认值设置为false
             cbCompactMode.Checked = false;
             cbRecordLog.Checked = false;
             cbSequentialPicking.Checked = false;
@@ -444,8 +444,8 @@ namespace RandomNamePicker
             // 同步数据读取
             UpdateStatus();
 
-            // 迁移到SetControlFont
-            SetControlFont(lblResult, "微软雅黑", 82f, FontStyle.Bold);
+            // 设置结果标签字体
+            SetControlFont(lblResult, "微软雅黑", FONT_SIZE_DEFAULT, FontStyle.Bold);
             
             // 将结果标签垂直居中
             CenterResultLabel();
