@@ -29,7 +29,7 @@ namespace RandomNamePicker
         /// </summary>
         private void ShowPickRecordDialog()
         {
-            using var record = new Form
+            using var recordDialog = new Form
             {
                 Text = "点名记录",
                 Size = new Size(760, 520),
@@ -47,7 +47,7 @@ namespace RandomNamePicker
                 string favIconPath = Path.Combine(Application.StartupPath, "favicon.ico");
                 if (File.Exists(favIconPath))
                 {
-                    record.Icon = new Icon(favIconPath);
+                    recordDialog.Icon = new Icon(favIconPath);
                 }
             }
             catch
@@ -126,8 +126,8 @@ namespace RandomNamePicker
             Action refreshList = () =>
             {
                 lb.Items.Clear();
-                foreach (var t in lines)
-                    lb.Items.Add(t);
+                foreach (var line in lines)
+                    lb.Items.Add(line);
             };
 
             // Anchors the button row to the bottom of the client area and gives the rest to the
@@ -136,8 +136,8 @@ namespace RandomNamePicker
             // = 137.
             Action updateLayout = () =>
             {
-                int cw = record.ClientSize.Width;
-                int ch = record.ClientSize.Height;
+                int cw = recordDialog.ClientSize.Width;
+                int ch = recordDialog.ClientSize.Height;
                 int margin = 15;
                 int spacing = PADDING_STANDARD;
                 int btnH = btnOk.Height;
@@ -166,23 +166,23 @@ namespace RandomNamePicker
                 // 260 gives 7.5, raised to 11. The client height is below the 520 outer height, so
                 // the first size comes out a little under 15.
                 float baseH = 520f;
-                float ls = ch / baseH;
-                float wantLb = Math.Max(11f, Math.Min(24f, 15f * ls));
+                float scale = ch / baseH;
+                float targetFontSize = Math.Max(11f, Math.Min(24f, 15f * scale));
                 // The 0.2 tolerance avoids creating and disposing a new font on every small resize
                 // step.
-                if (Math.Abs(lb.Font.Size - wantLb) > 0.2f)
+                if (Math.Abs(lb.Font.Size - targetFontSize) > 0.2f)
                 {
                     // The old font is kept and disposed only after the ListBox has taken the new
                     // one, so the control never holds a disposed font.
-                    Font fL = lb.Font;
-                    lb.Font = CreateFont("微软雅黑", wantLb, FontStyle.Regular);
-                    DisposeFontSafely(fL);
+                    Font oldFont = lb.Font;
+                    lb.Font = CreateFont("微软雅黑", targetFontSize, FontStyle.Regular);
+                    DisposeFontSafely(oldFont);
                 }
             };
-            record.SizeChanged += (s, e) => updateLayout();
+            recordDialog.SizeChanged += (s, e) => updateLayout();
             // Runs the layout again once the dialog is on screen and its real client size is
             // known.
-            record.Shown += (s, e) => updateLayout();
+            recordDialog.Shown += (s, e) => updateLayout();
 
             btnClear.Click += (s, e) =>
             {
@@ -217,18 +217,18 @@ namespace RandomNamePicker
 
             // Cancel and OK both just close the dialog. Changes are already on disk, so the two
             // buttons differ only in their key bindings.
-            btnCancel.Click += (s, e) => record.Close();
-            btnOk.Click += (s, e) => record.Close();
+            btnCancel.Click += (s, e) => recordDialog.Close();
+            btnOk.Click += (s, e) => recordDialog.Close();
 
-            record.Controls.Add(lb);
-            record.Controls.Add(btnClear);
-            record.Controls.Add(btnDelete);
-            record.Controls.Add(btnCancel);
-            record.Controls.Add(btnOk);
+            recordDialog.Controls.Add(lb);
+            recordDialog.Controls.Add(btnClear);
+            recordDialog.Controls.Add(btnDelete);
+            recordDialog.Controls.Add(btnCancel);
+            recordDialog.Controls.Add(btnOk);
             // Enter triggers OK and Esc triggers Cancel. Both close the dialog.
-            record.AcceptButton = btnOk;
-            record.CancelButton = btnCancel;
-            ApplyRoundedButtons(record, 8);
+            recordDialog.AcceptButton = btnOk;
+            recordDialog.CancelButton = btnCancel;
+            ApplyRoundedButtons(recordDialog, 8);
             // Lays out and fills the list before showing, so the first paint already has the right
             // layout.
             updateLayout();
@@ -239,7 +239,7 @@ namespace RandomNamePicker
             EnterModalScope();
             try
             {
-                record.ShowDialog(this);
+                recordDialog.ShowDialog(this);
             }
             finally
             {

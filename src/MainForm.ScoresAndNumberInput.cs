@@ -77,7 +77,7 @@ namespace RandomNamePicker
             txtPassword.MaxLength = 50;
             
             int buttonWidth = 70;
-            int buttonHeight = 30;
+            int buttonHeight = BUTTON_HEIGHT;
             int buttonSpacing = 10;
             int rightMargin = PADDING_STANDARD;
             // Right-aligns the two buttons as a pair: two 70-pixel buttons plus a 10-pixel gap
@@ -786,7 +786,7 @@ namespace RandomNamePicker
             bool pickSuccess = false;
             bool isGroupPick = false;
             
-            // ========== 第一段：统一处理输入与获取结果 ==========
+            // ========== 统一处理输入与获取结果 ==========
             // 检查是否是组号输入
             if (numberInput.StartsWith("0") && numberInput.Length >= 2)
             {
@@ -841,7 +841,7 @@ namespace RandomNamePicker
                 }
             }
 
-            // ========== 第二段：统一记录与统计更新 ==========
+            // ========== 统一记录与统计更新 ==========
             if (pickSuccess)
             {
                 // Recording happens before the counters change. Group picks increase
