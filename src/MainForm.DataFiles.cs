@@ -522,11 +522,11 @@ namespace RandomNamePicker
                             // line is dropped.
                             if (!parsed && TryParseEscapedKeyValueLineFromLastSeparator(
                                     line,
-                                    out var reLoadKey,
-                                    out var reLoadValue) &&
-                                int.TryParse(reLoadValue, out score))
+                                    out var retryKey,
+                                    out var retryValue) &&
+                                int.TryParse(retryValue, out score))
                             {
-                                key = reLoadKey;
+                                key = retryKey;
                                 parsed = true;
                             }
 
@@ -744,10 +744,10 @@ namespace RandomNamePicker
             try
             {
                 // 执行每日数据归档
-                string today = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd"); // 归档昨天的数据
+                string yesterday = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd"); // 归档昨天的数据
                 // SaveDailyData reads studentScores, so it must run before the clear below;
                 // otherwise the archive would be empty.
-                SaveDailyData(today);
+                SaveDailyData(yesterday);
 
                 // 清空当前每日记录（分数都归零）
                 studentScores.Clear();
@@ -829,8 +829,7 @@ namespace RandomNamePicker
         /// </summary>
         private string GetAttendanceFilePath(string dateKey)
         {
-            string fileName = $"{dateKey}_attendance.ini";
-            return Path.Combine(dailyDataPath, fileName);
+            return Path.Combine(dailyDataPath, $"{dateKey}_attendance.ini");
         }
 
         /// <summary>
@@ -938,12 +937,12 @@ namespace RandomNamePicker
 
                 if (Directory.Exists(dailyDataPath))
                 {
-                    var candidate = Directory.GetFiles(dailyDataPath, $"*{SCORE_CONSUME_FILE_SUFFIX}");
-                    if (candidate.Length > 0)
+                    var perDayFiles = Directory.GetFiles(dailyDataPath, $"*{SCORE_CONSUME_FILE_SUFFIX}");
+                    if (perDayFiles.Length > 0)
                     {
                         // Per-day files are added before the legacy file, so with the Id check
                         // below a record present in both keeps its per-day copy.
-                        sourceFiles.AddRange(candidate);
+                        sourceFiles.AddRange(perDayFiles);
                         hasNewFormatFiles = true;
                     }
                 }
@@ -1060,8 +1059,7 @@ namespace RandomNamePicker
 
                     // Only days that have records are written, so an existing file for a day with
                     // no records is left as it was.
-                    var filePath = GetScoreConsumePath(dayRecords.Key);
-                    File.WriteAllLines(filePath, lines, Encoding.UTF8);
+                    File.WriteAllLines(GetScoreConsumePath(dayRecords.Key), lines, Encoding.UTF8);
                 }
             }
             catch (Exception ex)

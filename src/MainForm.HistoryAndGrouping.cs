@@ -203,7 +203,7 @@ namespace RandomNamePicker
             }
         }
 
-        private void SaveAttendanceChangeRecords() // 此方法应将全部出勤变动记录保存到本地缓存文件
+        private void SaveAttendanceChangeRecords() // 将全部出勤变动记录保存到本地缓存文件
         {
             try
             {
@@ -850,7 +850,6 @@ namespace RandomNamePicker
             // Positive changes get an explicit "+" while negative ones already carry their "-". A
             // change of 0 is shown without a sign.
             string changeText = scoreChange > 0 ? $"+{scoreChange}{scoreUnit}" : $"{scoreChange}{scoreUnit}";
-            string actionText = groupName;
             Color flashColor = Color.FromArgb(33, 37, 41);
 
             lblResult.Text = $"{groupName}{changeText}";
@@ -860,7 +859,7 @@ namespace RandomNamePicker
 
             // The flash is chosen by whether the change is positive, so 0 gets the same flash as a
             // deduction.
-            StartScoreFlashEffect(scoreChange > 0, actionText, flashColor);
+            StartScoreFlashEffect(scoreChange > 0, groupName, flashColor);
         }
     }
 }
