@@ -54,7 +54,7 @@ namespace RandomNamePicker
                 selectedStudents.Add(lastSelectedStudent);
             }
 
-            HashSet<string> visibleSet = new HashSet<string>(selectedStudents);
+            HashSet<string> selectedSet = new HashSet<string>(selectedStudents);
 
             int total = (int)sortedStudents.Count;
             // A near-square layout: 10 students gives sqrt 3.16, so 4 columns and ceil(10 / 4) = 3
@@ -74,11 +74,11 @@ namespace RandomNamePicker
                 int row = i / cols;
                 int col = i % cols;
 
-                bool visible = visibleSet.Contains(student.Name);
+                bool isSelected = selectedSet.Contains(student.Name);
                 string displayUnit = GetCurrentDisplayUnit();
                 bool isAttendance = IsAttendanceDisplay();
 
-                Label studentLabel = CreateStudentLabel(student.Name, student.Score, displayUnit, visible, isAttendance);
+                Label studentLabel = CreateStudentLabel(student.Name, student.Score, displayUnit, isSelected, isAttendance);
                 // The student and the label are declared inside the loop, so each handler captures
                 // its own tile.
                 studentLabel.Click += (s, e) => SelectStudent(gridPanel, studentLabel, student.Name);
@@ -86,7 +86,7 @@ namespace RandomNamePicker
                 gridPanel.Controls.Add(studentLabel, col, row);
             }
 
-            if (visibleSet.Count == 0 && sortedStudents.Count > 0)
+            if (selectedSet.Count == 0 && sortedStudents.Count > 0)
             {
                 // Controls were cleared and filled in list order, so the first label found is the
                 // first student's tile.

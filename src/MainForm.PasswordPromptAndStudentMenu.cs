@@ -238,7 +238,7 @@ namespace RandomNamePicker
             Dictionary<string, int> activeScores = GetCurrentDisplayValues();
             // Every entry in names is listed, and a student missing from the current values shows
             // 0.
-            var studentScores = names.Select(name => new
+            var nameScorePairs = names.Select(name => new
             {
                 Name = name,
                 Score = activeScores.ContainsKey(name) ? activeScores[name] : 0
@@ -247,8 +247,8 @@ namespace RandomNamePicker
             // Score mode sorts highest first, and the stable sort keeps ties in names order.
             // Otherwise the list is sorted by name with the default string comparison.
             var sorted = currentSortMode == SortMode.Score
-                ? studentScores.OrderByDescending(x => x.Score).ToList()
-                : studentScores.OrderBy(x => x.Name).ToList();
+                ? nameScorePairs.OrderByDescending(x => x.Score).ToList()
+                : nameScorePairs.OrderBy(x => x.Name).ToList();
 
             RebuildScoreGrid(grid, sorted);
         }

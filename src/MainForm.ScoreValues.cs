@@ -234,8 +234,8 @@ namespace RandomNamePicker
                 }
                 return total;
             }
-            int c;
-            return studentData.TryGetValue(attendanceType, out c) ? c : 0;
+            int typeCount;
+            return studentData.TryGetValue(attendanceType, out typeCount) ? typeCount : 0;
         }
 
         /// <summary>
@@ -590,7 +590,7 @@ namespace RandomNamePicker
             {
                 // The dialog is owned by the open statistics form when there is one, otherwise by
                 // this form, and it is centered over its owner.
-                DialogResult result = consumeForm.ShowDialog(currentStatsForm ?? (IWin32Window)this);
+                DialogResult result = consumeForm.ShowDialog(currentStatsForm ?? this);
                 // Checking consumeScore as well as the result means that any close other than a
                 // validated OK records nothing.
                 if (result == DialogResult.OK && consumeScore > 0)

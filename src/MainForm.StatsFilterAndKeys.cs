@@ -396,7 +396,7 @@ namespace RandomNamePicker
             {
                 // The panel Tag holds the selection as written by SelectStudentLabel or by the
                 // score refresh: either one name or several names joined by commas.
-                string? currentStudent = gridPanel.Tag?.ToString() as string;
+                string? currentStudent = gridPanel.Tag?.ToString();
                 // With no selection, the first label in control order is selected, whichever key
                 // was pressed.
                 if (string.IsNullOrEmpty(currentStudent))
@@ -542,7 +542,7 @@ namespace RandomNamePicker
                 targetLabel.ForeColor = System.Drawing.Color.White; // 白色文字
                 
                 // 更新选中状态
-                string? studentName = targetLabel.Tag?.ToString() as string;
+                string? studentName = targetLabel.Tag?.ToString();
                 // A label without a Tag still gets the highlight, but selectedStudents,
                 // lastSelectedStudent and the panel Tag stay as they were.
                 if (!string.IsNullOrEmpty(studentName))
