@@ -213,17 +213,17 @@ namespace RandomNamePicker
 
             // This range covers the header row and all data rows, so the grid is drawn around the
             // whole table.
-            using (var headerRange = sheet.Cells[1, 1, rows + 1, columns])
+            using (var tableRange = sheet.Cells[1, 1, rows + 1, columns])
             {
                 try
                 {
-                    var borderStyleType = headerRange.Style.Border.Top.Style.GetType();
+                    var borderStyleType = tableRange.Style.Border.Top.Style.GetType();
                     var thinBorder = Enum.Parse(borderStyleType, "Thin");
 
-                    headerRange.Style.Border.Top.Style = (ExcelBorderStyle)thinBorder;
-                    headerRange.Style.Border.Left.Style = (ExcelBorderStyle)thinBorder;
-                    headerRange.Style.Border.Right.Style = (ExcelBorderStyle)thinBorder;
-                    headerRange.Style.Border.Bottom.Style = (ExcelBorderStyle)thinBorder;
+                    tableRange.Style.Border.Top.Style = (ExcelBorderStyle)thinBorder;
+                    tableRange.Style.Border.Left.Style = (ExcelBorderStyle)thinBorder;
+                    tableRange.Style.Border.Right.Style = (ExcelBorderStyle)thinBorder;
+                    tableRange.Style.Border.Bottom.Style = (ExcelBorderStyle)thinBorder;
                 }
                 catch
                 {
@@ -232,16 +232,16 @@ namespace RandomNamePicker
                     // fails, the cells keep no border.
                     try
                     {
-                        var borderStyleType = headerRange.Style.Border.Top.Style.GetType();
+                        var borderStyleType = tableRange.Style.Border.Top.Style.GetType();
                         var allValues = Enum.GetValues(borderStyleType);
                         var candidate = allValues.Cast<object>().FirstOrDefault(v => v.ToString().Contains("Thin"));
 
                         if (candidate != null)
                         {
-                            headerRange.Style.Border.Top.Style = (ExcelBorderStyle)candidate;
-                            headerRange.Style.Border.Left.Style = (ExcelBorderStyle)candidate;
-                            headerRange.Style.Border.Right.Style = (ExcelBorderStyle)candidate;
-                            headerRange.Style.Border.Bottom.Style = (ExcelBorderStyle)candidate;
+                            tableRange.Style.Border.Top.Style = (ExcelBorderStyle)candidate;
+                            tableRange.Style.Border.Left.Style = (ExcelBorderStyle)candidate;
+                            tableRange.Style.Border.Right.Style = (ExcelBorderStyle)candidate;
+                            tableRange.Style.Border.Bottom.Style = (ExcelBorderStyle)candidate;
                         }
                     }
                     catch { }

@@ -186,11 +186,10 @@ namespace RandomNamePicker
                         }
 
                         // 写入文件
-                        UTF8Encoding encoding = new UTF8Encoding(true);
                         // UTF8Encoding(true) writes a byte-order mark, which lets spreadsheet
                         // programs detect the Chinese text as UTF-8. The success dialog is reached
                         // only after the write returns.
-                        File.WriteAllLines(saveDialog.FileName, exportLines, encoding);
+                        File.WriteAllLines(saveDialog.FileName, exportLines, new UTF8Encoding(true));
                         ShowExportSuccessDialog(saveDialog.FileName);
                     }
                 }
@@ -261,9 +260,8 @@ namespace RandomNamePicker
                 WriteAttendanceSheet("出勤", attendanceTypes, (FilterMode)mode, singleDate, startDate, endDate, ref context);
 
                 // 保存文件
-                var fileInfo = new FileInfo(filePath);
                 // Saving happens inside the using block, while the package is still open.
-                context.package.SaveAs(fileInfo);
+                context.package.SaveAs(new FileInfo(filePath));
             }
 
             // Called after the using block, so the package has been disposed and the file closed
@@ -318,7 +316,7 @@ namespace RandomNamePicker
             // 添加成功图标
             Label iconLabel = new Label();
             iconLabel.Text = "✓";
-            iconLabel.Font = CreateFont("微软雅黑", 24F, FontStyle.Bold);
+            iconLabel.Font = CreateFont("微软雅黑", FONT_SIZE_ICON, FontStyle.Bold);
             iconLabel.ForeColor = Color.FromArgb(40, 167, 69);
             iconLabel.Location = new Point(20, 20);
             iconLabel.Size = new Size(40, 40);
@@ -346,7 +344,7 @@ namespace RandomNamePicker
             infoLabel.AutoSize = true;
             
             // 根据窗体宽度改变文字换行宽度 - 固定边距为20
-            int infoLabelPadding = 20;
+            int infoLabelPadding = PADDING_STANDARD;
             // 450 − 40 (icon) − 30 − 20 leaves 360 pixels. A MaximumSize height of 0 means no
             // height limit, so the auto-sized label wraps at 360 pixels and grows downward.
             int labelWidth = dialog.ClientSize.Width - iconLabel.Width - 30 - infoLabelPadding;
@@ -356,7 +354,7 @@ namespace RandomNamePicker
             // 添加按钮
             Button closeButton = new Button();
             closeButton.Text = "确定";
-            closeButton.Size = new Size(100, 35);
+            closeButton.Size = new Size(BUTTON_WIDTH_LARGE, 35);
             closeButton.BackColor = Color.FromArgb(108, 117, 125);
             closeButton.ForeColor = Color.White;
             closeButton.FlatStyle = FlatStyle.Flat;
@@ -368,7 +366,7 @@ namespace RandomNamePicker
             // 添加按钮
             Button openButton = new Button();
             openButton.Text = "打开文件";
-            openButton.Size = new Size(80, 35);
+            openButton.Size = new Size(BUTTON_WIDTH_MEDIUM, 35);
             openButton.BackColor = Color.FromArgb(40, 167, 69);
             openButton.ForeColor = Color.White;
             openButton.FlatStyle = FlatStyle.Flat;
@@ -432,8 +430,8 @@ namespace RandomNamePicker
 
             // 设置位置
             int buttonY = Math.Max(iconLabel.Bottom, infoLabel.Bottom) + 10 + 64;
-            int bottomPadding = 20; // 固定边距为20
-            closeButton.Location = new Point(dialog.ClientSize.Width - bottomPadding - closeButton.Width, buttonY);
+            int rightPadding = PADDING_STANDARD; // 固定边距为20
+            closeButton.Location = new Point(dialog.ClientSize.Width - rightPadding - closeButton.Width, buttonY);
             openButton.Location = new Point(closeButton.Left - 10 - openButton.Width, buttonY);
             
             if (formatButton != null)
@@ -644,8 +642,7 @@ namespace RandomNamePicker
                 worksheet.Cells.AutoFitColumns();
 
                 // 保存文件
-                var fileInfo = new FileInfo(filePath);
-                package.SaveAs(fileInfo);
+                package.SaveAs(new FileInfo(filePath));
             }
             
             // Shown after the using block, so the file is closed when the user chooses to open it.
@@ -767,10 +764,9 @@ namespace RandomNamePicker
             }
 
             // 写入文件
-            UTF8Encoding encoding = new UTF8Encoding(true);
             // Writes a UTF-8 byte-order mark and replaces the whole file, then shows the success
             // dialog only after the write returns.
-            File.WriteAllLines(filePath, exportLines, encoding);
+            File.WriteAllLines(filePath, exportLines, new UTF8Encoding(true));
             ShowExportSuccessDialog(filePath);
         }
         #endregion

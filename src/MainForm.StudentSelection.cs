@@ -22,7 +22,7 @@ namespace RandomNamePicker
     public partial class MainForm : Form
     {
         // 学生选择处理方法
-        private void SelectStudent(TableLayoutPanel gridPanel, Label selectedLabel, string studentName)
+        private void SelectStudent(TableLayoutPanel gridPanel, Label clickedLabel, string studentName)
         {
             // ModifierKeys is read when the click handler runs, so it reflects the keys held
             // during that click.
@@ -44,12 +44,12 @@ namespace RandomNamePicker
                     // Deselecting restores the colour for the current display mode rather than
                     // plain white, so a score-coloured label gets its score colour back.
                     selectedStudents.Remove(studentName);
-                    RestoreStudentLabelColor(selectedLabel, studentName);
+                    RestoreStudentLabelColor(clickedLabel, studentName);
                 }
                 else
                 {
                     selectedStudents.Add(studentName);
-                    SetStudentLabelSelected(selectedLabel);
+                    SetStudentLabelSelected(clickedLabel);
                 }
                 // The anchor moves even when the click deselects, so a later Shift range starts
                 // from this name.
@@ -63,7 +63,7 @@ namespace RandomNamePicker
                 // separately here.
                 selectedStudents.Clear();
                 selectedStudents.Add(studentName);
-                SetStudentLabelSelected(selectedLabel);
+                SetStudentLabelSelected(clickedLabel);
                 lastSelectedStudent = studentName;
             }
             
@@ -408,9 +408,9 @@ namespace RandomNamePicker
                         {
                             // The clicked label is skipped so it is not repainted before being set
                             // green.
-                            if (control is Label l && l != studentLabel)
+                            if (control is Label otherLabel && otherLabel != studentLabel)
                             {
-                                RestoreAttendanceBackColor(l);
+                                RestoreAttendanceBackColor(otherLabel);
                             }
                         }
                         
