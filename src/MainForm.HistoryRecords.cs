@@ -141,7 +141,7 @@ namespace RandomNamePicker
                 FlatAppearance = { BorderSize = 0 },
                 UseVisualStyleBackColor = false,
                 Location = new Point(120, 330),
-                Size = new Size(90, 30),
+                Size = new Size(90, BUTTON_HEIGHT),
                 Enabled = false
             };
             Action updateUndoStyle = () =>
@@ -171,7 +171,7 @@ namespace RandomNamePicker
                 FlatStyle = FlatStyle.Flat,
                 FlatAppearance = { BorderSize = 0 },
                 Location = new Point(280, 330),
-                Size = new Size(90, 30)
+                Size = new Size(90, BUTTON_HEIGHT)
             };
 
             // Rebuilding clears the selection, so undo is disabled until a row is selected again.
@@ -201,8 +201,8 @@ namespace RandomNamePicker
                     // The tag keeps the record kind and Id so the selection and click handlers can
                     // look the record up again in the matching list.
                     item.Tag = new StudentRecordKey { Kind = StudentRecordKind.ScoreConsume, Id = record.Id };
-                    bool isStrikeout = record.Action == ScoreConsumeAction.Undo || consumeUndoTargets.Contains(record.Id);
-                    item.ForeColor = isStrikeout ? Color.Red : Color.Black;
+                    bool showInRed = record.Action == ScoreConsumeAction.Undo || consumeUndoTargets.Contains(record.Id);
+                    item.ForeColor = showInRed ? Color.Red : Color.Black;
                     entries.Add(Tuple.Create(record.Timestamp, item));
                 }
                 foreach (var record in scoreChangeRecords.Where(record => record.StudentName == studentName))
@@ -216,8 +216,8 @@ namespace RandomNamePicker
                     item.SubItems.Add(text);
                     item.SubItems.Add(status);
                     item.Tag = new StudentRecordKey { Kind = StudentRecordKind.ScoreChange, Id = record.Id };
-                    bool isStrikeout = record.Action == ScoreChangeAction.Undo || scoreChangeUndoTargets.Contains(record.Id);
-                    item.ForeColor = isStrikeout ? Color.Red : Color.Black;
+                    bool showInRed = record.Action == ScoreChangeAction.Undo || scoreChangeUndoTargets.Contains(record.Id);
+                    item.ForeColor = showInRed ? Color.Red : Color.Black;
                     entries.Add(Tuple.Create(record.Timestamp, item));
                 }
                 foreach (var record in attendanceChangeRecords.Where(record => record.StudentName == studentName))
@@ -237,8 +237,8 @@ namespace RandomNamePicker
                     item.SubItems.Add(text);
                     item.SubItems.Add(status);
                     item.Tag = new StudentRecordKey { Kind = StudentRecordKind.Attendance, Id = record.Id };
-                    bool isStrikeout = record.Action == AttendanceRecordAction.Undo || attendanceUndoTargets.Contains(record.Id);
-                    item.ForeColor = isStrikeout ? Color.Red : Color.Black;
+                    bool showInRed = record.Action == AttendanceRecordAction.Undo || attendanceUndoTargets.Contains(record.Id);
+                    item.ForeColor = showInRed ? Color.Red : Color.Black;
                     entries.Add(Tuple.Create(record.Timestamp, item));
                 }
                 // LINQ's OrderByDescending is a stable sort. Rows with equal timestamps therefore

@@ -56,7 +56,7 @@ namespace RandomNamePicker
             cbPasswordEnabled.Text = "启用密码保护";
             cbPasswordEnabled.Location = new Point(PADDING_STANDARD, 30);
             cbPasswordEnabled.Size = new Size(150, 25);
-            cbPasswordEnabled.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            cbPasswordEnabled.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             // The checkbox starts from the stored flag. It is set before the CheckedChanged
             // handler is attached, so no event fires here.
             cbPasswordEnabled.Checked = this.passwordEnabled;
@@ -66,12 +66,12 @@ namespace RandomNamePicker
             lblCurrentPassword.Text = "当前密码:";
             lblCurrentPassword.Location = new Point(PADDING_STANDARD, 70);
             lblCurrentPassword.Size = new Size(BUTTON_WIDTH_MEDIUM, 25);
-            lblCurrentPassword.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblCurrentPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
 
             TextBox txtCurrentPassword = new TextBox();
             txtCurrentPassword.Location = new Point(110, 67);
             txtCurrentPassword.Size = new Size(200, 25);
-            txtCurrentPassword.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtCurrentPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtCurrentPassword.UseSystemPasswordChar = true;
             // All three password boxes accept at most 50 characters.
             txtCurrentPassword.MaxLength = 50;
@@ -84,12 +84,12 @@ namespace RandomNamePicker
             lblNewPassword.Text = "新密码:";
             lblNewPassword.Location = new Point(PADDING_STANDARD, 110);
             lblNewPassword.Size = new Size(BUTTON_WIDTH_MEDIUM, 25);
-            lblNewPassword.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblNewPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
 
             TextBox txtNewPassword = new TextBox();
             txtNewPassword.Location = new Point(110, 107);
             txtNewPassword.Size = new Size(200, 25);
-            txtNewPassword.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtNewPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtNewPassword.UseSystemPasswordChar = true;
             txtNewPassword.MaxLength = 50;
 
@@ -98,12 +98,12 @@ namespace RandomNamePicker
             lblConfirmPassword.Text = "确认密码:";
             lblConfirmPassword.Location = new Point(PADDING_STANDARD, 150);
             lblConfirmPassword.Size = new Size(BUTTON_WIDTH_MEDIUM, 25);
-            lblConfirmPassword.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblConfirmPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
 
             TextBox txtConfirmPassword = new TextBox();
             txtConfirmPassword.Location = new Point(110, 147);
             txtConfirmPassword.Size = new Size(200, 25);
-            txtConfirmPassword.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtConfirmPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtConfirmPassword.UseSystemPasswordChar = true;
             txtConfirmPassword.MaxLength = 50;
 
@@ -134,8 +134,8 @@ namespace RandomNamePicker
             Button btnOk = new Button();
             btnOk.Text = "确定";
             btnOk.Location = new Point(btnStartX, 250);
-            btnOk.Size = new Size(btnWidth, 30);
-            btnOk.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            btnOk.Size = new Size(btnWidth, BUTTON_HEIGHT);
+            btnOk.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             btnOk.BackColor = Color.FromArgb(0, 123, 255);
             btnOk.ForeColor = Color.White;
             btnOk.FlatStyle = FlatStyle.Flat;
@@ -145,8 +145,8 @@ namespace RandomNamePicker
             Button btnCancel = new Button();
             btnCancel.Text = "取消";
             btnCancel.Location = new Point(btnStartX + btnWidth + btnSpacing, 250);
-            btnCancel.Size = new Size(btnWidth, 30);
-            btnCancel.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            btnCancel.Size = new Size(btnWidth, BUTTON_HEIGHT);
+            btnCancel.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             btnCancel.BackColor = Color.FromArgb(108, 117, 125);
             btnCancel.ForeColor = Color.White;
             btnCancel.FlatStyle = FlatStyle.Flat;

@@ -142,7 +142,7 @@ namespace RandomNamePicker
 
                 // Ranks by the raw studentScores, with missing names counted as 0; LINQ ordering
                 // is stable, so tied students keep their order from names.
-                var scoreGroups = names
+                var rankedStudents = names
                     .Select(name => new
                     {
                         Name = name,
@@ -151,7 +151,7 @@ namespace RandomNamePicker
                     .OrderByDescending(x => x.Score)
                     .ToList();
 
-                int totalCount = scoreGroups.Count;
+                int totalCount = rankedStudents.Count;
                 // Columns are the ceiling of the square root of the count: 30 students gives
                 // ceil(5.48) = 6 columns and ceil(30 / 6) = 5 rows. Max keeps at least one column
                 // when the list is empty, so the divisions below never divide by zero.
@@ -173,9 +173,9 @@ namespace RandomNamePicker
                     gridPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / rows));
                 }
 
-                for (int i = 0; i < scoreGroups.Count; i++)
+                for (int i = 0; i < rankedStudents.Count; i++)
                 {
-                    var student = scoreGroups[i];
+                    var student = rankedStudents[i];
 
                     // Row-major fill: with 6 columns, index 13 goes to row 2, column 1.
                     int row = i / gridSize;
@@ -227,7 +227,7 @@ namespace RandomNamePicker
 
                 lblResult.TextAlign = ContentAlignment.MiddleCenter;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // If measuring or font creation throws, a fixed 48 pt bold font is used instead.
                 lblResult.Font = CreateFont("微软雅黑", 48, FontStyle.Bold);
@@ -308,7 +308,7 @@ namespace RandomNamePicker
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -447,7 +447,7 @@ namespace RandomNamePicker
         // 【初始创建】仅在第一次创建网格时使用
         private void CreateInitialGrid(TableLayoutPanel gridPanel, dynamic updatedScores, string selectedStudent)
         {
-            // ✅ 暂停布局 - 防止创建控件时触发频繁布局计算
+            // 暂停布局 - 防止创建控件时触发频繁布局计算
             gridPanel.SuspendLayout();
 
             try
@@ -494,7 +494,7 @@ namespace RandomNamePicker
                     Label studentLabel = CreateStudentLabel(student.Name, student.Score,
                         currentDisplayUnit, isSelected, isAttendanceDisplay);
 
-                    // ✅ 闭包：标签本身的点击处理
+                    // 闭包：标签本身的点击处理
                     studentLabel.Click += (s, e) =>
                     {
                         // The name is read from the label's Tag at click time instead of being
@@ -518,7 +518,7 @@ namespace RandomNamePicker
             }
             finally
             {
-                // ✅ 恢复布局
+                // 恢复布局
                 gridPanel.ResumeLayout(true);
             }
         }
@@ -537,7 +537,6 @@ namespace RandomNamePicker
             // / 4 = 146 px per cell.
             int cellWidth = (gridPanel.Width - (columnCount + 1) * 3) / columnCount;
             int cellHeight = (gridPanel.Height - (rowCount + 1) * 3) / rowCount;
-            int cellSize = Math.Min(cellWidth, cellHeight);
 
             foreach (Control control in gridPanel.Controls)
             {

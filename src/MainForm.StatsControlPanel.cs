@@ -485,18 +485,18 @@ namespace RandomNamePicker
             };
 
             // 默认配置按钮（与清除颜色按钮样式一致）
-            Button btnClose = new Button();
-            btnClose.Text = "默认配置";
-            btnClose.BackColor = Color.FromArgb(220, 53, 69); // 红色
-            btnClose.ForeColor = Color.White;
-            btnClose.FlatStyle = FlatStyle.Flat;
-            btnClose.FlatAppearance.BorderSize = 0;
-            btnClose.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
-            btnClose.Cursor = Cursors.Hand;
+            Button btnRestoreDefaults = new Button();
+            btnRestoreDefaults.Text = "默认配置";
+            btnRestoreDefaults.BackColor = Color.FromArgb(220, 53, 69); // 红色
+            btnRestoreDefaults.ForeColor = Color.White;
+            btnRestoreDefaults.FlatStyle = FlatStyle.Flat;
+            btnRestoreDefaults.FlatAppearance.BorderSize = 0;
+            btnRestoreDefaults.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
+            btnRestoreDefaults.Cursor = Cursors.Hand;
             // Order: password gate, then a Yes/No warning that defaults to No, then
             // RestoreDefaultConfiguration, a completion message, and closing parentForm. Closing
             // discards this strip along with the values it showed.
-            btnClose.Click += (s, e) =>
+            btnRestoreDefaults.Click += (s, e) =>
             {
                 // 检查是否启用了密码保护且设置了密码
                 if (passwordEnabled && !string.IsNullOrEmpty(password))
@@ -734,8 +734,8 @@ namespace RandomNamePicker
                         // widthForFixed, but never below the ratio of the minimum total to the
                         // nominal total. The per-control minimum is still applied afterwards in
                         // scaleWidth.
-                        scale = Math.Max((float)minFixedTotal / (float)nominalFixedTotal,
-                                         (float)widthForFixed / (float)nominalFixedTotal);
+                        scale = Math.Max((float)minFixedTotal / nominalFixedTotal,
+                                         (float)widthForFixed / nominalFixedTotal);
                     }
                 }
 
@@ -746,7 +746,7 @@ namespace RandomNamePicker
                 {
                     // Each nominal width is multiplied by scale and rounded, then raised to that
                     // control's minimum, or to 10 px when allowBelowMin is set.
-                    int calc = (int)Math.Round((double)(baseWidth * scale));
+                    int calc = (int)Math.Round(baseWidth * scale);
                     return allowBelowMin ? Math.Max(10, calc) : Math.Max(minWidth, calc);
                 };
 
@@ -809,7 +809,7 @@ namespace RandomNamePicker
                 }
 
                 // 第二行右侧：颜色选择、清除颜色、出勤、默认配置
-                Button[] flexButtons = { btnColorPicker, btnClearColor, btnAttendanceSetting, btnClose };
+                Button[] flexButtons = { btnColorPicker, btnClearColor, btnAttendanceSetting, btnRestoreDefaults };
                 foreach (Button flexButton in flexButtons)
                 {
                     flexButton.Location = new Point(posX, secondRowY);
@@ -841,7 +841,7 @@ namespace RandomNamePicker
             // 添加控件到控制面板
             controlPanel.Controls.AddRange(new Control[] {
                 btnResetScore, btnExport, btnSound, btnAddSoundSetting, btnSubSoundSetting, btnHotkeySetting, btnPasswordSetting, // 第一行：七个按钮
-                lblUnit, txtUnitPanel, lblInputTimeout, txtInputTimeoutPanel, lblInputTimeoutUnit, lblEffectDuration, txtEffectDurationPanel, lblEffectDurationUnit, lblColorSetting, cmbCondition, txtThresholdPanel, lblUnit2, btnColorPicker, btnClearColor, btnAttendanceSetting, btnClose, // 第二行：分数单位 + 序号等待 + 效果时长 + 背景色条件 + 功能按钮
+                lblUnit, txtUnitPanel, lblInputTimeout, txtInputTimeoutPanel, lblInputTimeoutUnit, lblEffectDuration, txtEffectDurationPanel, lblEffectDurationUnit, lblColorSetting, cmbCondition, txtThresholdPanel, lblUnit2, btnColorPicker, btnClearColor, btnAttendanceSetting, btnRestoreDefaults, // 第二行：分数单位 + 序号等待 + 效果时长 + 背景色条件 + 功能按钮
                 lblHelp // 第三行：提示标签
             });
 
