@@ -21,7 +21,6 @@ using FormsListViewItem = System.Windows.Forms.ListViewItem;
 using FormsOpenFileDialog = System.Windows.Forms.OpenFileDialog;
 using List = System.Collections.Generic.List<string>;
 using MessageBox = System.Windows.Forms.MessageBox;
-using SystemForm = System.Windows.Forms.Form;
 
 namespace RandomNamePicker
 {
@@ -34,9 +33,9 @@ namespace RandomNamePicker
         /// sound path, and the score change is read back from the text of the third column, so that
         /// column's text format is effectively part of the data.
         /// </summary>
-        private void ShowAttendanceTypeSettingForm(SystemForm parentForm)
+        private void ShowAttendanceTypeSettingForm(Form parentForm)
         {
-            using SystemForm attendanceForm = new SystemForm();
+            using Form attendanceForm = new Form();
             attendanceForm.Text = "出勤类型设置";
             attendanceForm.Size = new Size(560, 400);
             attendanceForm.StartPosition = FormStartPosition.CenterParent;
@@ -86,7 +85,7 @@ namespace RandomNamePicker
             // the list.
             Func<string, int, Tuple<string, int>> showEditTypeDialog = delegate (string currentTypeName, int currentValue)
             {
-                using SystemForm editDialog = new SystemForm();
+                using Form editDialog = new Form();
                 editDialog.Text = "编辑类型";
                 editDialog.Size = new Size(300, 240);
                 editDialog.StartPosition = FormStartPosition.CenterParent;

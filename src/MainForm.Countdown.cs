@@ -189,10 +189,10 @@ namespace RandomNamePicker
                     
                     int panelWidth = controlPanel.Width;
                     // All sizes scale with panel width but have floors. For a 600-pixel panel:
-                    // height is the larger of BUTTON_WIDTH_SMALL and 50, spacing max(10, 7) = 10,
-                    // controlWidth max(70, 60) = 70, buttonWidth max(70, 75) = 75, fontSize 11,
-                    // fontSizeLabel 12, fontSizeButton 10.
-                    int panelHeight = Math.Max(BUTTON_WIDTH_SMALL, panelWidth / 12);
+                    // height is the larger of 60 and 50, spacing max(10, 7) = 10,
+                    // controlWidth max(70, 60) = 70, buttonWidth max(70, 75) = 75, fontSizeLabel 11,
+                    // fontSizeNum 12, fontSizeButton 10.
+                    int panelHeight = Math.Max(60, panelWidth / 12);
                     controlPanel.Height = panelHeight;
                     
                     // 布局参数
@@ -202,8 +202,8 @@ namespace RandomNamePicker
                     // The button height is clamped to 32–45 pixels and otherwise leaves one
                     // spacing above and below inside the panel.
                     int controlHeight = Math.Max(32, Math.Min(45, panelHeight - spacing * 2));
-                    int fontSize = Math.Max(11, Math.Min(14, panelWidth / 60));
-                    int fontSizeLabel = Math.Max(12, Math.Min(16, panelWidth / 50));
+                    int fontSizeLabel = Math.Max(11, Math.Min(14, panelWidth / 60));
+                    int fontSizeNum = Math.Max(12, Math.Min(16, panelWidth / 50));
                     int fontSizeButton = Math.Max(10, Math.Min(13, panelWidth / 60));
                     
                     // 更新字体大小
@@ -213,8 +213,8 @@ namespace RandomNamePicker
                     
                     // Each new Font instance is shared by two or three controls, so each old
                     // instance is disposed once below.
-                    var newFontLabel = new Font("微软雅黑", fontSize, FontStyle.Regular);
-                    var newFontNum = new Font("微软雅黑", fontSizeLabel, FontStyle.Regular);
+                    var newFontLabel = new Font("微软雅黑", fontSizeLabel, FontStyle.Regular);
+                    var newFontNum = new Font("微软雅黑", fontSizeNum, FontStyle.Regular);
                     var newFontButton = new Font("微软雅黑", fontSizeButton, FontStyle.Regular);
                     
                     lblMinutes.Font = newFontLabel;

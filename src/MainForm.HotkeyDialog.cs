@@ -63,7 +63,7 @@ namespace RandomNamePicker
             TextBox txtAddKey = new TextBox();
             txtAddKey.Text = GetKeyDisplayName(addScoreKey);
             txtAddKey.Location = new Point(130, 27);
-            txtAddKey.Size = new Size(FONT_SIZE_LARGE, 25);
+            txtAddKey.Size = new Size(120, 25);
             // Read-only, so the shown key changes only through the Set button's capture path and
             // Reset, never by typing.
             txtAddKey.ReadOnly = true;
@@ -72,7 +72,7 @@ namespace RandomNamePicker
             Button btnSetAdd = new Button();
             btnSetAdd.Text = "设置";
             btnSetAdd.Location = new Point(260, 25);
-            btnSetAdd.Size = new Size(BUTTON_WIDTH_SMALL, 30);
+            btnSetAdd.Size = new Size(BUTTON_WIDTH_SMALL, BUTTON_HEIGHT);
             btnSetAdd.BackColor = Color.FromArgb(23, 162, 184);
             btnSetAdd.ForeColor = Color.White;
             btnSetAdd.FlatStyle = FlatStyle.Flat;
@@ -86,14 +86,14 @@ namespace RandomNamePicker
             TextBox txtSubKey = new TextBox();
             txtSubKey.Text = GetKeyDisplayName(subScoreKey);
             txtSubKey.Location = new Point(130, 67);
-            txtSubKey.Size = new Size(FONT_SIZE_LARGE, 25);
+            txtSubKey.Size = new Size(120, 25);
             txtSubKey.ReadOnly = true;
             txtSubKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
             txtSubKey.TextAlign = HorizontalAlignment.Center;
             Button btnSetSub = new Button();
             btnSetSub.Text = "设置";
             btnSetSub.Location = new Point(260, 65);
-            btnSetSub.Size = new Size(BUTTON_WIDTH_SMALL, 30);
+            btnSetSub.Size = new Size(BUTTON_WIDTH_SMALL, BUTTON_HEIGHT);
             btnSetSub.BackColor = Color.FromArgb(255, 193, 7);
             btnSetSub.ForeColor = Color.White;
             btnSetSub.FlatStyle = FlatStyle.Flat;
@@ -116,7 +116,7 @@ namespace RandomNamePicker
             Button btnSetStart = new Button();
             btnSetStart.Text = "设置";
             btnSetStart.Location = new Point(260, 105);
-            btnSetStart.Size = new Size(BUTTON_WIDTH_SMALL, 30);
+            btnSetStart.Size = new Size(BUTTON_WIDTH_SMALL, BUTTON_HEIGHT);
             btnSetStart.BackColor = Color.FromArgb(111, 66, 193);
             btnSetStart.ForeColor = Color.White;
             btnSetStart.FlatStyle = FlatStyle.Flat;
@@ -137,7 +137,7 @@ namespace RandomNamePicker
             Button btnSetGroupPick = new Button();
             btnSetGroupPick.Text = "设置";
             btnSetGroupPick.Location = new Point(260, 145);
-            btnSetGroupPick.Size = new Size(BUTTON_WIDTH_SMALL, 30);
+            btnSetGroupPick.Size = new Size(BUTTON_WIDTH_SMALL, BUTTON_HEIGHT);
             btnSetGroupPick.BackColor = Color.FromArgb(0, 150, 136);
             btnSetGroupPick.ForeColor = Color.White;
             btnSetGroupPick.FlatStyle = FlatStyle.Flat;
@@ -148,7 +148,7 @@ namespace RandomNamePicker
             Label lblCountdownKey = new Label();
             lblCountdownKey.Text = "打开倒计时快捷键:";
             lblCountdownKey.Location = new Point(PADDING_STANDARD, 190);
-            lblCountdownKey.Size = new Size(FONT_SIZE_LARGE, 25);
+            lblCountdownKey.Size = new Size(120, 25);
             lblCountdownKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
             TextBox txtCountdownKey = new TextBox();
             txtCountdownKey.Text = GetKeyDisplayName(countdownKey);
@@ -160,7 +160,7 @@ namespace RandomNamePicker
             Button btnSetCountdown = new Button();
             btnSetCountdown.Text = "设置";
             btnSetCountdown.Location = new Point(270, 185);
-            btnSetCountdown.Size = new Size(BUTTON_WIDTH_SMALL, 30);
+            btnSetCountdown.Size = new Size(BUTTON_WIDTH_SMALL, BUTTON_HEIGHT);
             btnSetCountdown.BackColor = Color.FromArgb(255, 87, 34);
             btnSetCountdown.ForeColor = Color.White;
             btnSetCountdown.FlatStyle = FlatStyle.Flat;
@@ -181,7 +181,7 @@ namespace RandomNamePicker
             Button btnSetCountdownStart = new Button();
             btnSetCountdownStart.Text = "设置";
             btnSetCountdownStart.Location = new Point(270, 225);
-            btnSetCountdownStart.Size = new Size(BUTTON_WIDTH_SMALL, 30);
+            btnSetCountdownStart.Size = new Size(BUTTON_WIDTH_SMALL, BUTTON_HEIGHT);
             btnSetCountdownStart.BackColor = Color.FromArgb(52, 152, 219);
             btnSetCountdownStart.ForeColor = Color.White;
             btnSetCountdownStart.FlatStyle = FlatStyle.Flat;
@@ -202,7 +202,7 @@ namespace RandomNamePicker
             Button btnSetCountdownPause = new Button();
             btnSetCountdownPause.Text = "设置";
             btnSetCountdownPause.Location = new Point(270, 265);
-            btnSetCountdownPause.Size = new Size(BUTTON_WIDTH_SMALL, 30);
+            btnSetCountdownPause.Size = new Size(BUTTON_WIDTH_SMALL, BUTTON_HEIGHT);
             btnSetCountdownPause.BackColor = Color.FromArgb(255, 159, 64);
             btnSetCountdownPause.ForeColor = Color.White;
             btnSetCountdownPause.FlatStyle = FlatStyle.Flat;
@@ -223,7 +223,7 @@ namespace RandomNamePicker
             Button btnSetCountdownStop = new Button();
             btnSetCountdownStop.Text = "设置";
             btnSetCountdownStop.Location = new Point(270, 305);
-            btnSetCountdownStop.Size = new Size(BUTTON_WIDTH_SMALL, 30);
+            btnSetCountdownStop.Size = new Size(BUTTON_WIDTH_SMALL, BUTTON_HEIGHT);
             btnSetCountdownStop.BackColor = Color.FromArgb(200, 35, 51);
             btnSetCountdownStop.ForeColor = Color.White;
             btnSetCountdownStop.FlatStyle = FlatStyle.Flat;
