@@ -111,13 +111,13 @@ namespace RandomNamePicker
             // A kept student whose old group value matches a local key is moved to that key's new
             // display name. If no key matches, the old value is left as it was.
             List<string> retainedKeys = previousAssignments.Keys.ToList();
-            foreach (string key in retainedKeys)
+            foreach (string studentName in retainedKeys)
             {
-                string oldGroupName = previousAssignments[key];
+                string oldGroupName = previousAssignments[studentName];
                 string displayName;
                 if (groupLocalToDisplay.TryGetValue(oldGroupName, out displayName))
                 {
-                    studentGroups[key] = displayName;
+                    studentGroups[studentName] = displayName;
                 }
             }
 
@@ -441,7 +441,7 @@ namespace RandomNamePicker
             btnReset.FlatStyle = FlatStyle.Flat;
             btnReset.FlatAppearance.BorderSize = 0;
             btnReset.Location = new Point(5, y);
-            btnReset.Size = new Size(180, 30);
+            btnReset.Size = new Size(180, BUTTON_HEIGHT);
             btnReset.Cursor = Cursors.Hand;
             panel.Controls.Add(btnReset);
 
@@ -562,7 +562,7 @@ namespace RandomNamePicker
             btnReset.FlatStyle = FlatStyle.Flat;
             btnReset.FlatAppearance.BorderSize = 0;
             btnReset.Location = new Point(x, y);
-            btnReset.Size = new Size(BUTTON_WIDTH_MEDIUM, 30);
+            btnReset.Size = new Size(BUTTON_WIDTH_MEDIUM, BUTTON_HEIGHT);
             btnReset.Cursor = Cursors.Hand;
             panel.Controls.Add(btnReset);
             x += 90;

@@ -172,8 +172,7 @@ namespace RandomNamePicker
                 int digits = totalLines.ToString().Length; // 1..5 等
                 string sample = new string('9', digits);
                 int panelWidth = TextRenderer.MeasureText(sample, nameTextBox.Font).Width + 12;
-                int newWidth = Math.Max(40, panelWidth);
-                lineNumberPanel.Width = newWidth;
+                lineNumberPanel.Width = Math.Max(40, panelWidth);
                 lineNumberPanel.Invalidate();
             };
             // Text and font changes can alter the digit count, so they resize the gutter. Resize,
@@ -324,7 +323,7 @@ namespace RandomNamePicker
 
             btnViewGroups.Click += (s, e) => ShowCurrentGroups();
 
-            // 新增：手动分组按钮
+            // 手动分组按钮
             Button btnManualGroup = new Button();
             btnManualGroup.Text = "手动分组";
             btnManualGroup.Dock = DockStyle.Fill;
@@ -377,8 +376,7 @@ namespace RandomNamePicker
             {
                 // The width comes from the panel's client width and is recomputed on panel and
                 // form size changes. It is also set once now so the first layout is correct.
-                int contentW = buttonPanel.ClientSize.Width;
-                buttonContainer.Width = contentW;
+                buttonContainer.Width = buttonPanel.ClientSize.Width;
             };
             buttonPanel.SizeChanged += (s, e) => updateButtonLayout();
             nameManagerForm.SizeChanged += (s, e) => updateButtonLayout();
