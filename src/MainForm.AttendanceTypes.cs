@@ -15,11 +15,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Application = System.Windows.Forms.Application;
 using Button = System.Windows.Forms.Button;
-using FormsDialogResult = System.Windows.Forms.DialogResult;
-using FormsHorizontalAlignment = System.Windows.Forms.HorizontalAlignment;
-using FormsListViewItem = System.Windows.Forms.ListViewItem;
-using FormsOpenFileDialog = System.Windows.Forms.OpenFileDialog;
-using List = System.Collections.Generic.List<string>;
 using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace RandomNamePicker
@@ -106,7 +101,7 @@ namespace RandomNamePicker
                 txtTypeName.Location = new Point(20, 42);
                 txtTypeName.Size = new Size(245, 25);
                 txtTypeName.Font = CreateFont("微软雅黑", 10F, FontStyle.Regular);
-                txtTypeName.TextAlign = FormsHorizontalAlignment.Center;
+                txtTypeName.TextAlign = HorizontalAlignment.Center;
                 txtTypeName.Text = currentTypeName ?? "";
                 // Limits typed names to 50 characters; the other paths that produce names, such as
                 // the add box, have no such limit.
@@ -122,7 +117,7 @@ namespace RandomNamePicker
                 numScore.Location = new Point(20, 102);
                 numScore.Size = new Size(245, 25);
                 numScore.Font = CreateFont("微软雅黑", 10F, FontStyle.Regular);
-                numScore.TextAlign = FormsHorizontalAlignment.Center;
+                numScore.TextAlign = HorizontalAlignment.Center;
                 numScore.Minimum = -999;
                 numScore.Maximum = 999;
                 // Assigning a Value outside Minimum and Maximum would throw
@@ -161,7 +156,7 @@ namespace RandomNamePicker
                 // The cancel button closes the modal dialog through its DialogResult. The confirm
                 // button has none, so it can validate first and set OK itself only when the name
                 // passes.
-                btnCancel.DialogResult = FormsDialogResult.Cancel;
+                btnCancel.DialogResult = DialogResult.Cancel;
 
                 btnConfirm.Click += delegate
                 {
@@ -182,7 +177,7 @@ namespace RandomNamePicker
                         return;
                     }
 
-                    editDialog.DialogResult = FormsDialogResult.OK;
+                    editDialog.DialogResult = DialogResult.OK;
                     editDialog.Close();
                 };
 
@@ -200,7 +195,7 @@ namespace RandomNamePicker
 
                 // A form shown with ShowDialog is hidden rather than disposed when it closes, so
                 // its text box and number box can still be read here.
-                if (editDialog.ShowDialog(attendanceForm) == FormsDialogResult.OK)
+                if (editDialog.ShowDialog(attendanceForm) == DialogResult.OK)
                 {
                     return Tuple.Create(txtTypeName.Text.Trim(), (int)numScore.Value);
                 }
@@ -227,9 +222,9 @@ namespace RandomNamePicker
             // acts on SelectedItems[0].
             listTypes.HideSelection = false;
             listTypes.HeaderStyle = ColumnHeaderStyle.Nonclickable;
-            listTypes.Columns.Add("出勤类型", 100, FormsHorizontalAlignment.Center);
-            listTypes.Columns.Add("音效", 160, FormsHorizontalAlignment.Center);
-            listTypes.Columns.Add("加减分", 60, FormsHorizontalAlignment.Center);
+            listTypes.Columns.Add("出勤类型", 100, HorizontalAlignment.Center);
+            listTypes.Columns.Add("音效", 160, HorizontalAlignment.Center);
+            listTypes.Columns.Add("加减分", 60, HorizontalAlignment.Center);
             // With OwnerDraw on, the two handlers below paint every header and cell themselves,
             // centring the text on a single line.
             listTypes.OwnerDraw = true;
@@ -308,7 +303,7 @@ namespace RandomNamePicker
                 string soundPath = GetAttendanceSoundPath(attendanceType);
                 string soundText = string.IsNullOrWhiteSpace(soundPath) ? "默认" : soundPath;
                 int scoreDelta = GetAttendanceScoreDelta(attendanceType);
-                FormsListViewItem item = new FormsListViewItem(new[] { attendanceType, soundText, formatScoreDeltaText(scoreDelta) });
+                ListViewItem item = new ListViewItem(new[] { attendanceType, soundText, formatScoreDeltaText(scoreDelta) });
                 item.Tag = soundPath ?? "";
                 listTypes.Items.Add(item);
             }
@@ -416,14 +411,14 @@ namespace RandomNamePicker
                     return;
                 }
 
-                bool exists = listTypes.Items.Cast<FormsListViewItem>().Any(listItem => string.Equals(listItem.Text, newType, StringComparison.OrdinalIgnoreCase));
+                bool exists = listTypes.Items.Cast<ListViewItem>().Any(listItem => string.Equals(listItem.Text, newType, StringComparison.OrdinalIgnoreCase));
                 if (exists)
                 {
                     System.Windows.Forms.MessageBox.Show("该出勤类型已存在。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
 
-                FormsListViewItem newItem = new FormsListViewItem(new[] { newType, "默认", "0" });
+                ListViewItem newItem = new ListViewItem(new[] { newType, "默认", "0" });
                 newItem.Tag = "";
                 listTypes.Items.Add(newItem);
                 txtNewType.Clear();
@@ -454,10 +449,10 @@ namespace RandomNamePicker
 
                 // The filter also offers all files, so the extension is checked again after a file
                 // is chosen.
-                using FormsOpenFileDialog soundDialog = new FormsOpenFileDialog();
+                using OpenFileDialog soundDialog = new OpenFileDialog();
                 soundDialog.Filter = "音频文件|*.wav;*.mp3|所有文件|*.*";
                 soundDialog.Title = "选择出勤类型音效文件";
-                if (soundDialog.ShowDialog() != FormsDialogResult.OK)
+                if (soundDialog.ShowDialog() != DialogResult.OK)
                 {
                     return;
                 }
@@ -473,7 +468,7 @@ namespace RandomNamePicker
                     return;
                 }
 
-                FormsListViewItem item = listTypes.SelectedItems[0];
+                ListViewItem item = listTypes.SelectedItems[0];
                 // The full path goes into both the Tag, which is used when saving, and the visible
                 // sound column.
                 item.Tag = selectedSoundPath;
@@ -488,7 +483,7 @@ namespace RandomNamePicker
                     return;
                 }
 
-                FormsListViewItem item = listTypes.SelectedItems[0];
+                ListViewItem item = listTypes.SelectedItems[0];
                 item.Tag = "";
                 // Guards against a row that has fewer than two subitems before touching the sound
                 // column.
@@ -506,7 +501,7 @@ namespace RandomNamePicker
                     return;
                 }
 
-                FormsListViewItem selectedItem = listTypes.SelectedItems[0];
+                ListViewItem selectedItem = listTypes.SelectedItems[0];
                 string currentTypeName = selectedItem.Text.Trim();
                 // The current score is recovered from the displayed text, for example "+5" becomes
                 // 5. A row without a third column starts at 0.
@@ -524,7 +519,7 @@ namespace RandomNamePicker
                 // The selected row itself is excluded, so keeping the same name or changing only
                 // its case (for example "late" to "Late") is allowed. A clash with any other row,
                 // ignoring case, is refused.
-                bool hasDuplicate = listTypes.Items.Cast<FormsListViewItem>().Any(item =>
+                bool hasDuplicate = listTypes.Items.Cast<ListViewItem>().Any(item =>
                     !ReferenceEquals(item, selectedItem) &&
                     string.Equals(item.Text.Trim(), newTypeName, StringComparison.OrdinalIgnoreCase));
 
@@ -552,11 +547,11 @@ namespace RandomNamePicker
             // change.
             btnConfirm.Click += delegate
             {
-                List updatedTypes = new List();
+                List<string> updatedTypes = new List<string>();
                 Dictionary<string, string> updatedPaths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 Dictionary<string, int> updatedScoreDeltas = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-                foreach (FormsListViewItem item in listTypes.Items)
+                foreach (ListViewItem item in listTypes.Items)
                 {
                     string type = item.Text.Trim();
                     if (string.IsNullOrEmpty(type))
@@ -587,8 +582,8 @@ namespace RandomNamePicker
                 // No returns while the dialog is still open and the edits are intact.
                 if (updatedTypes.Count == 0)
                 {
-                    FormsDialogResult confirm = System.Windows.Forms.MessageBox.Show("当前没有任何出勤类型，确定要保存吗？", "确认", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
-                    if (confirm != FormsDialogResult.Yes)
+                    DialogResult confirm = System.Windows.Forms.MessageBox.Show("当前没有任何出勤类型，确定要保存吗？", "确认", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+                    if (confirm != DialogResult.Yes)
                     {
                         return;
                     }
@@ -688,7 +683,7 @@ namespace RandomNamePicker
 
                     // Returns at the first entry whose key matches. Later entries that hold the
                     // same key are never reported, and the user's answer alone decides the result.
-                    return (result == FormsDialogResult.Yes);
+                    return (result == DialogResult.Yes);
                 }
             }
 
