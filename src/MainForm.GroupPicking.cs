@@ -1,8 +1,8 @@
 /*
  * The main window's picking switches, group picking and score keys. Group picking shares timer1
  * and isPicking with TogglePicking: isGroupPickingMode tells timer1_Tick to roll the remaining
- * groups (groupList) instead of the remaining students, and tempGroupList keeps the groups the
- * remaining list was filled from, so other groups (a grouping with another count) refill it. A
+ * groups (remainingGroups) instead of the remaining students, and pickableGroups keeps the groups
+ * the remaining list was filled from, so other groups (a grouping with another count) refill it. A
  * picked group shows as its name (第N组), which IsGroupPickName recognises, so the add and subtract
  * keys score the whole group.
  */
@@ -65,11 +65,11 @@ namespace RandomNamePicker
 
                 if (!cbAllowDuplicate.Checked)
                 {
-                    groupList.Remove(groupName);
-                    if (groupList.Count == 0)
+                    remainingGroups.Remove(groupName);
+                    if (remainingGroups.Count == 0)
                     {
                         // 所有班级抽完后重新开始一轮
-                        groupList = new List<string>(tempGroupList);
+                        remainingGroups = new List<string>(pickableGroups);
                     }
                 }
 
@@ -85,10 +85,10 @@ namespace RandomNamePicker
         private List<string> SyncGroupList()
         {
             List<string> currentGroups = groupDisplayOrder.Where(g => GetStudentsInGroup(g).Count > 0).ToList();
-            if (!currentGroups.SequenceEqual(tempGroupList))
+            if (!currentGroups.SequenceEqual(pickableGroups))
             {
-                tempGroupList = currentGroups;
-                groupList = new List<string>(currentGroups);
+                pickableGroups = currentGroups;
+                remainingGroups = new List<string>(currentGroups);
             }
             return currentGroups;
         }

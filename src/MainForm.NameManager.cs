@@ -434,8 +434,8 @@ namespace RandomNamePicker
                     names.AddRange(validNames);
                     // The pick pool is rebuilt from the full new roster and reshuffled, so any
                     // progress through the previous pool is dropped.
-                    tempList = new List<string>(names);
-                    ShuffleList(tempList); // 重新洗牌
+                    remainingNames = new List<string>(names);
+                    ShuffleList(remainingNames); // 重新洗牌
                     // 顺序点名持久化索引不应被重置为0（否则关闭应用后重新打开可能变成第1位）
                     if (sequentialIndex < 0 || sequentialIndex >= names.Count) sequentialIndex = 0;
 

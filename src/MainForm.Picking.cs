@@ -20,7 +20,7 @@ namespace RandomNamePicker
         {
             // Covers an empty or missing names file; with a list that refills itself this is the
             // only way the message shows.
-            if (tempList == null || tempList.Count == 0)
+            if (remainingNames == null || remainingNames.Count == 0)
             {
                 MessageBox.Show("所有姓名已抽完！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -71,23 +71,23 @@ namespace RandomNamePicker
                 // on screen; a stop with no tick in between (index -1) removes nothing.
                 if (!cbAllowDuplicate.Checked && !string.IsNullOrEmpty(lblResult.Text) && currentIndex >= 0)
                 {
-                    tempList.RemoveAt(currentIndex);  // 使用当前索引而不是 IndexOf
-                    if (tempList.Count == 0)
+                    remainingNames.RemoveAt(currentIndex);  // 使用当前索引而不是 IndexOf
+                    if (remainingNames.Count == 0)
                     {
                         // Once every name has been drawn, the pool refills from the full list so
                         // the next round starts complete.
-                        tempList = new List<string>(names); // 重置列表
-                        ShuffleList(tempList); // 重新打乱
+                        remainingNames = new List<string>(names); // 重置列表
+                        ShuffleList(remainingNames); // 重新打乱
                     }
                     else
                     {
-                        ShuffleList(tempList);
+                        ShuffleList(remainingNames);
                     }
                 }
                 else if (cbAllowDuplicate.Checked)
                 {
                     // 允许重复时，每次都打乱整个列表
-                    ShuffleList(tempList);
+                    ShuffleList(remainingNames);
                 }
 
                 currentDisplayedName = lblResult.Text;
@@ -106,7 +106,7 @@ namespace RandomNamePicker
         /// </summary>
         private void timer1_Tick(object sender, EventArgs e)
         {
-            if (tempList.Count > 0)
+            if (remainingNames.Count > 0)
             {
                 // 保存当前文本用于比较
                 string oldText = lblResult.Text;
@@ -114,14 +114,14 @@ namespace RandomNamePicker
                 if (isGroupPickingMode)
                 {
                     // 分组点名：在剩余班级中滚动（停止时按显示的组名移除）
-                    lblResult.Text = groupList[GetRandomIndex(groupList.Count)];
+                    lblResult.Text = remainingGroups[GetRandomIndex(remainingGroups.Count)];
                 }
                 else
                 {
                     // Kept in a field so TogglePicking can remove exactly the name that is displayed
                     // when picking stops.
-                    currentIndex = GetRandomIndex(tempList.Count);
-                    lblResult.Text = tempList[currentIndex];
+                    currentIndex = GetRandomIndex(remainingNames.Count);
+                    lblResult.Text = remainingNames[currentIndex];
                 }
                 
                 if (cbColorful.Checked)
@@ -206,7 +206,7 @@ namespace RandomNamePicker
                     names = new List<string>(File.ReadAllLines(filePath, Encoding.UTF8));
                     // The pool is a copy, so removing picks never touches the master list used for
                     // refills and reset.
-                    tempList = new List<string>(names);
+                    remainingNames = new List<string>(names);
                     lblTotal.Text = $"总人数：{names.Count}";
                 }
                 else
@@ -229,12 +229,12 @@ namespace RandomNamePicker
             if (IsGroupPickName(currentDisplayedName))
             {
                 SyncGroupList(); // 还没有分组点名或分组变化时，剩余的是全部班级
-                lblRemaining.Text = $"剩余组数：{groupList.Count}";
+                lblRemaining.Text = $"剩余组数：{remainingGroups.Count}";
                 lblRound.Text = $"已进行轮次：{totalGroupPickRounds}";
                 return;
             }
             // 按顺序点名时剩余的是本遍还没点到的人
-            lblRemaining.Text = $"剩余人数：{(isSequentialPicking ? names.Count - sequentialIndex : tempList.Count)}";
+            lblRemaining.Text = $"剩余人数：{(isSequentialPicking ? names.Count - sequentialIndex : remainingNames.Count)}";
             lblRound.Text = $"已进行轮次：{totalRounds}";
         }
 
@@ -245,15 +245,15 @@ namespace RandomNamePicker
         /// <param name="e">事件参数</param>
         private void btnReset_Click(object sender, EventArgs e)
         {
-            tempList = new List<string>(names);
+            remainingNames = new List<string>(names);
             // Shuffling on reset changes only the list order, because picks are random indexes
             // into it.
-            ShuffleList(tempList);
+            ShuffleList(remainingNames);
             totalRounds = 0;
             currentIndex = 0;  // 重置当前索引
             namePickCount.Clear();  // 清空点名计数
             sequentialIndex = 0;  // 按顺序点名从第一位重新开始
-            groupList = new List<string>(tempGroupList);
+            remainingGroups = new List<string>(pickableGroups);
             groupPickCount.Clear();
             totalGroupPickRounds = 0;
             StopScoreEffect();
@@ -282,7 +282,7 @@ namespace RandomNamePicker
         /// </summary>
         /// <param name="sender">事件发送者</param>
         /// <param name="e">事件参数</param>
-        private void btnExit_Click(object sender, EventArgs e)
+        private void btnCountdown_Click(object sender, EventArgs e)
         {
             ShowCountdownWindow();
         }
@@ -306,9 +306,9 @@ namespace RandomNamePicker
             btnReset_Click(sender, e);
         }
 
-        private void menuItemExit_Click(object sender, EventArgs e)
+        private void menuItemCountdown_Click(object sender, EventArgs e)
         {
-            btnExit_Click(sender, e);
+            btnCountdown_Click(sender, e);
         }
 
         // 添加简洁模式复选框的事件处理

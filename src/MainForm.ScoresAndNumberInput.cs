@@ -1193,8 +1193,8 @@ namespace RandomNamePicker
             try
             {
                 // 清空所有数据
-                tempList = new List<string>(names);
-                ShuffleList(tempList);
+                remainingNames = new List<string>(names);
+                ShuffleList(remainingNames);
                 namePickCount.Clear();
                 groupPickCount.Clear();
                 totalRounds = 0;

@@ -37,7 +37,7 @@ namespace RandomNamePicker
         private const int BUTTON_WIDTH_LARGE = 100;
 
         // 控件声明
-        private Button btnStart, btnReset, btnExit, btnScoreStats, btnNameManager;
+        private Button btnStart, btnReset, btnCountdown, btnScoreStats, btnNameManager;
         /// <summary>
         /// Each of these three boxes gets SaveUserConfig attached in the constructor after
         /// LoadUserConfig, so ticking any of them rewrites the user settings.
@@ -49,11 +49,11 @@ namespace RandomNamePicker
         private ScalableCheckBox cbRecordLog;
         private ScalableCheckBox cbSequentialPicking;
         private ContextMenuStrip contextMenuStrip1;
-        private ToolStripMenuItem menuItemStart, menuItemCompact, menuItemReset, menuItemExit;
+        private ToolStripMenuItem menuItemStart, menuItemCompact, menuItemReset, menuItemCountdown;
 
         // 数据存储
         private List<string> names = new List<string>();          // 全部学生姓名（含未参与班级）
-        private List<string> tempList = new List<string>();
+        private List<string> remainingNames = new List<string>();
         /// <summary>
         /// One generator is created with the form and reused for every random pick during the
         /// form's lifetime.
@@ -245,8 +245,8 @@ namespace RandomNamePicker
         private bool isGroupPickingMode = false; // 是否为按班级点名模式
 
         // 分组点名列表
-        private List<string> groupList = new List<string>(); // 剩余的班级列表
-        private List<string> tempGroupList = new List<string>(); // 临时的班级列表
+        private List<string> remainingGroups = new List<string>(); // 剩余的班级列表
+        private List<string> pickableGroups = new List<string>(); // 有学生的班级列表（剩余班级从中补满）
 
         // ========================================
         // 每日数据存储系统
@@ -481,7 +481,7 @@ namespace RandomNamePicker
             // 防止按钮获取焦点消耗快捷键
             btnStart.TabStop = false;
             btnReset.TabStop = false;
-            btnExit.TabStop = false;
+            btnCountdown.TabStop = false;
             btnScoreStats.TabStop = false;
             btnNameManager.TabStop = false;
 
@@ -518,9 +518,8 @@ namespace RandomNamePicker
             menuItemReset.Click += (s, e) => btnReset_Click(s, e);
 
             var menuItemCountdown = new ToolStripMenuItem("倒计时");
-            // btnExit carries the text 倒计时 in InitializeComponent, so this item opens the
-            // countdown through that button's handler.
-            menuItemCountdown.Click += (s, e) => btnExit_Click(s, e);
+            // The item opens the countdown through the countdown button's handler.
+            menuItemCountdown.Click += (s, e) => btnCountdown_Click(s, e);
             lblResult.ContextMenuStrip.Items.AddRange(new ToolStripItem[] { menuItemShowPicker, menuItemCompactMode, menuItemReset, menuItemCountdown });
         }
 
@@ -536,7 +535,7 @@ namespace RandomNamePicker
     System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MainForm));
     this.btnStart = new System.Windows.Forms.Button();
     this.btnReset = new System.Windows.Forms.Button();
-    this.btnExit = new System.Windows.Forms.Button();
+    this.btnCountdown = new System.Windows.Forms.Button();
     this.btnScoreStats = new System.Windows.Forms.Button();
     this.btnNameManager = new System.Windows.Forms.Button();
     this.cbAllowDuplicate = new ScalableCheckBox();
@@ -555,7 +554,7 @@ namespace RandomNamePicker
     this.menuItemStart = new System.Windows.Forms.ToolStripMenuItem();
     this.menuItemCompact = new System.Windows.Forms.ToolStripMenuItem();
     this.menuItemReset = new System.Windows.Forms.ToolStripMenuItem();
-    this.menuItemExit = new System.Windows.Forms.ToolStripMenuItem();
+    this.menuItemCountdown = new System.Windows.Forms.ToolStripMenuItem();
     this.contextMenuStrip1.SuspendLayout();
     this.SuspendLayout();
     // 
@@ -591,21 +590,21 @@ namespace RandomNamePicker
     this.btnReset.UseVisualStyleBackColor = false;
     this.btnReset.Click += new System.EventHandler(this.btnReset_Click);
     // 
-    // btnExit
+    // btnCountdown
     // 
-    this.btnExit.BackColor = System.Drawing.Color.FromArgb(23, 162, 184);
-    this.btnExit.FlatAppearance.BorderSize = 0;
-    this.btnExit.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-    this.btnExit.Font = new System.Drawing.Font("微软雅黑", 12F);
-    this.btnExit.ForeColor = System.Drawing.Color.White;
-    this.btnExit.Location = new System.Drawing.Point(450, 300);
-    this.btnExit.Name = "btnExit";
-    this.btnExit.Size = new System.Drawing.Size(80, 40);
-    this.btnExit.TabIndex = 2;
-    this.btnExit.TabStop = false;
-    this.btnExit.Text = "倒计时";
-    this.btnExit.UseVisualStyleBackColor = false;
-    this.btnExit.Click += new System.EventHandler(this.btnExit_Click);
+    this.btnCountdown.BackColor = System.Drawing.Color.FromArgb(23, 162, 184);
+    this.btnCountdown.FlatAppearance.BorderSize = 0;
+    this.btnCountdown.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+    this.btnCountdown.Font = new System.Drawing.Font("微软雅黑", 12F);
+    this.btnCountdown.ForeColor = System.Drawing.Color.White;
+    this.btnCountdown.Location = new System.Drawing.Point(450, 300);
+    this.btnCountdown.Name = "btnCountdown";
+    this.btnCountdown.Size = new System.Drawing.Size(80, 40);
+    this.btnCountdown.TabIndex = 2;
+    this.btnCountdown.TabStop = false;
+    this.btnCountdown.Text = "倒计时";
+    this.btnCountdown.UseVisualStyleBackColor = false;
+    this.btnCountdown.Click += new System.EventHandler(this.btnCountdown_Click);
     // 
     // btnScoreStats
     // 
@@ -775,7 +774,7 @@ namespace RandomNamePicker
     this.menuItemStart,
     this.menuItemCompact,
     this.menuItemReset,
-    this.menuItemExit});
+    this.menuItemCountdown});
     this.contextMenuStrip1.Name = "contextMenuStrip1";
     this.contextMenuStrip1.Size = new System.Drawing.Size(139, 100);
     // 
@@ -800,12 +799,12 @@ namespace RandomNamePicker
     this.menuItemReset.Text = "重置";
     this.menuItemReset.Click += new System.EventHandler(this.menuItemReset_Click);
     // 
-    // menuItemExit
+    // menuItemCountdown
     // 
-    this.menuItemExit.Name = "menuItemExit";
-    this.menuItemExit.Size = new System.Drawing.Size(138, 24);
-    this.menuItemExit.Text = "倒计时";
-    this.menuItemExit.Click += new System.EventHandler(this.menuItemExit_Click);
+    this.menuItemCountdown.Name = "menuItemCountdown";
+    this.menuItemCountdown.Size = new System.Drawing.Size(138, 24);
+    this.menuItemCountdown.Text = "倒计时";
+    this.menuItemCountdown.Click += new System.EventHandler(this.menuItemCountdown_Click);
     // 
     // MainForm
     // 
@@ -823,7 +822,7 @@ namespace RandomNamePicker
     this.Controls.Add(this.cbAllowDuplicate);
     this.Controls.Add(this.btnNameManager);
     this.Controls.Add(this.btnScoreStats);
-    this.Controls.Add(this.btnExit);
+    this.Controls.Add(this.btnCountdown);
     this.Controls.Add(this.btnReset);
     this.Controls.Add(this.btnStart);
     this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Sizable;

@@ -50,7 +50,7 @@ namespace Dianming.Tests
             var form = TestApp.Start("张三");
             try
             {
-                TestApp.Get<Button>(form, "btnExit").PerformClick();
+                TestApp.Get<Button>(form, "btnCountdown").PerformClick();
                 var cd = TestApp.Get<Form>(form, "countdownForm");
                 var label = All(cd).OfType<Label>().First(l => l.Dock == DockStyle.Fill);
                 var nums = All(cd).OfType<NumericUpDown>().ToList();

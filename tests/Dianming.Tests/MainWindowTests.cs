@@ -218,7 +218,7 @@ namespace Dianming.Tests
                 Modal(TestApp.Get<Button>(form, "btnNameManager").PerformClick, f => { titles.Add(f.Text); return false; });
                 Assert.Equal(new[] { "统计窗口", "名单管理" }, titles);
 
-                TestApp.Get<Button>(form, "btnExit").PerformClick();
+                TestApp.Get<Button>(form, "btnCountdown").PerformClick();
                 var countdown = TestApp.Get<Form>(form, "countdownForm");
                 Assert.True(countdown.Visible);
                 Assert.Equal("倒计时", countdown.Text);
