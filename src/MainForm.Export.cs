@@ -150,14 +150,12 @@ namespace RandomNamePicker
                         {
                             // 文本格式
                             exportLines.Add($"学生数据报告 - {DateTime.Now:yyyy年MM月dd日 HH:mm:ss}");
-                            // "".PadRight(n, c) yields a rule of exactly n copies of c, so the
-                            // rule lengths come from the BUTTON_WIDTH_MEDIUM and
-                            // BUTTON_WIDTH_SMALL values.
-                            exportLines.Add("".PadRight(BUTTON_WIDTH_MEDIUM, '='));
+                            // "".PadRight(n, c) yields a rule of exactly n copies of c.
+                            exportLines.Add("".PadRight(80, '='));
                             // A negative alignment left-aligns each caption in a fixed field of
                             // 15, 12, 8 and 8 characters, with single spaces between fields.
                             exportLines.Add($"{"姓名",-15} {"分组",-12} {"得分",-8} {"单位",-8}");
-                            exportLines.Add("".PadRight(BUTTON_WIDTH_SMALL, '-'));
+                            exportLines.Add("".PadRight(60, '-'));
 
                             // Uses the same inclusion, fallback and ordering rules as the CSV
                             // branch; only the row formatting differs.
@@ -718,10 +716,10 @@ namespace RandomNamePicker
                 // The title shows the exported time range, not the moment of export as in
                 // ExportData's text report.
                 exportLines.Add($"{dataType}报告 - {timeRange}");
-                exportLines.Add("".PadRight(BUTTON_WIDTH_MEDIUM, '='));
+                exportLines.Add("".PadRight(80, '='));
                 exportLines.Add($"{"姓名",-15} {"分组",-12} {"得分",-8} {"单位",-8} {"时间范围",-15}");
-                // Both rules here use BUTTON_WIDTH_MEDIUM for their length.
-                exportLines.Add("".PadRight(BUTTON_WIDTH_MEDIUM, '-'));
+                // Both rules here are 80 characters long.
+                exportLines.Add("".PadRight(80, '-'));
 
                 // 获取导出数据
                 Dictionary<string, int> exportData = new Dictionary<string, int>();

@@ -209,7 +209,7 @@ namespace RandomNamePicker
             TextBox txtGroupCount = new TextBox();
             txtGroupCount.Font = CreateFont("微软雅黑", 12f, FontStyle.Regular);
             txtGroupCount.Location = new Point(220, 28);
-            txtGroupCount.Size = new Size(BUTTON_WIDTH_MEDIUM, 30);
+            txtGroupCount.Size = new Size(80, 30);
             // The default "3" is pre-selected so that typing replaces it at once.
             txtGroupCount.Text = "3";
             txtGroupCount.TextAlign = HorizontalAlignment.Center;

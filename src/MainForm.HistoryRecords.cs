@@ -69,10 +69,9 @@ namespace RandomNamePicker
             listView.Columns[2].TextAlign = HorizontalAlignment.Center;
 
             // Splits the client width about 36/40/rest across the columns; for example, a width of
-            // 480 gives time 173, record 192 and status 115. If status would fall below
-            // BUTTON_WIDTH_SMALL, it is raised to that, record shrinks but not below
-            // BUTTON_WIDTH_MEDIUM, and time takes what is left but not less than
-            // BUTTON_WIDTH_SMALL.
+            // 480 gives time 173, record 192 and status 115. If status would fall below 60, it is
+            // raised to that, record shrinks but not below 80, and time takes what is left but not
+            // less than 60.
             Action updateColumnWidths = () =>
             {
                 if (listView.Columns.Count < 3) return;
@@ -83,13 +82,13 @@ namespace RandomNamePicker
                 int timeWidth = (int)Math.Round(totalWidth * 0.36);
                 int recordWidth = (int)Math.Round(totalWidth * 0.4);
                 int statusWidth = totalWidth - timeWidth - recordWidth;
-                if (statusWidth < BUTTON_WIDTH_SMALL)
+                if (statusWidth < 60)
                 {
-                    statusWidth = BUTTON_WIDTH_SMALL;
-                    recordWidth = Math.Max(BUTTON_WIDTH_MEDIUM, totalWidth - timeWidth - statusWidth);
+                    statusWidth = 60;
+                    recordWidth = Math.Max(80, totalWidth - timeWidth - statusWidth);
                     if (recordWidth + timeWidth + statusWidth != totalWidth)
                     {
-                        timeWidth = Math.Max(BUTTON_WIDTH_SMALL, totalWidth - recordWidth - statusWidth);
+                        timeWidth = Math.Max(60, totalWidth - recordWidth - statusWidth);
                     }
                 }
                 listView.Columns[0].Width = timeWidth;

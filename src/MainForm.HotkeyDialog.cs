@@ -58,7 +58,7 @@ namespace RandomNamePicker
             Label lblAddKey = new Label();
             lblAddKey.Text = "加分快捷键:";
             lblAddKey.Location = new Point(PADDING_STANDARD, 30);
-            lblAddKey.Size = new Size(BUTTON_WIDTH_LARGE, 25);
+            lblAddKey.Size = new Size(100, 25);
             lblAddKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
             TextBox txtAddKey = new TextBox();
             txtAddKey.Text = GetKeyDisplayName(addScoreKey);
@@ -81,7 +81,7 @@ namespace RandomNamePicker
             Label lblSubKey = new Label();
             lblSubKey.Text = "减分快捷键:";
             lblSubKey.Location = new Point(PADDING_STANDARD, 70);
-            lblSubKey.Size = new Size(BUTTON_WIDTH_LARGE, 25);
+            lblSubKey.Size = new Size(100, 25);
             lblSubKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
             TextBox txtSubKey = new TextBox();
             txtSubKey.Text = GetKeyDisplayName(subScoreKey);

@@ -20,9 +20,7 @@ namespace RandomNamePicker
         private const int BUTTON_WIDTH_SMALL = 60;
         /// <summary>按钮高度</summary>
         private const int BUTTON_HEIGHT = 30;
-        /// <summary>大号字体大小（也用作快捷键设置中文本框和标签的宽度）</summary>
-        private const int FONT_SIZE_LARGE = 120;
-        /// <summary>常规字体大小（也用作按钮栏的上下内边距）</summary>
+        /// <summary>常规字体大小</summary>
         private const int FONT_SIZE_NORMAL = 10;
         /// <summary>名单管理窗口高度</summary>
         private const int NAME_MANAGER_HEIGHT = 600;

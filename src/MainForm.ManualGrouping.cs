@@ -150,7 +150,7 @@ namespace RandomNamePicker
             ungroupedLabel.Font = CreateFont("微软雅黑", 12, FontStyle.Bold);
             ungroupedLabel.ForeColor = Color.FromArgb(52, 58, 64);
             ungroupedLabel.Dock = DockStyle.Top;
-            ungroupedLabel.Height = BUTTON_HEIGHT;
+            ungroupedLabel.Height = 30;
             ungroupedLabel.TextAlign = ContentAlignment.MiddleCenter;
             ungroupedLabel.BackColor = Color.FromArgb(233, 236, 239);
 
@@ -277,12 +277,12 @@ namespace RandomNamePicker
             Action<ListBox> configureListBoxVisuals = delegate(ListBox listBox)
             {
                 // Item height follows the current font: measured text height plus 6, but never
-                // below FONT_SIZE_ICON. It is rerun on FontChanged so the resize font scaling
+                // below 24. It is rerun on FontChanged so the resize font scaling
                 // keeps rows fitted.
                 Action syncItemHeight = delegate
                 {
                     int itemHeight = TextRenderer.MeasureText("测试", listBox.Font).Height;
-                    listBox.ItemHeight = Math.Max(FONT_SIZE_ICON, itemHeight + 6);
+                    listBox.ItemHeight = Math.Max(24, itemHeight + 6);
                 };
 
                 listBox.DrawMode = DrawMode.OwnerDrawFixed;
@@ -760,7 +760,7 @@ namespace RandomNamePicker
             manualGroupForm.FormClosed += delegate { clearAllInsertPreview(); };
 
             Panel buttonPanel = new Panel();
-            buttonPanel.Height = BUTTON_WIDTH_SMALL;
+            buttonPanel.Height = 60;
             buttonPanel.Dock = DockStyle.Bottom;
             buttonPanel.BackColor = Color.White;
 
@@ -770,7 +770,7 @@ namespace RandomNamePicker
             actionButtonPanel.WrapContents = false;
             actionButtonPanel.AutoSize = true;
             actionButtonPanel.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            actionButtonPanel.Padding = new Padding(0, FONT_SIZE_NORMAL, PADDING_STANDARD, FONT_SIZE_NORMAL);
+            actionButtonPanel.Padding = new Padding(0, 10, PADDING_STANDARD, 10);
 
             Button saveGroupBtn = new Button();
             saveGroupBtn.Text = "保存分组";
@@ -811,7 +811,7 @@ namespace RandomNamePicker
             hintLabel.ForeColor = Color.FromArgb(108, 117, 125);
             hintLabel.AutoSize = false;
             hintLabel.Dock = DockStyle.Left;
-            hintLabel.Size = new Size(600, PADDING_STANDARD);
+            hintLabel.Size = new Size(600, 20);
             hintLabel.TextAlign = ContentAlignment.MiddleLeft;
             hintLabel.Padding = new Padding(PADDING_STANDARD, 0, 0, 0);
 

@@ -65,7 +65,7 @@ namespace RandomNamePicker
             Label lblCurrentPassword = new Label();
             lblCurrentPassword.Text = "当前密码:";
             lblCurrentPassword.Location = new Point(PADDING_STANDARD, 70);
-            lblCurrentPassword.Size = new Size(BUTTON_WIDTH_MEDIUM, 25);
+            lblCurrentPassword.Size = new Size(80, 25);
             lblCurrentPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
 
             TextBox txtCurrentPassword = new TextBox();
@@ -83,7 +83,7 @@ namespace RandomNamePicker
             Label lblNewPassword = new Label();
             lblNewPassword.Text = "新密码:";
             lblNewPassword.Location = new Point(PADDING_STANDARD, 110);
-            lblNewPassword.Size = new Size(BUTTON_WIDTH_MEDIUM, 25);
+            lblNewPassword.Size = new Size(80, 25);
             lblNewPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
 
             TextBox txtNewPassword = new TextBox();
@@ -97,7 +97,7 @@ namespace RandomNamePicker
             Label lblConfirmPassword = new Label();
             lblConfirmPassword.Text = "确认密码:";
             lblConfirmPassword.Location = new Point(PADDING_STANDARD, 150);
-            lblConfirmPassword.Size = new Size(BUTTON_WIDTH_MEDIUM, 25);
+            lblConfirmPassword.Size = new Size(80, 25);
             lblConfirmPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
 
             TextBox txtConfirmPassword = new TextBox();

@@ -518,9 +518,8 @@ namespace RandomNamePicker
             btnOk.ForeColor = Color.White;
             btnOk.FlatStyle = FlatStyle.Flat;
             btnOk.FlatAppearance.BorderSize = 0;
-            // The OK button's x position reuses BUTTON_WIDTH_MEDIUM (80), which places it to the
-            // left of the cancel button at 160.
-            btnOk.Location = new Point(BUTTON_WIDTH_MEDIUM, 105);
+            // The OK button sits to the left of the cancel button at 160.
+            btnOk.Location = new Point(80, 105);
             btnOk.Size = new Size(70, 28);
 
             // 创建取消按钮

@@ -64,13 +64,11 @@ namespace RandomNamePicker
             Label lblPrompt = new Label();
             lblPrompt.Text = "请输入密码以继续使用软件：";
             lblPrompt.Location = new Point(PADDING_STANDARD, PADDING_STANDARD);
-            lblPrompt.Size = new Size(300, PADDING_STANDARD);
+            lblPrompt.Size = new Size(300, 20);
             lblPrompt.Font = CreateFont("微软雅黑", 10F);
             
             TextBox txtPassword = new TextBox();
-            // The vertical position uses the BUTTON_WIDTH_SMALL constant as it stands, just as the
-            // buttons below use BUTTON_WIDTH_LARGE for their Y coordinate.
-            txtPassword.Location = new Point(PADDING_STANDARD, BUTTON_WIDTH_SMALL);
+            txtPassword.Location = new Point(PADDING_STANDARD, 60);
             txtPassword.Size = new Size(340, 25);
             txtPassword.Font = CreateFont("微软雅黑", 10F);
             txtPassword.UseSystemPasswordChar = true;
@@ -87,7 +85,7 @@ namespace RandomNamePicker
             
             Button btnOK = new Button();
             btnOK.Text = "确定";
-            btnOK.Location = new Point(rightPosition, BUTTON_WIDTH_LARGE);
+            btnOK.Location = new Point(rightPosition, 100);
             btnOK.Size = new Size(buttonWidth, buttonHeight);
             btnOK.Font = CreateFont("微软雅黑", 9F);
             btnOK.BackColor = Color.FromArgb(0, 123, 255);
@@ -97,7 +95,7 @@ namespace RandomNamePicker
             
             Button btnCancel = new Button();
             btnCancel.Text = "取消";
-            btnCancel.Location = new Point(rightPosition + buttonWidth + buttonSpacing, BUTTON_WIDTH_LARGE);
+            btnCancel.Location = new Point(rightPosition + buttonWidth + buttonSpacing, 100);
             btnCancel.Size = new Size(buttonWidth, buttonHeight);
             btnCancel.Font = CreateFont("微软雅黑", 9F);
             btnCancel.BackColor = Color.FromArgb(108, 117, 125);
@@ -107,14 +105,14 @@ namespace RandomNamePicker
             
             Label lblError = new Label();
             lblError.Location = new Point(PADDING_STANDARD, 130);
-            lblError.Size = new Size(350, PADDING_STANDARD);
+            lblError.Size = new Size(350, 20);
             lblError.Font = CreateFont("微软雅黑", 9F);
             lblError.ForeColor = Color.Red;
             lblError.Text = "";
             
             Label lblRetryInfo = new Label();
             lblRetryInfo.Location = new Point(PADDING_STANDARD, 150);
-            lblRetryInfo.Size = new Size(350, PADDING_STANDARD);
+            lblRetryInfo.Size = new Size(350, 20);
             lblRetryInfo.Font = CreateFont("微软雅黑", 9F);
             lblRetryInfo.ForeColor = Color.FromArgb(108, 117, 125);
             // Shows the full maxRetryCount at first because retryCount is still zero.
@@ -122,9 +120,8 @@ namespace RandomNamePicker
             
             // 冻结时间检查定时器
             var freezeTimer = new System.Windows.Forms.Timer();
-            // The countdown refresh interval in milliseconds comes from the STATS_WINDOW_WIDTH
-            // constant, which also sets the default score-effect duration.
-            freezeTimer.Interval = STATS_WINDOW_WIDTH;
+            // The countdown shown while frozen is refreshed every second.
+            freezeTimer.Interval = 1000;
             
             passwordForm.Controls.Add(lblPrompt);
             passwordForm.Controls.Add(txtPassword);
@@ -346,7 +343,7 @@ namespace RandomNamePicker
             numberInputTimer.Interval = numberInputTimeout;
             // The delay in milliseconds between the end of the flashing and the label going back
             // to the plain name.
-            scoreEffectDuration = STATS_WINDOW_WIDTH;
+            scoreEffectDuration = 1000;
             currentSortMode = SortMode.ByScore;
             currentScoreViewType = ScoreViewType.Total;
             // null clears any remembered choice for the statistics display.
@@ -627,8 +624,7 @@ namespace RandomNamePicker
             
             // 创建闪烁定时器
             scoreFlashTimer = new System.Windows.Forms.Timer();
-            // The flash interval in milliseconds comes from the BUTTON_WIDTH_LARGE constant.
-            scoreFlashTimer.Interval = BUTTON_WIDTH_LARGE; // 闪烁间隔
+            scoreFlashTimer.Interval = 100; // 闪烁间隔
             int flashCount = 0;
             // Trace: ticks 1 to 10 alternate, with odd ticks highlighting and even ticks
             // restoring. Tick 11 passes maxFlashes, so there are five highlights and tick 10

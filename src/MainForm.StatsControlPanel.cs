@@ -702,11 +702,11 @@ namespace RandomNamePicker
 
                 // 第二行Y坐标与标签高度
                 int secondRowY = 15 + buttonHeight + 10;
-                int labelHeight = PADDING_STANDARD;
+                int labelHeight = 20;
 
                 // 第二行固定控件的标准宽度与最小宽度（依次对应下方的12个控件）
-                int[] nominalWidths = { 90, BUTTON_WIDTH_MEDIUM, 90, BUTTON_WIDTH_SMALL, PADDING_STANDARD, 90, 55, PADDING_STANDARD, 70, 150, 50, BUTTON_WIDTH_SMALL };
-                int[] minWidths = { BUTTON_WIDTH_SMALL, BUTTON_WIDTH_SMALL, BUTTON_WIDTH_SMALL, 45, 18, BUTTON_WIDTH_SMALL, 40, 18, 50, 110, 40, 25 };
+                int[] nominalWidths = { 90, 80, 90, 60, 20, 90, 55, 20, 70, 150, 50, 60 };
+                int[] minWidths = { 60, 60, 60, 45, 18, 60, 40, 18, 50, 110, 40, 25 };
 
                 int nominalGap = 6; // 正常间距
                 int minGap = 2; // 最小间距
@@ -763,14 +763,13 @@ namespace RandomNamePicker
                 int flexGap;
                 int flexButtonWidth;
                 // Example of the tight case: if remaining is 250, which is below 4×70 + 2×15 =
-                // 310, the buttons get (250 − 30) / 4 = 55 px each, raised to at least
-                // PADDING_STANDARD.
+                // 310, the buttons get (250 − 30) / 4 = 55 px each, raised to at least 20.
                 if (remaining < minFlexButtonWidth * flexButtonCount + minGap * gapCount)
                 {
                     // 空间紧张：使用最小间距，压缩右侧按钮
                     int widthForButtons = Math.Max(0, remaining - minGap * gapCount);
                     flexButtonWidth = widthForButtons / flexButtonCount;
-                    flexButtonWidth = Math.Max(PADDING_STANDARD, flexButtonWidth);
+                    flexButtonWidth = Math.Max(20, flexButtonWidth);
                     gap = minGap;
                     flexGap = minGap;
                 }
@@ -830,7 +829,7 @@ namespace RandomNamePicker
                 
                 // The hint line sits 8 px below row 2 and spans the full available width.
                 lblHelp.Location = new Point(leftStart, secondRowY + buttonHeight + 8);
-                lblHelp.Size = new Size(availableWidth, PADDING_STANDARD);
+                lblHelp.Size = new Size(availableWidth, 20);
                 // The combo box height and font are applied again at the end of every layout pass,
                 // after its Size was set in the loop above; the replaced font is disposed.
                 cmbCondition.IntegralHeight = false;

@@ -99,7 +99,7 @@ namespace RandomNamePicker
             dateLabel.Font = new System.Drawing.Font("微软雅黑", 9F, System.Drawing.FontStyle.Regular);
             dateLabel.ForeColor = System.Drawing.Color.FromArgb(73, 80, 87);
             dateLabel.Location = new System.Drawing.Point(xPos, yPos + 3);
-            dateLabel.Size = new System.Drawing.Size(BUTTON_WIDTH_SMALL, 20);
+            dateLabel.Size = new System.Drawing.Size(60, 20);
             dateLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             filterPanel.Controls.Add(dateLabel);
             xPos += 65;

@@ -32,7 +32,7 @@ namespace RandomNamePicker
             currentStatsForm = statsForm;
             statsForm.Text = "统计窗口";
             statsForm.Size = new Size(STATS_WINDOW_WIDTH, 600);
-            statsForm.MinimumSize = new Size(MANUAL_GROUP_WIDTH, 400);
+            statsForm.MinimumSize = new Size(800, 400);
             statsForm.StartPosition = FormStartPosition.CenterParent;
             statsForm.FormBorderStyle = FormBorderStyle.Sizable;
             statsForm.MaximizeBox = true;
