@@ -93,14 +93,14 @@ namespace RandomNamePicker
 
                 Label lblName = new Label();
                 lblName.Text = "类型名称：";
-                lblName.Location = new Point(20, 18);
+                lblName.Location = new Point(PADDING_STANDARD, 18);
                 lblName.Size = new Size(90, 20);
                 lblName.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
 
                 TextBox txtTypeName = new TextBox();
-                txtTypeName.Location = new Point(20, 42);
+                txtTypeName.Location = new Point(PADDING_STANDARD, 42);
                 txtTypeName.Size = new Size(245, 25);
-                txtTypeName.Font = CreateFont("微软雅黑", 10F, FontStyle.Regular);
+                txtTypeName.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
                 txtTypeName.TextAlign = HorizontalAlignment.Center;
                 txtTypeName.Text = currentTypeName ?? "";
                 // Limits typed names to 50 characters; the other paths that produce names, such as
@@ -109,14 +109,14 @@ namespace RandomNamePicker
 
                 Label lblScore = new Label();
                 lblScore.Text = "加减分：";
-                lblScore.Location = new Point(20, 78);
+                lblScore.Location = new Point(PADDING_STANDARD, 78);
                 lblScore.Size = new Size(90, 20);
                 lblScore.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
 
                 NumericUpDown numScore = new NumericUpDown();
-                numScore.Location = new Point(20, 102);
+                numScore.Location = new Point(PADDING_STANDARD, 102);
                 numScore.Size = new Size(245, 25);
-                numScore.Font = CreateFont("微软雅黑", 10F, FontStyle.Regular);
+                numScore.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
                 numScore.TextAlign = HorizontalAlignment.Center;
                 numScore.Minimum = -999;
                 numScore.Maximum = 999;
@@ -129,7 +129,7 @@ namespace RandomNamePicker
                 // Stays empty until a validation rule fails, then shows the reason in red under
                 // the score box.
                 Label lblError = new Label();
-                lblError.Location = new Point(20, 130);
+                lblError.Location = new Point(PADDING_STANDARD, 130);
                 lblError.Size = new Size(245, 20);
                 lblError.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
                 lblError.ForeColor = Color.FromArgb(220, 53, 69);
@@ -205,13 +205,13 @@ namespace RandomNamePicker
 
             Label lblList = new Label();
             lblList.Text = "当前出勤类型";
-            lblList.Location = new Point(20, 15);
+            lblList.Location = new Point(PADDING_STANDARD, 15);
             lblList.Size = new Size(120, 20);
             lblList.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
             lblList.ForeColor = Color.FromArgb(73, 80, 87);
 
             ListView listTypes = new ListView();
-            listTypes.Location = new Point(20, 40);
+            listTypes.Location = new Point(PADDING_STANDARD, 40);
             listTypes.Size = new Size(320, 230);
             listTypes.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
             listTypes.View = View.Details;
@@ -321,12 +321,12 @@ namespace RandomNamePicker
             TextBox txtNewType = new TextBox();
             txtNewType.Location = new Point(360, 62);
             txtNewType.Size = new Size(170, 25);
-            txtNewType.Font = CreateFont("微软雅黑", 10F, FontStyle.Regular);
+            txtNewType.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
 
             Button btnAddType = new Button();
             btnAddType.Text = "添加";
             btnAddType.Location = new Point(360, 95);
-            btnAddType.Size = new Size(170, 30);
+            btnAddType.Size = new Size(170, BUTTON_HEIGHT);
             btnAddType.BackColor = System.Drawing.Color.FromArgb(40, 167, 69);
             btnAddType.ForeColor = System.Drawing.Color.White;
             btnAddType.FlatStyle = FlatStyle.Flat;
@@ -336,7 +336,7 @@ namespace RandomNamePicker
             Button btnDeleteType = new Button();
             btnDeleteType.Text = "删除";
             btnDeleteType.Location = new Point(360, 135);
-            btnDeleteType.Size = new Size(170, 30);
+            btnDeleteType.Size = new Size(170, BUTTON_HEIGHT);
             btnDeleteType.BackColor = System.Drawing.Color.FromArgb(220, 53, 69);
             btnDeleteType.ForeColor = System.Drawing.Color.White;
             btnDeleteType.FlatStyle = FlatStyle.Flat;
@@ -346,7 +346,7 @@ namespace RandomNamePicker
             Button btnSetSound = new Button();
             btnSetSound.Text = "设置音效";
             btnSetSound.Location = new Point(360, 175);
-            btnSetSound.Size = new Size(170, 30);
+            btnSetSound.Size = new Size(170, BUTTON_HEIGHT);
             btnSetSound.BackColor = System.Drawing.Color.FromArgb(23, 162, 184);
             btnSetSound.ForeColor = System.Drawing.Color.White;
             btnSetSound.FlatStyle = FlatStyle.Flat;
@@ -356,7 +356,7 @@ namespace RandomNamePicker
             Button btnClearSound = new Button();
             btnClearSound.Text = "清除音效";
             btnClearSound.Location = new Point(360, 215);
-            btnClearSound.Size = new Size(170, 30);
+            btnClearSound.Size = new Size(170, BUTTON_HEIGHT);
             btnClearSound.BackColor = System.Drawing.Color.FromArgb(108, 117, 125);
             btnClearSound.ForeColor = System.Drawing.Color.White;
             btnClearSound.FlatStyle = FlatStyle.Flat;
@@ -366,7 +366,7 @@ namespace RandomNamePicker
             Button btnEditType = new Button();
             btnEditType.Text = "编辑类型";
             btnEditType.Location = new Point(360, 255);
-            btnEditType.Size = new Size(170, 30);
+            btnEditType.Size = new Size(170, BUTTON_HEIGHT);
             btnEditType.BackColor = System.Drawing.Color.FromArgb(255, 193, 7);
             btnEditType.ForeColor = System.Drawing.Color.Black;
             btnEditType.FlatStyle = FlatStyle.Flat;
@@ -376,7 +376,7 @@ namespace RandomNamePicker
             Button btnConfirm = new Button();
             btnConfirm.Text = "确定";
             btnConfirm.Location = new Point(360, 315);
-            btnConfirm.Size = new Size(80, 30);
+            btnConfirm.Size = new Size(BUTTON_WIDTH_MEDIUM, BUTTON_HEIGHT);
             btnConfirm.BackColor = System.Drawing.Color.FromArgb(0, 123, 255);
             btnConfirm.ForeColor = System.Drawing.Color.White;
             btnConfirm.FlatStyle = FlatStyle.Flat;
@@ -386,7 +386,7 @@ namespace RandomNamePicker
             Button btnCancel = new Button();
             btnCancel.Text = "取消";
             btnCancel.Location = new Point(450, 315);
-            btnCancel.Size = new Size(80, 30);
+            btnCancel.Size = new Size(BUTTON_WIDTH_MEDIUM, BUTTON_HEIGHT);
             btnCancel.BackColor = System.Drawing.Color.FromArgb(108, 117, 125);
             btnCancel.ForeColor = System.Drawing.Color.White;
             btnCancel.FlatStyle = FlatStyle.Flat;

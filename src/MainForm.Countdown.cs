@@ -121,7 +121,7 @@ namespace RandomNamePicker
                 
                 Button btnStart = new Button();
                 btnStart.Text = "开始";
-                btnStart.Font = new Font("微软雅黑", 10, FontStyle.Regular);
+                btnStart.Font = new Font("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
                 btnStart.BackColor = Color.FromArgb(40, 167, 69);
                 btnStart.ForeColor = Color.White;
                 btnStart.FlatStyle = FlatStyle.Flat;
@@ -130,7 +130,7 @@ namespace RandomNamePicker
                 
                 Button btnPause = new Button();
                 btnPause.Text = "暂停";
-                btnPause.Font = new Font("微软雅黑", 10, FontStyle.Regular);
+                btnPause.Font = new Font("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
                 btnPause.BackColor = Color.FromArgb(255, 193, 7);
                 btnPause.ForeColor = Color.White;
                 btnPause.FlatStyle = FlatStyle.Flat;
@@ -142,7 +142,7 @@ namespace RandomNamePicker
                 
                 Button btnReset = new Button();
                 btnReset.Text = "重置";
-                btnReset.Font = new Font("微软雅黑", 10, FontStyle.Regular);
+                btnReset.Font = new Font("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
                 btnReset.BackColor = Color.FromArgb(220, 53, 69);
                 btnReset.ForeColor = Color.White;
                 btnReset.FlatStyle = FlatStyle.Flat;

@@ -316,7 +316,7 @@ namespace RandomNamePicker
             iconLabel.Text = "✓";
             iconLabel.Font = CreateFont("微软雅黑", FONT_SIZE_ICON, FontStyle.Bold);
             iconLabel.ForeColor = Color.FromArgb(40, 167, 69);
-            iconLabel.Location = new Point(20, 20);
+            iconLabel.Location = new Point(PADDING_STANDARD, PADDING_STANDARD);
             iconLabel.Size = new Size(40, 40);
             iconLabel.TextAlign = ContentAlignment.MiddleCenter;
             

@@ -230,7 +230,7 @@ namespace RandomNamePicker
             btnOK.ForeColor = Color.White;
             btnOK.FlatStyle = FlatStyle.Flat;
             btnOK.FlatAppearance.BorderSize = 0;
-            btnOK.Font = CreateFont("微软雅黑", 10f, FontStyle.Regular);
+            btnOK.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             btnOK.Cursor = Cursors.Hand;
 
             Button btnCancel = new Button();
@@ -241,7 +241,7 @@ namespace RandomNamePicker
             btnCancel.ForeColor = Color.White;
             btnCancel.FlatStyle = FlatStyle.Flat;
             btnCancel.FlatAppearance.BorderSize = 0;
-            btnCancel.Font = CreateFont("微软雅黑", 10f, FontStyle.Regular);
+            btnCancel.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             btnCancel.Cursor = Cursors.Hand;
 
             // The click handlers capture this local. It stays 0 unless a valid number is
@@ -312,7 +312,7 @@ namespace RandomNamePicker
 
             Label titleLabel = new Label();
             titleLabel.Text = "时间筛选";
-            titleLabel.Font = CreateFont("微软雅黑", 10f, FontStyle.Bold);
+            titleLabel.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Bold);
             titleLabel.ForeColor = Color.FromArgb(52, 58, 64);
             titleLabel.Location = new Point(5, y);
             titleLabel.Size = new Size(180, 20);

@@ -698,7 +698,7 @@ namespace RandomNamePicker
             btnOK.ForeColor = Color.White;
             btnOK.FlatStyle = FlatStyle.Flat;
             btnOK.FlatAppearance.BorderSize = 0;
-            btnOK.Font = CreateFont("微软雅黑", 10f, FontStyle.Regular);
+            btnOK.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             btnOK.Cursor = Cursors.Hand;
             btnOK.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 
@@ -709,7 +709,7 @@ namespace RandomNamePicker
             btnCancel.ForeColor = Color.White;
             btnCancel.FlatStyle = FlatStyle.Flat;
             btnCancel.FlatAppearance.BorderSize = 0;
-            btnCancel.Font = CreateFont("微软雅黑", 10f, FontStyle.Regular);
+            btnCancel.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             btnCancel.Cursor = Cursors.Hand;
             btnCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 

@@ -59,7 +59,7 @@ namespace RandomNamePicker
             lblAddKey.Text = "加分快捷键:";
             lblAddKey.Location = new Point(PADDING_STANDARD, 30);
             lblAddKey.Size = new Size(100, 25);
-            lblAddKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblAddKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             TextBox txtAddKey = new TextBox();
             txtAddKey.Text = GetKeyDisplayName(addScoreKey);
             txtAddKey.Location = new Point(130, 27);
@@ -67,7 +67,7 @@ namespace RandomNamePicker
             // Read-only, so the shown key changes only through the Set button's capture path and
             // Reset, never by typing.
             txtAddKey.ReadOnly = true;
-            txtAddKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtAddKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtAddKey.TextAlign = HorizontalAlignment.Center;
             Button btnSetAdd = new Button();
             btnSetAdd.Text = "设置";
@@ -82,13 +82,13 @@ namespace RandomNamePicker
             lblSubKey.Text = "减分快捷键:";
             lblSubKey.Location = new Point(PADDING_STANDARD, 70);
             lblSubKey.Size = new Size(100, 25);
-            lblSubKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblSubKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             TextBox txtSubKey = new TextBox();
             txtSubKey.Text = GetKeyDisplayName(subScoreKey);
             txtSubKey.Location = new Point(130, 67);
             txtSubKey.Size = new Size(120, 25);
             txtSubKey.ReadOnly = true;
-            txtSubKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtSubKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtSubKey.TextAlign = HorizontalAlignment.Center;
             Button btnSetSub = new Button();
             btnSetSub.Text = "设置";
@@ -105,13 +105,13 @@ namespace RandomNamePicker
             lblStartKey.Text = "开始点名快捷键:";
             lblStartKey.Location = new Point(PADDING_STANDARD, 110);
             lblStartKey.Size = new Size(110, 25);
-            lblStartKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblStartKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             TextBox txtStartKey = new TextBox();
             txtStartKey.Text = GetKeyDisplayName(startPickingKey);
             txtStartKey.Location = new Point(140, 107);
             txtStartKey.Size = new Size(110, 25);
             txtStartKey.ReadOnly = true;
-            txtStartKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtStartKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtStartKey.TextAlign = HorizontalAlignment.Center;
             Button btnSetStart = new Button();
             btnSetStart.Text = "设置";
@@ -126,13 +126,13 @@ namespace RandomNamePicker
             lblGroupPickKey.Text = "分组抽选快捷键:";
             lblGroupPickKey.Location = new Point(PADDING_STANDARD, 150);
             lblGroupPickKey.Size = new Size(110, 25);
-            lblGroupPickKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblGroupPickKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             TextBox txtGroupPickKey = new TextBox();
             txtGroupPickKey.Text = GetKeyDisplayName(groupPickingKey);
             txtGroupPickKey.Location = new Point(140, 147);
             txtGroupPickKey.Size = new Size(110, 25);
             txtGroupPickKey.ReadOnly = true;
-            txtGroupPickKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtGroupPickKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtGroupPickKey.TextAlign = HorizontalAlignment.Center;
             Button btnSetGroupPick = new Button();
             btnSetGroupPick.Text = "设置";
@@ -149,13 +149,13 @@ namespace RandomNamePicker
             lblCountdownKey.Text = "打开倒计时快捷键:";
             lblCountdownKey.Location = new Point(PADDING_STANDARD, 190);
             lblCountdownKey.Size = new Size(120, 25);
-            lblCountdownKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblCountdownKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             TextBox txtCountdownKey = new TextBox();
             txtCountdownKey.Text = GetKeyDisplayName(countdownKey);
             txtCountdownKey.Location = new Point(150, 187);
             txtCountdownKey.Size = new Size(110, 25);
             txtCountdownKey.ReadOnly = true;
-            txtCountdownKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtCountdownKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtCountdownKey.TextAlign = HorizontalAlignment.Center;
             Button btnSetCountdown = new Button();
             btnSetCountdown.Text = "设置";
@@ -170,13 +170,13 @@ namespace RandomNamePicker
             lblCountdownStartKey.Text = "倒计时开始快捷键:";
             lblCountdownStartKey.Location = new Point(PADDING_STANDARD, 230);
             lblCountdownStartKey.Size = new Size(130, 25);
-            lblCountdownStartKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblCountdownStartKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             TextBox txtCountdownStartKey = new TextBox();
             txtCountdownStartKey.Text = GetKeyDisplayName(countdownStartKey);
             txtCountdownStartKey.Location = new Point(150, 227);
             txtCountdownStartKey.Size = new Size(110, 25);
             txtCountdownStartKey.ReadOnly = true;
-            txtCountdownStartKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtCountdownStartKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtCountdownStartKey.TextAlign = HorizontalAlignment.Center;
             Button btnSetCountdownStart = new Button();
             btnSetCountdownStart.Text = "设置";
@@ -191,13 +191,13 @@ namespace RandomNamePicker
             lblCountdownPauseKey.Text = "倒计时暂停快捷键:";
             lblCountdownPauseKey.Location = new Point(PADDING_STANDARD, 270);
             lblCountdownPauseKey.Size = new Size(130, 25);
-            lblCountdownPauseKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblCountdownPauseKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             TextBox txtCountdownPauseKey = new TextBox();
             txtCountdownPauseKey.Text = GetKeyDisplayName(countdownPauseKey);
             txtCountdownPauseKey.Location = new Point(150, 267);
             txtCountdownPauseKey.Size = new Size(110, 25);
             txtCountdownPauseKey.ReadOnly = true;
-            txtCountdownPauseKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtCountdownPauseKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtCountdownPauseKey.TextAlign = HorizontalAlignment.Center;
             Button btnSetCountdownPause = new Button();
             btnSetCountdownPause.Text = "设置";
@@ -212,13 +212,13 @@ namespace RandomNamePicker
             lblCountdownStopKey.Text = "倒计时结束快捷键:";
             lblCountdownStopKey.Location = new Point(PADDING_STANDARD, 310);
             lblCountdownStopKey.Size = new Size(130, 25);
-            lblCountdownStopKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            lblCountdownStopKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             TextBox txtCountdownStopKey = new TextBox();
             txtCountdownStopKey.Text = GetKeyDisplayName(countdownStopKey);
             txtCountdownStopKey.Location = new Point(150, 307);
             txtCountdownStopKey.Size = new Size(110, 25);
             txtCountdownStopKey.ReadOnly = true;
-            txtCountdownStopKey.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            txtCountdownStopKey.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtCountdownStopKey.TextAlign = HorizontalAlignment.Center;
             Button btnSetCountdownStop = new Button();
             btnSetCountdownStop.Text = "设置";
@@ -347,7 +347,7 @@ namespace RandomNamePicker
             btnReset.BackColor = Color.FromArgb(220, 53, 69);
             btnReset.ForeColor = Color.White;
             btnReset.FlatStyle = FlatStyle.Flat;
-            btnReset.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            btnReset.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             // Writes the default keys straight into the fields and refreshes all eight boxes. This
             // skips CheckHotkeyConflict, and like the Set buttons it takes effect before OK or
             // Cancel is pressed.
@@ -381,7 +381,7 @@ namespace RandomNamePicker
             btnOK.BackColor = Color.FromArgb(92, 184, 92);
             btnOK.ForeColor = Color.White;
             btnOK.FlatStyle = FlatStyle.Flat;
-            btnOK.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            btnOK.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             // The order matters here. ConfirmHotkeyConflictSummary runs first and can abort,
             // leaving the dialog open for more edits. UpdateButtonTexts then reflects the new keys
             // on the main form. globalHotkeysEnabled is assigned before ReRegisterGlobalHotkeys so
@@ -408,7 +408,7 @@ namespace RandomNamePicker
             btnCancel.BackColor = Color.FromArgb(108, 117, 125);
             btnCancel.ForeColor = Color.White;
             btnCancel.FlatStyle = FlatStyle.Flat;
-            btnCancel.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            btnCancel.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             // Cancel only closes the dialog. It does not re-register hotkeys or call
             // SaveUserConfig, but keys already applied by Set or Reset remain in the fields.
             btnCancel.Click += (s, e) => hotkeyForm.Close();

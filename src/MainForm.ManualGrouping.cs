@@ -779,7 +779,7 @@ namespace RandomNamePicker
             saveGroupBtn.ForeColor = Color.White;
             saveGroupBtn.FlatStyle = FlatStyle.Flat;
             saveGroupBtn.FlatAppearance.BorderSize = 0;
-            saveGroupBtn.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            saveGroupBtn.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             saveGroupBtn.Cursor = Cursors.Hand;
             saveGroupBtn.Margin = new Padding(10, 6, 0, 0);
             // Save pushes the local order, members and untouched hidden members into the main
@@ -800,7 +800,7 @@ namespace RandomNamePicker
             cancelGroupBtn.ForeColor = Color.White;
             cancelGroupBtn.FlatStyle = FlatStyle.Flat;
             cancelGroupBtn.FlatAppearance.BorderSize = 0;
-            cancelGroupBtn.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            cancelGroupBtn.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             cancelGroupBtn.Cursor = Cursors.Hand;
             cancelGroupBtn.Margin = new Padding(10, 6, 0, 0);
             cancelGroupBtn.Click += delegate { manualGroupForm.Close(); };

@@ -80,7 +80,7 @@ namespace RandomNamePicker
             // 说明标签
             Label helpLabel = new Label();
             helpLabel.Text = "请在下方文本框中编辑学生名单，每行一个姓名：";
-            helpLabel.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            helpLabel.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             helpLabel.ForeColor = Color.FromArgb(108, 117, 125);
             helpLabel.AutoSize = true;
             helpLabel.Dock = DockStyle.Top;

@@ -54,12 +54,12 @@ namespace RandomNamePicker
             lblPrompt.Text = prompt;
             lblPrompt.Location = new Point(PADDING_STANDARD, PADDING_STANDARD);
             lblPrompt.Size = new Size(300, 20);
-            lblPrompt.Font = CreateFont("微软雅黑", 10f, FontStyle.Regular);
+            lblPrompt.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
 
             TextBox txtPassword = new TextBox();
             txtPassword.Location = new Point(PADDING_STANDARD, 60);
             txtPassword.Size = new Size(300, 25);
-            txtPassword.Font = CreateFont("微软雅黑", 10f, FontStyle.Regular);
+            txtPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             txtPassword.UseSystemPasswordChar = true;
             txtPassword.MaxLength = 50;
 

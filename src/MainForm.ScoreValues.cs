@@ -491,7 +491,7 @@ namespace RandomNamePicker
             // 创建标签
             Label label = new Label();
             label.Text = "请输入要消耗的分数（单位：" + scoreUnit + "）：";
-            label.Font = CreateFont("微软雅黑", 10, FontStyle.Regular);
+            label.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
             label.Location = new Point(PADDING_STANDARD, PADDING_STANDARD);
             label.Size = new Size(260, 20);
 

@@ -65,12 +65,12 @@ namespace RandomNamePicker
             lblPrompt.Text = "请输入密码以继续使用软件：";
             lblPrompt.Location = new Point(PADDING_STANDARD, PADDING_STANDARD);
             lblPrompt.Size = new Size(300, 20);
-            lblPrompt.Font = CreateFont("微软雅黑", 10F);
+            lblPrompt.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL);
             
             TextBox txtPassword = new TextBox();
             txtPassword.Location = new Point(PADDING_STANDARD, 60);
             txtPassword.Size = new Size(340, 25);
-            txtPassword.Font = CreateFont("微软雅黑", 10F);
+            txtPassword.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL);
             txtPassword.UseSystemPasswordChar = true;
             txtPassword.MaxLength = 50;
             

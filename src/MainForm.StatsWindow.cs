@@ -68,7 +68,7 @@ namespace RandomNamePicker
 
             TabControl tabControl = new TabControl();
             tabControl.Dock = DockStyle.Fill;
-            tabControl.Font = CreateFont("微软雅黑", 10F, FontStyle.Regular);
+            tabControl.Font = CreateFont("微软雅黑", FONT_SIZE_NORMAL, FontStyle.Regular);
 
             // FlatButtons, a one-pixel ItemSize and Fixed sizing together hide the tab strip, so
             // only the page area shows.
