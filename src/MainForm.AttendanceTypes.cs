@@ -21,7 +21,7 @@ namespace RandomNamePicker
 {
     public partial class MainForm
     {
-        #region 快捷键相关
+        #region 出勤类型与快捷键相关
 
         /// <summary>
         /// All working state lives in closures over local controls: each row's Tag holds the raw

@@ -250,7 +250,7 @@ namespace RandomNamePicker
         }
 
         /// <summary>
-        /// 导出本月可用积分到Excel作业表
+        /// 导出消耗积分与剩余积分到Excel工作表
         /// </summary>
         /// <param name="sheetName">表名称</param>
         /// <param name="consumedValues">消耗积分</param>

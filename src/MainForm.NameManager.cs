@@ -720,9 +720,9 @@ namespace RandomNamePicker
         }
 
         /// <summary>
-        /// 将“形如[N]”的组名解析为整数编号
+        /// 将“形如第N组”的组名解析为整数编号
         /// </summary>
-        /// <param name="groupName">组名，如[3]</param>
+        /// <param name="groupName">组名，如第3组</param>
         /// <param name="groupNumber">解析出的编号</param>
         /// <returns>是否为有效的编号组名</returns>
         private bool TryGetGroupNumber(string groupName, out int groupNumber)

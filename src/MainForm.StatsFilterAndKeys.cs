@@ -278,8 +278,8 @@ namespace RandomNamePicker
                 dtpEndDate.Visible = isRangeMode;
                 
                 // 动态调整控件位置 - 有时间段控件时需要重新布局
-                // 原本单日模式：按钮在305?重?排序标签在385，排序框在425
-                // 原本时间段模式：按钮在445?重?排序标签在525，排序框在565
+                // 原本单日模式：重置按钮在305，排序标签在385，排序框在425
+                // 原本时间段模式：重置按钮在445，排序标签在525，排序框在565
                 int singleBasePos = 305;
                 int rangeBasePos = 445;
                 int finalPos = isRangeMode ? rangeBasePos : singleBasePos;

@@ -132,7 +132,7 @@ namespace RandomNamePicker
         private bool recordLogTextClick = false;      // 点击文字标志
         private bool recordLogCheckedSnapshot = false; // 中键按下前的复选框状态快照
 
-        // ========== timer3 刷新防抖 ==========
+        // ========== 刷新防抖 ==========
         private Timer refreshDebounceTimer = new Timer();
 
         // ========== 延迟保存定时器 ==========
@@ -331,7 +331,7 @@ namespace RandomNamePicker
             // ===== 主窗体自动缩放初始化 =====
             InitializeMainFormScaling();
 
-            // 捕获控件默认尺寸（用6.8.6基线）
+            // 捕获控件默认尺寸
             CaptureDefaultMainFormSize();
 
             // 设置窗口背景色
@@ -427,7 +427,7 @@ namespace RandomNamePicker
             // default) closes the number being typed.
             numberInputTimer.Tick += new EventHandler(NumberInputTimer_Tick);
 
-            // 初始化timer3刷新防抖
+            // 初始化刷新防抖定时器
             refreshDebounceTimer.Interval = 50; // 50ms合并窗口
             // Refresh requests within 50 ms are merged into a single Tick.
             refreshDebounceTimer.Tick += new EventHandler(RefreshDebounceTimer_Tick);
