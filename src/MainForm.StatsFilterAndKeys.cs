@@ -396,13 +396,13 @@ namespace RandomNamePicker
             {
                 // The panel Tag holds the selection as written by SelectStudentLabel or by the
                 // score refresh: either one name or several names joined by commas.
-                string? currentStudent = gridPanel.Tag?.ToString();
+                string currentStudent = gridPanel.Tag?.ToString();
                 // With no selection, the first label in control order is selected, whichever key
                 // was pressed.
                 if (string.IsNullOrEmpty(currentStudent))
                 {
                     // 如果没有当前选中学生，选择第一个
-                    Label? firstLabel = gridPanel.Controls.OfType<Label>().FirstOrDefault();
+                    Label firstLabel = gridPanel.Controls.OfType<Label>().FirstOrDefault();
                     if (firstLabel != null)
                     {
                         SelectStudentLabel(gridPanel, firstLabel);
@@ -411,7 +411,7 @@ namespace RandomNamePicker
                 }
 
                 // 找到当前学生的位置
-                Label? currentLabel = null;
+                Label currentLabel = null;
                 int currentIndex = -1;
                 // A label's position in Controls order is taken as its cell position. Moves
                 // therefore land correctly only when the labels were added row by row, ColumnCount
@@ -523,7 +523,7 @@ namespace RandomNamePicker
                 {
                     if (control is Label label)
                     {
-                        string? labelStudentName = label.Tag?.ToString();
+                        string labelStudentName = label.Tag?.ToString();
                         if (!string.IsNullOrEmpty(labelStudentName))
                         {
                             // The current display values are fetched so each restored label shows
@@ -542,7 +542,7 @@ namespace RandomNamePicker
                 targetLabel.ForeColor = System.Drawing.Color.White; // 白色文字
                 
                 // 更新选中状态
-                string? studentName = targetLabel.Tag?.ToString();
+                string studentName = targetLabel.Tag?.ToString();
                 // A label without a Tag still gets the highlight, but selectedStudents,
                 // lastSelectedStudent and the panel Tag stay as they were.
                 if (!string.IsNullOrEmpty(studentName))
@@ -720,7 +720,7 @@ namespace RandomNamePicker
                             // The grid is looked up again as the first TableLayoutPanel in the
                             // tab's first Panel after the refresh, rather than using the gridPanel
                             // argument.
-                            System.Windows.Forms.TableLayoutPanel? gridPanelRefresh = scoreTabPage.Controls.OfType<Panel>().FirstOrDefault()?.Controls.OfType<System.Windows.Forms.TableLayoutPanel>().FirstOrDefault();
+                            System.Windows.Forms.TableLayoutPanel gridPanelRefresh = scoreTabPage.Controls.OfType<Panel>().FirstOrDefault()?.Controls.OfType<System.Windows.Forms.TableLayoutPanel>().FirstOrDefault();
                             if (gridPanelRefresh != null)
                             {
                                 foreach (Control control in gridPanelRefresh.Controls)
@@ -891,7 +891,7 @@ namespace RandomNamePicker
 
                             // The rebuilt grid is found again and the multi-selection restored, so
                             // the highlight and Tag match selectedStudents after the redraw.
-                            System.Windows.Forms.TableLayoutPanel? gridPanelRefresh = scoreTabPage.Controls.OfType<Panel>().FirstOrDefault()?.Controls.OfType<System.Windows.Forms.TableLayoutPanel>().FirstOrDefault();
+                            System.Windows.Forms.TableLayoutPanel gridPanelRefresh = scoreTabPage.Controls.OfType<Panel>().FirstOrDefault()?.Controls.OfType<System.Windows.Forms.TableLayoutPanel>().FirstOrDefault();
                             if (gridPanelRefresh != null)
                             {
                                 foreach (Control control in gridPanelRefresh.Controls)
