@@ -713,7 +713,6 @@ namespace RandomNamePicker
             btnCancel.Cursor = Cursors.Hand;
             btnCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 
-            int result = 0;
             btnOK.Click += (s, e) =>
             {
                 int count;
@@ -721,7 +720,6 @@ namespace RandomNamePicker
                 // which is the same range DivideIntoGroups accepts.
                 if (int.TryParse(txtGroupCount.Text, out count) && count > 0 && count <= names.Count)
                 {
-                    result = count;
                     // The dialog is closed before grouping runs, so the result message box does
                     // not appear on top of this dialog.
                     customGroupForm.Close();
@@ -739,7 +737,6 @@ namespace RandomNamePicker
 
             btnCancel.Click += (s, e) =>
             {
-                result = 0;
                 customGroupForm.Close();
             };
 

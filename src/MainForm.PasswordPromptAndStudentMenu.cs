@@ -187,10 +187,8 @@ namespace RandomNamePicker
                 bool singleDay = currentFilter.IsActive && currentFilter.Mode == FilterMode.SingleDay;
                 if (singleDay && attendanceTypes.Count > 0)
                 {
-                    foreach (string type in attendanceTypes)
+                    foreach (string attendanceType in attendanceTypes)
                     {
-                        // Each click handler keeps its own type name.
-                        string attendanceType = type;
                         ToolStripMenuItem typeItem = new ToolStripMenuItem(attendanceType);
                         // The date is read when the item is clicked, not when the menu was built.
                         typeItem.Click += (sender, args) => RecordAttendance(studentName, currentFilter.SelectedDate, attendanceType);

@@ -16,7 +16,6 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using OfficeOpenXml;
 using OfficeOpenXml.Drawing;
-using WinFormsTimer = System.Windows.Forms.Timer;
 
 namespace RandomNamePicker
 {

@@ -977,7 +977,7 @@ namespace RandomNamePicker
                 e.Handled = true; // 拦截事件，防止事件传播
                 // Keypad codes run 96 to 105, so NumPad7 (103) minus NumPad0 (96) gives 7;
                 // modifiers are not checked on this path.
-                HandleNumberInput((int)e.KeyCode - (int)Keys.NumPad0);
+                HandleNumberInput(e.KeyCode - Keys.NumPad0);
                 return;
             }
             
@@ -989,7 +989,7 @@ namespace RandomNamePicker
                 // is not taken as a digit.
                 e.Handled = true; // 拦截事件，防止事件传播
                 // Keys.D5 (53) minus Keys.D0 (48) passes 5 to HandleNumberInput.
-                HandleNumberInput((int)e.KeyCode - (int)Keys.D0);
+                HandleNumberInput(e.KeyCode - Keys.D0);
                 return;
             }
         }
