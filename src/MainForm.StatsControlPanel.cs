@@ -387,14 +387,14 @@ namespace RandomNamePicker
                 textBox.SelectAll();
             };
 
-            // 第二个单位标签 - 这个变量会在布局中使用
-            Label lblUnit2 = new Label();
+            // 阈值后的单位标签 - 这个变量会在布局中使用
+            Label lblThresholdUnit = new Label();
             // Shows the unit after the threshold box, so the rule reads as condition, threshold,
             // unit. It is kept in step by txtUnit's TextChanged handler.
-            lblUnit2.Text = scoreUnit;
-            lblUnit2.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
-            lblUnit2.TextAlign = ContentAlignment.MiddleCenter;
-            lblUnit2.ForeColor = Color.FromArgb(108, 117, 125);
+            lblThresholdUnit.Text = scoreUnit;
+            lblThresholdUnit.Font = CreateFont("微软雅黑", 9F, FontStyle.Regular);
+            lblThresholdUnit.TextAlign = ContentAlignment.MiddleCenter;
+            lblThresholdUnit.ForeColor = Color.FromArgb(108, 117, 125);
 
             // 同步更新单位标签
             txtUnit.TextChanged += (s, e) =>
@@ -403,7 +403,7 @@ namespace RandomNamePicker
                 // updated together. Clearing the box stores an empty unit.
                 scoreUnit = txtUnit.Text;
                 SaveScoresData();
-                lblUnit2.Text = scoreUnit;
+                lblThresholdUnit.Text = scoreUnit;
             };
 
             // 颜色选择按钮
@@ -786,7 +786,7 @@ namespace RandomNamePicker
                 }
 
                 // 第二行：依次排列固定控件（标签垂直居中）
-                Control[] fixedControls = { lblUnit, txtUnitPanel, lblInputTimeout, txtInputTimeoutPanel, lblInputTimeoutUnit, lblEffectDuration, txtEffectDurationPanel, lblEffectDurationUnit, lblColorSetting, cmbCondition, txtThresholdPanel, lblUnit2 };
+                Control[] fixedControls = { lblUnit, txtUnitPanel, lblInputTimeout, txtInputTimeoutPanel, lblInputTimeoutUnit, lblEffectDuration, txtEffectDurationPanel, lblEffectDurationUnit, lblColorSetting, cmbCondition, txtThresholdPanel, lblThresholdUnit };
                 int posX = leftStart;
                 for (int i = 0; i < fixedControls.Length; i++)
                 {
@@ -840,7 +840,7 @@ namespace RandomNamePicker
             // 添加控件到控制面板
             controlPanel.Controls.AddRange(new Control[] {
                 btnResetScore, btnExport, btnSound, btnAddSoundSetting, btnSubSoundSetting, btnHotkeySetting, btnPasswordSetting, // 第一行：七个按钮
-                lblUnit, txtUnitPanel, lblInputTimeout, txtInputTimeoutPanel, lblInputTimeoutUnit, lblEffectDuration, txtEffectDurationPanel, lblEffectDurationUnit, lblColorSetting, cmbCondition, txtThresholdPanel, lblUnit2, btnColorPicker, btnClearColor, btnAttendanceSetting, btnRestoreDefaults, // 第二行：分数单位 + 序号等待 + 效果时长 + 背景色条件 + 功能按钮
+                lblUnit, txtUnitPanel, lblInputTimeout, txtInputTimeoutPanel, lblInputTimeoutUnit, lblEffectDuration, txtEffectDurationPanel, lblEffectDurationUnit, lblColorSetting, cmbCondition, txtThresholdPanel, lblThresholdUnit, btnColorPicker, btnClearColor, btnAttendanceSetting, btnRestoreDefaults, // 第二行：分数单位 + 序号等待 + 效果时长 + 背景色条件 + 功能按钮
                 lblHelp // 第三行：提示标签
             });
 
