@@ -955,7 +955,7 @@ namespace RandomNamePicker
         }
 
         /// <summary>
-        /// 应用得分时间筛选（矩阵网格控件适配版本）
+        /// 应用得分时间筛选
         /// </summary>
         /// <param name="scoreTabPage">得分标签页</param>
         /// <param name="mode">筛选模式</param>
